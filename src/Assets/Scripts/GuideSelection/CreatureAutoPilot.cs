@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class CreatureAutoPilot : MonoBehaviour
+{
+    void Start()
+    {
+        
+    }
+
+    void Update()
+    {
+        
+    }
+}

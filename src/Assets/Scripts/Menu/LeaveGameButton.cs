@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class LeaveGameButton : MonoBehaviour
+{
+    public void Quit(){
+        Application.Quit();
+    }
+}

@@ -1,0 +1,7 @@
+using System;
+
+[Serializable]
+public class CreateExchangeAnalysisDto
+{
+    public Guid RenrirenId { get; set; }
+}

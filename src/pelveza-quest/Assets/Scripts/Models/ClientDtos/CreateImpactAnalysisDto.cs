@@ -1,0 +1,7 @@
+using System;
+
+[Serializable]
+public class CreateImpactAnalysisDto
+{
+    public Guid RenrirenId { get; set; }
+}

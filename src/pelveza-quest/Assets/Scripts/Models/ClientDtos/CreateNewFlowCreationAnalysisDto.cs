@@ -1,0 +1,7 @@
+using System;
+
+[Serializable]
+public class CreateNewFlowCreationAnalysisDto
+{
+    public Guid RenrirenId { get; set; }
+}

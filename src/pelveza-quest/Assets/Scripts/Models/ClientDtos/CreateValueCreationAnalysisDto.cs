@@ -1,0 +1,7 @@
+using System;
+
+[Serializable]
+public class CreateValueCreationAnalysisDto
+{
+    public Guid RenrirenId { get; set; }
+}
