@@ -1,0 +1,6 @@
+/// <summary>Wie der Guide ein Tutorial begleitet: laufend entlang der Wegpunkte oder als stehender NPC.</summary>
+public enum GuideType
+{
+    MovingGuide,
+    StaticNPC
+}

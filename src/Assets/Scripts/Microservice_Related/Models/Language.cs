@@ -1,0 +1,6 @@
+/// <summary>Sprache des Benutzers (aus der gewählten Locale).</summary>
+public enum Language
+{
+    de,
+    en
+}

@@ -1,0 +1,70 @@
+// Stand-in for the Unity engine: renderers, Animator and Font. Nothing is drawn or animated; they hold their state.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+        [SerializeField] private Material[] m_Materials = new Material[0];
+        [field: SerializeField] public bool enabled { get; set; } = true;
+
+        public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set => m_Materials = new[] { value }; }
+        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
+
+        // Wie Unity: der Zugriff auf material legt eine eigene Kopie für diesen Renderer an.
+        public Material material
+        {
+            get
+            {
+                if (m_Materials.Length == 0) m_Materials = new[] { new Material((Shader)null) };
+                else if (m_Materials[0] != null && !owned.Contains(m_Materials[0])) { m_Materials[0] = new Material(m_Materials[0]); owned.Add(m_Materials[0]); }
+                return m_Materials[0];
+            }
+            set => sharedMaterial = value;
+        }
+
+        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+
+        private readonly HashSet<Material> owned = new HashSet<Material>();
+        private MaterialPropertyBlock block;
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(block);
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { block = new MaterialPropertyBlock(); block.CopyFrom(properties); }
+    }
+
+    public class MaterialPropertyBlock
+    {
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        internal void CopyFrom(MaterialPropertyBlock other) { values.Clear(); if (other != null) foreach (var kv in other.values) values[kv.Key] = kv.Value; }
+        public void SetColor(string name, Color value) => values[name] = value;
+        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
+        public void Clear() => values.Clear();
+    }
+
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { }
+    public class MeshFilter : Component { }
+
+    public class SpriteRenderer : Renderer
+    {
+        [field: SerializeField] public Sprite sprite { get; set; }
+        [field: SerializeField] public Color color { get; set; } = Color.white;
+    }
+
+    public class Animator : Behaviour
+    {
+        private readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
+        public float speed { get; set; } = 1f;
+
+        /// <summary>Gesetzte Trigger bleiben stehen, bis jemand sie zurücksetzt (wie ohne Zustandsautomaten).</summary>
+        public void SetTrigger(string name) => parameters[name] = true;
+        public void ResetTrigger(string name) => parameters.Remove(name);
+        public void SetBool(string name, bool value) => parameters[name] = value;
+        public bool GetBool(string name) => parameters.TryGetValue(name, out var v) && v is bool b && b;
+        public void SetFloat(string name, float value) => parameters[name] = value;
+        public float GetFloat(string name) => parameters.TryGetValue(name, out var v) && v is float f ? f : 0f;
+    }
+
+    public class Font : Object { }
+}
