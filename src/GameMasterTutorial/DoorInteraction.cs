@@ -33,7 +33,7 @@ public class DoorInteraction : MonoBehaviour
             if (WorldObjectManager.Instance != null && WorldObjectManager.Instance.CanInteractWithObject(doorID))
             {
                 var wasOpen = isOpened;
-                WorldObjectManager.Instance.TriggerObject(doorID);
+                WorldObjectManager.Instance.TriggerObject(doorID, false);
                 isOpened = true;
 
 
@@ -46,7 +46,7 @@ public class DoorInteraction : MonoBehaviour
                 var pairedP4Key = PairedPrinciple4DoorKey(doorID);
                 if (pairedP4Key != null)
                 {
-                    WorldObjectManager.Instance.TriggerObject(pairedP4Key);
+                    WorldObjectManager.Instance.TriggerObject(pairedP4Key, false);
                 }
 
                 // Öffnen verbraucht den Schlüssel – danach wird die Sperre zurückgesetzt, die Tür ist ohne Schlüssel wieder zu.
@@ -60,7 +60,7 @@ public class DoorInteraction : MonoBehaviour
                 // könnte ein erneutes Öffnen ein bereits aktives Folge-Objekt wieder aktivieren.
                 if (!wasOpen && !string.IsNullOrEmpty(onOpenActivateWorldObjectKey))
                 {
-                    WorldObjectManager.Instance.TriggerObject(onOpenActivateWorldObjectKey, enabled: true);
+                    WorldObjectManager.Instance.TriggerObject(onOpenActivateWorldObjectKey, state: true);
                 }
 
                 if (destroyAfterOpen)

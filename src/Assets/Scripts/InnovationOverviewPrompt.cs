@@ -365,7 +365,7 @@ public class InnovationOverviewPrompt : MonoBehaviour
 
         row.gameObject.AddComponent<RowClickRelay>().onLeftClick = () =>
         {
-            InnovationFlowPrompt.Show(flowId, sourceOverride: activeSource);
+            InnovationFlowPrompt.Show(flowId, source: activeSource);
         };
 
         BuildRowHideButton(row, flow.Id);
@@ -411,8 +411,8 @@ public class InnovationOverviewPrompt : MonoBehaviour
                 isComplete,
                 () => InnovationFlowPrompt.Show(
                     flowId,
-                    questionIndex: capturedQuestionIndex,
-                    sourceOverride: activeSource));
+                    startAtQuestionIndex: capturedQuestionIndex,
+                    source: activeSource));
             rowVisual.questionCells.Add(questionCell);
         }
 

@@ -153,7 +153,7 @@ namespace UnityEngine.EventSystems
                     var hit = new RaycastResult
                     {
                         gameObject = graphic.gameObject, module = raycaster, distance = distance, depth = index,
-                        sortingOrder = canvas.sortingOrder, worldPosition = world, screenPosition = eventData.position,
+                        sortingOrder = SortingOrder(graphic, canvas), worldPosition = world, screenPosition = eventData.position,
                     };
                     hits.Add((hit, canvas.renderMode == RenderMode.ScreenSpaceOverlay ? 1 : 0, index));
                 }
@@ -161,6 +161,14 @@ namespace UnityEngine.EventSystems
             foreach (var h in hits.OrderByDescending(h => h.order).ThenByDescending(h => h.hit.sortingOrder)
                          .ThenBy(h => h.hit.distance).ThenByDescending(h => h.index))
                 raycastResults.Add(h.hit);
+        }
+
+        // Ein Unter-Canvas mit overrideSorting (etwa eine aufgeklappte Dropdown-Liste) liegt mit seiner eigenen Reihenfolge.
+        private static int SortingOrder(Graphic graphic, Canvas root)
+        {
+            for (Transform t = graphic.transform; t != null && t != root.transform; t = t.parent)
+                if (t.GetComponent<Canvas>() is Canvas c && c.overrideSorting) return c.sortingOrder;
+            return root.sortingOrder;
         }
 
         private static bool Blocks(Graphic graphic)

@@ -228,9 +228,51 @@ namespace TMPro
         public void AddOptions(List<OptionData> data) { m_Options.AddRange(data); RefreshShownValue(); }
         public void ClearOptions() { m_Options.Clear(); m_Value = 0; RefreshShownValue(); }
 
-        public bool IsExpanded { get; private set; }
-        public void Show() { if (IsActive() && IsInteractable()) IsExpanded = true; }
-        public void Hide() => IsExpanded = false;
+        private GameObject list;
+        public bool IsExpanded => list != null;
+
+        /// <summary>Klappt die Liste auf wie TMP: "Dropdown List" mit einem "Item i: Text" je Option unter dem Feld, in einem eigenen Canvas obenauf.</summary>
+        public void Show()
+        {
+            if (!IsActive() || !IsInteractable() || list != null) return;
+            var own = (RectTransform)transform;
+            float h = own.rect.height;
+            list = new GameObject("Dropdown List", typeof(RectTransform));
+            var listRect = (RectTransform)list.transform;
+            listRect.SetParent(transform, false);
+            listRect.anchorMin = new Vector2(0f, 0f); listRect.anchorMax = new Vector2(1f, 0f); listRect.pivot = new Vector2(0.5f, 1f);
+            listRect.sizeDelta = new Vector2(0f, h * m_Options.Count);
+            var canvas = list.AddComponent<Canvas>();
+            canvas.overrideSorting = true;
+            canvas.sortingOrder = 30000;
+            list.AddComponent<GraphicRaycaster>();
+            for (int i = 0; i < m_Options.Count; i++)
+            {
+                int index = i;
+                var item = new GameObject($"Item {i}: {m_Options[i].text}", typeof(RectTransform));
+                var itemRect = (RectTransform)item.transform;
+                itemRect.SetParent(listRect, false);
+                itemRect.anchorMin = new Vector2(0f, 1f); itemRect.anchorMax = new Vector2(1f, 1f); itemRect.pivot = new Vector2(0.5f, 1f);
+                itemRect.sizeDelta = new Vector2(0f, h);
+                itemRect.anchoredPosition = new Vector2(0f, -h * i);
+                var background = item.AddComponent<Image>();
+                var toggle = item.AddComponent<Toggle>();
+                toggle.targetGraphic = background;
+                toggle.SetIsOnWithoutNotify(i == m_Value);
+                var label = new GameObject("Item Label", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+                label.transform.SetParent(itemRect, false);
+                label.text = m_Options[i].text;
+                label.raycastTarget = false;
+                toggle.onValueChanged.AddListener(_ => { value = index; Hide(); });
+            }
+        }
+
+        public void Hide()
+        {
+            if (list != null) Destroy(list);
+            list = null;
+        }
+
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
         public virtual void OnSubmit(BaseEventData eventData) => Show();
 

@@ -43,27 +43,46 @@ namespace UnityEngine
         internal bool ScreenToCanvas(RectTransform rect, Vector2 screen, out Vector3 world, out float distance)
         {
             FitScreen();
+            Camera cam = ScreenSpace ? null : worldCamera != null ? worldCamera : Camera.main;
             distance = 0f;
-            if (ScreenSpace)
-            {
-                world = new Vector3(screen.x, screen.y, rect.position.z);
-            }
-            else
-            {
-                Camera cam = worldCamera != null ? worldCamera : Camera.main;
-                world = default;
-                if (cam == null) return false;
-                Ray ray = cam.ScreenPointToRay(screen);
-                Vector3 normal = rect.rotation * Vector3.forward;
-                float denom = Vector3.Dot(normal, ray.direction);
-                if (Mathf.Abs(denom) < 1e-6f) return false;
-                distance = Vector3.Dot(rect.position - ray.origin, normal) / denom;
-                if (distance < 0f) return false;
-                world = ray.origin + ray.direction * distance;
-            }
-            Vector3 local = rect.InverseTransformPoint(world);
-            return rect.rect.Contains(new Vector2(local.x, local.y));
+            if (!ScreenSpace && cam == null) { world = default; return false; }
+            if (!RectTransformUtility.ScreenPointToWorldPointInRectangle(rect, screen, cam, out world)) return false;
+            if (cam != null) distance = (world - cam.transform.position).magnitude;
+            return RectTransformUtility.RectangleContainsScreenPoint(rect, screen, cam);
         }
+    }
+
+    public static class RectTransformUtility
+    {
+        /// <summary>Ohne Kamera sind Bildschirm- und Weltkoordinaten gleich (Bildschirm-Canvas); sonst Strahl der Kamera auf die Ebene des Rechtecks.</summary>
+        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
+        {
+            worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);
+            if (cam == null) return true;
+            Ray ray = cam.ScreenPointToRay(screenPoint);
+            Vector3 normal = rect.rotation * Vector3.forward;
+            float denom = Vector3.Dot(normal, ray.direction);
+            if (Mathf.Abs(denom) < 1e-6f) return false;
+            float distance = Vector3.Dot(rect.position - ray.origin, normal) / denom;
+            if (distance < 0f) return false;
+            worldPoint = ray.GetPoint(distance);
+            return true;
+        }
+
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = Vector2.zero;
+            if (!ScreenPointToWorldPointInRectangle(rect, screenPoint, cam, out Vector3 world)) return false;
+            Vector3 local = rect.InverseTransformPoint(world);
+            localPoint = new Vector2(local.x, local.y);
+            return true;
+        }
+
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam = null) =>
+            ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local) && rect.rect.Contains(local);
+
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) =>
+            cam == null ? new Vector2(worldPoint.x, worldPoint.y) : (Vector2)cam.WorldToScreenPoint(worldPoint);
     }
 
     public sealed class CanvasGroup : Behaviour

@@ -15,6 +15,8 @@ namespace UnityEngine
         [field: SerializeField] public bool playOnAwake { get; set; } = true;
         [field: SerializeField] public bool mute { get; set; }
         [field: SerializeField] public float spatialBlend { get; set; }
+        [field: SerializeField] public int priority { get; set; } = 128;
+        [field: SerializeField] public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         public bool isPlaying => startedAt >= 0f && clip != null && (loop || Time.time - startedAt < clip.length);
         public float time => isPlaying ? (Time.time - startedAt) % Mathf.Max(clip.length, 1e-6f) : 0f;
@@ -75,6 +77,11 @@ namespace UnityEngine
 
         private static int Elapsed => recording == null ? 0 : (int)((Time.time - startedAt) * recording.frequency);
     }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerGroup : Object { }
 }
 
 namespace UnityEngine.AI

@@ -68,3 +68,8 @@ namespace UnityEngine
 
     public class Font : Object { }
 }
+
+namespace UnityEngine.Rendering
+{
+    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+}
