@@ -342,6 +342,7 @@ namespace UnityEngine
             Time.Reset();
             frameCount = 0;
             ErrorCount = 0;
+            Quitting = false;
         }
 
         /// <summary>Führt Code mit dem Hauptthread-Kontext aus, wie ein Unity-Aufruf aus dem Spiel.</summary>
@@ -376,6 +377,9 @@ namespace UnityEngine
 
         /// <summary>Ob noch Arbeit aussteht, die ohne weitere Frames nicht fertig wird (await-Fortsetzungen, laufende Anfragen).</summary>
         public static bool Busy => context.Pending > 0 || Networking.UnityWebRequest.InFlight > 0;
+
+        /// <summary>Wie viele Fortsetzungen bisher auf den Hauptthread gestellt wurden (ändert sich, solange async-Code läuft).</summary>
+        public static long Posted => context.Posted;
 
         private static void RunStarts()
         {
@@ -413,10 +417,16 @@ namespace UnityEngine
         {
             private readonly ConcurrentQueue<(SendOrPostCallback callback, object state)> queue = new ConcurrentQueue<(SendOrPostCallback, object)>();
 
+            private long posted;
             public int Pending => queue.Count;
+            public long Posted => Interlocked.Read(ref posted);
             public bool TryTake(out (SendOrPostCallback, object) item) => queue.TryDequeue(out item);
 
-            public override void Post(SendOrPostCallback d, object state) => queue.Enqueue((d, state));
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                Interlocked.Increment(ref posted);
+                queue.Enqueue((d, state));
+            }
 
             public override void Send(SendOrPostCallback d, object state)
             {

@@ -42,7 +42,7 @@ public class WelcomeMessage : MonoBehaviour
 
     private async void UpdateWelcomeText()
     {
-        string username = PlayerPrefs.GetString("username", "User");
+        string username = PlayerPrefs.GetString("LastUsername", "User");
 
         if (welcomeMessage.IsEmpty)
         {

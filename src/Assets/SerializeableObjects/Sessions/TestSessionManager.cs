@@ -156,6 +156,8 @@ public class TestSessionManager : MonoBehaviour
 
         // Unabhängig von 'isActive': der Client spricht immer mit dem gewählten Server.
         BaseApiClient.Instance.BaseUrl = ResolveBackendUrl(backendTarget, customBackendUrl);
+        PlayerPrefs.SetInt(BackendTargetPrefsKey, (int)backendTarget);
+        PlayerPrefs.SetString(CustomBackendUrlPrefsKey, customBackendUrl);
 
         if (!isActive) return;
         InitializeTestSessionAsync();
