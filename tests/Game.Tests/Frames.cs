@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
@@ -24,16 +23,10 @@ namespace Game.Tests
             for (int i = 0; i < count; i++) Engine.Frame();
         }
 
-        /// <summary>Läuft Frames, bis die Bedingung gilt (echte Zeit für HTTP bleibt, höchstens seconds Sekunden).</summary>
+        /// <summary>Läuft Frames wie der Konsolen-Spieler, bis die Bedingung gilt (höchstens seconds Sekunden).</summary>
         public static void Until(Func<bool> condition, double seconds = 10)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > deadline) throw new TimeoutException("condition not met in time");
-                Engine.Frame();
-                if (Engine.Busy) Thread.Sleep(1);
-            }
+            if (!ConsolePlayer.Player.WaitUntil(condition, (float)seconds)) throw new TimeoutException("condition not met in time");
         }
 
         /// <summary>Startet asynchronen Spielcode auf dem Hauptthread-Kontext und läuft Frames bis zu seinem Ende.</summary>

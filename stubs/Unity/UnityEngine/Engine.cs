@@ -40,7 +40,6 @@ namespace UnityEngine
         internal static void AddRoot(GameObject go) { if (!roots.Contains(go)) roots.Add(go); }
         internal static void RemoveRoot(GameObject go) => roots.Remove(go);
         internal static int RootIndex(GameObject go) => roots.IndexOf(go);
-        internal static void ReplaceRoot(Transform old, Transform now) { }
 
         internal static IEnumerable<GameObject> Roots() => roots.Where(g => !g.destroyed).ToList();
 
@@ -149,8 +148,6 @@ namespace UnityEngine
             methods[(type, name)] = m;
             return m;
         }
-
-        public static bool HasMessage(Component c, string name) => Find(c.GetType(), name) != null;
 
         /// <summary>Ruft eine Unity-Nachricht (Awake, Update, OnTriggerEnter …) auf, wenn das Skript sie hat; Ausnahmen werden geloggt.</summary>
         public static object Call(Component c, string name, object arg = null)

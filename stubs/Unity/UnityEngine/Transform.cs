@@ -21,7 +21,6 @@ namespace UnityEngine
             Attach(old.owner);
             parentTransform = old.parentTransform;
             if (parentTransform != null) parentTransform.children[parentTransform.children.IndexOf(old)] = this;
-            else Engine.ReplaceRoot(old, this);
             children.AddRange(old.children);
             foreach (var c in children) c.parentTransform = this;
             m_LocalPosition = old.m_LocalPosition;
