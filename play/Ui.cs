@@ -48,6 +48,23 @@ namespace Play
             return canvas;
         }
 
+        /// <summary>
+        /// Ein Canvas in der Welt (World Space) an position, 1 Einheit = 1 cm; sichtbar ist seine Vorderseite (transform.forward).
+        /// Mit raycaster bekommt er Klicks über die Hauptkamera.
+        /// </summary>
+        public static Canvas WorldCanvas(Transform parent, string name, Vector3 position, Quaternion rotation, Vector2 size, bool raycaster = true)
+        {
+            var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            rect.SetParent(parent, false);
+            rect.SetPositionAndRotation(position, rotation);
+            rect.localScale = Vector3.one * 0.01f;
+            rect.sizeDelta = size;
+            var canvas = rect.gameObject.AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.WorldSpace;
+            if (raycaster) rect.gameObject.AddComponent<GraphicRaycaster>();
+            return canvas;
+        }
+
         /// <summary>Ein Rechteck unter parent: Mitte an position (Pixel von der Mitte des Elternteils), Größe size.</summary>
         public static RectTransform CreateRect(Transform parent, string name, Vector2 position, Vector2 size)
         {

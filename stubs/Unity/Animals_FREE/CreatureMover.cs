@@ -1,4 +1,5 @@
-// Stand-in for Animals FREE (ithappy): CreatureMover, which really walks its creature toward the target it is given and turns it to the way it goes (no animation, no gravity, no jumping).
+// Stand-in for Animals FREE (ithappy): CreatureMover, which really walks its creature toward the target it is given and turns it to the way it goes;
+// with a CharacterController it walks through it, with gravity, so walls stop it and stairs take it up (no animation, no jumping).
 using UnityEngine;
 
 namespace ithappy.Animals_FREE
@@ -43,22 +44,31 @@ namespace ithappy.Animals_FREE
             }
         }
 
+        private CharacterController m_Controller;
+        private float m_FallSpeed;
+
+        private void Awake() => m_Controller = GetComponent<CharacterController>();
+
         private void Update()
         {
-            if (!m_IsMoving) return;
+            bool walks = m_Controller != null && m_Controller.enabled;
+            // Schwerkraft wie beim Spieler: fällt, bis er steht.
+            if (walks) m_FallSpeed = m_Controller.isGrounded ? -2f : m_FallSpeed + Physics.gravity.y * Time.deltaTime;
+            Vector3 fall = Vector3.up * (m_FallSpeed * Time.deltaTime);
+            if (!m_IsMoving) { if (walks) m_Controller.Move(fall); return; }
 
             Transform t = transform;
             Vector3 position = t.position;
             Vector3 toTarget = m_Target - position;
             toTarget.y = 0f;
             float distance = toTarget.magnitude;
-            if (distance < ArriveDistance) return;
+            if (distance < ArriveDistance) { if (walks) m_Controller.Move(fall); return; }
 
             // Eingabe relativ zur Blickrichtung auf das Ziel, in der Ebene.
             Vector3 forward = toTarget / distance;
             Vector3 right = Vector3.Cross(Vector3.up, forward);
             Vector3 movement = right * m_Axis.x + forward * m_Axis.y;
-            if (movement.sqrMagnitude < 1e-8f) return;
+            if (movement.sqrMagnitude < 1e-8f) { if (walks) m_Controller.Move(fall); return; }
 
             float dt = Time.deltaTime;
             Vector3 step = movement * ((m_IsRun ? m_RunSpeed : m_WalkSpeed) * dt);
@@ -67,7 +77,8 @@ namespace ithappy.Animals_FREE
             float along = Vector3.Dot(step, forward);
             if (along > distance) step *= distance / along;
 
-            t.position = position + step;
+            if (walks) m_Controller.Move(step + fall);
+            else t.position = position + step;
             TurnToward(t, movement, dt);
         }
 

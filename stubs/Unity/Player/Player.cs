@@ -401,6 +401,8 @@ namespace ConsolePlayer
             if (go.GetComponent<Toggle>() is Toggle toggle) parts.Add(toggle.isOn ? "[x]" : "[ ]");
             if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown)
                 parts.Add("[dropdown " + string.Join(" | ", dropdown.options.Select((o, i) => (i == dropdown.value ? "*" : "") + o.text)) + "]");
+            if (go.GetComponent<Image>() is Image image && image.sprite != null && !string.IsNullOrEmpty(image.sprite.name)) parts.Add($"[image {image.sprite.name}]");
+            foreach (var audio in go.GetComponents<AudioSource>()) if (audio.isPlaying) parts.Add($"[playing {audio.clip.name}]");
             if (go.GetComponent<Scrollbar>() is Scrollbar bar) parts.Add($"[scrollbar {bar.value.ToString("0.00", CultureInfo.InvariantCulture)}]");
             if (!(go.transform is RectTransform) && (go.GetComponent<Collider>() != null || go.GetComponent<Renderer>() != null || go.GetComponent<Camera>() != null))
                 parts.Add("at " + go.transform.position);

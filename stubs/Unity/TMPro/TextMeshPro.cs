@@ -38,7 +38,7 @@ namespace TMPro
         [field: SerializeField] public float outlineWidth { get; set; }
         [field: SerializeField] public bool richText { get; set; } = true;
         [field: SerializeField] public Material fontSharedMaterial { get; set; }
-        public Material fontMaterial { get => fontSharedMaterial ??= new Material((Shader)null); set => fontSharedMaterial = value; }
+        public Material fontMaterial { get => fontSharedMaterial ??= new Material(Shader.Find("TextMeshPro/Distance Field")); set => fontSharedMaterial = value; }
 
         public virtual string text
         {

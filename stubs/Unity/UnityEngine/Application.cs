@@ -74,7 +74,7 @@ namespace UnityEngine
 
     public static class Resources
     {
-        /// <summary>Liest Assets/Resources/&lt;path&gt;.json (TextAsset) aus dem Build-Ordner; Kunst (Sprite, AudioClip …) ist ein leerer Platzhalter.</summary>
+        /// <summary>Liest Assets/Resources/&lt;path&gt;.json (TextAsset) aus dem Build-Ordner (null, wenn es fehlt); Kunst (Sprite, Texture2D, AudioClip, Material, Shader) ist ein leerer Platzhalter.</summary>
         public static T Load<T>(string path) where T : Object
         {
             if (typeof(T) == typeof(TextAsset) || typeof(T) == typeof(Object))
@@ -82,7 +82,23 @@ namespace UnityEngine
                 string file = Path.Combine(AppContext.BaseDirectory, "Assets", "Resources", path + ".json");
                 return File.Exists(file) ? (T)(Object)new TextAsset(File.ReadAllText(file)) { name = Path.GetFileName(path) } : null;
             }
-            return null;
+            return (T)Placeholder(typeof(T), Path.GetFileName(path));
+        }
+
+        /// <summary>Länge des stillen Platzhalters für einen Audio-Clip (Sprache, Vorträge), in Sekunden.</summary>
+        public const int PlaceholderClipSeconds = 3;
+
+        // Die Kunst des Spiels gibt es hier nicht: ein leerer Platzhalter mit dem Namen des Assets.
+        private static Object Placeholder(Type type, string name)
+        {
+            Object art = type == typeof(Sprite) ? Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f))
+                : type == typeof(Texture2D) || type == typeof(Texture) ? new Texture2D(4, 4)
+                : type == typeof(AudioClip) ? AudioClip.Create(name, PlaceholderClipSeconds * 44100, 1, 44100, false)
+                : type == typeof(Material) ? new Material(Shader.Find("Standard"))
+                : type == typeof(Shader) ? Shader.Find(name)
+                : null;
+            if (art != null) art.name = name;
+            return art;
         }
 
         public static Object Load(string path) => Load<Object>(path);

@@ -41,6 +41,7 @@ namespace UnityEngine.Networking
 
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         private static int inFlight;
+        private static Task queue = Task.CompletedTask;
         private readonly Dictionary<string, string> headers = new Dictionary<string, string>();
 
         /// <summary>Anfragen, die gerade unterwegs sind (der Spieler wartet auf sie).</summary>
@@ -66,15 +67,18 @@ namespace UnityEngine.Networking
         {
             var op = new UnityWebRequestAsyncOperation { webRequest = this };
             Interlocked.Increment(ref inFlight);
-            Task.Run(async () =>
-            {
-                try { await Send(); }
-                finally
+            // Eine Verbindung zum Server: die Anfragen gehen in der Reihenfolge hinaus, in der das Spiel sie schickt
+            // (zwei schnell nacheinander gesendete Stände derselben Instanz kommen nicht vertauscht an).
+            lock (Http)
+                queue = queue.ContinueWith(async _ =>
                 {
-                    Interlocked.Decrement(ref inFlight);
-                    Engine.Context.Post(_ => op.Complete(), null);
-                }
-            });
+                    try { await Send(); }
+                    finally
+                    {
+                        Interlocked.Decrement(ref inFlight);
+                        Engine.Context.Post(_ => op.Complete(), null);
+                    }
+                }, TaskScheduler.Default).Unwrap();
             return op;
         }
 
