@@ -23,8 +23,8 @@ namespace Play
         public static void Build()
         {
             EventSystem();
-            GameObject player = BuildPlayer(out Camera camera, out PlayerInteraction interaction);
-            var world = new World(camera);
+            GameObject player = BuildPlayer(out Camera camera, out GameObject hud);
+            var world = new World(camera, hud);
             world.Build();
 
             var toolInstanceManager = new GameObject("ToolInstanceManager").AddComponent<ToolInstanceManager>().Set("player", player);
@@ -37,7 +37,7 @@ namespace Play
 
         // ---------- Der Spieler ----------
 
-        private static GameObject BuildPlayer(out Camera camera, out PlayerInteraction interaction)
+        private static GameObject BuildPlayer(out Camera camera, out GameObject hudObject)
         {
             var player = new GameObject("Player") { tag = "Player", layer = LayerMask.NameToLayer("Player") };
             player.transform.SetPositionAndRotation(PlayerStart, Quaternion.Euler(0f, 181.75f, 0f));
@@ -59,12 +59,13 @@ namespace Play
 
             // HUD: Fadenkreuz in der Bildmitte, darüber der "E drücken"-Hinweis (beide keine Klickziele)
             Transform hud = Canvas("PlayerHUD").transform;
+            hudObject = hud.gameObject;
             var crosshair = CreateRect(hud, "Crosshair", Vector2.zero, new Vector2(12f, 12f)).gameObject.AddComponent<Image>();
             crosshair.raycastTarget = false;
             var pressE = CreateRect(hud, "PressE", new Vector2(0f, -80f), new Vector2(400f, 60f)).gameObject;
             Text(pressE.transform, "Label", Vector2.zero, new Vector2(400f, 60f), "press_e_hint", 32f);
 
-            interaction = cameraObject.AddComponent<PlayerInteraction>()
+            cameraObject.AddComponent<PlayerInteraction>()
                 .Set("interactableLayer", (LayerMask)~(1 << LayerMask.NameToLayer("Player") | 1 << LayerMask.NameToLayer("Ignore Raycast")))
                 .Set("crosshairImage", crosshair)
                 .Set("tagCanvas", pressE)

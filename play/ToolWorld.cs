@@ -20,15 +20,17 @@ namespace Play
         {
             private const float Upper = 3f;
             private readonly Camera camera;
+            private readonly GameObject hud;
             private readonly Transform root, waypoints;
             private readonly List<WorldObjectManager.WorldObjectEntry> entries = new List<WorldObjectManager.WorldObjectEntry>();
             private readonly List<PrincipleManager.PrincipleUI> principles = new List<PrincipleManager.PrincipleUI>();
 
             public Transform StaticGuideSpot { get; private set; }
 
-            public World(Camera camera)
+            public World(Camera camera, GameObject hud)
             {
                 this.camera = camera;
+                this.hud = hud;
                 root = new GameObject("World").transform;
                 waypoints = new GameObject("Waypoints").transform;
             }
@@ -168,6 +170,10 @@ namespace Play
                 var field = InputField(inputCanvas.transform, "InputField", new Vector2(0f, 15f), new Vector2(140f, 30f), "input_tutorial_placeholder");
                 var handler = inputCanvas.gameObject.AddComponent<TutorialButtonHandler>().Set("inputField", field).Set("objectToDeactivate", inputCanvas.gameObject);
                 Button(inputCanvas.transform, "ConfirmButton", new Vector2(0f, -25f), new Vector2(100f, 30f), "input_tutorial_confirm", handler.OnButtonClick);
+                // Mit E dockt der Spieler an diesem Canvas an (Maus frei zum Tippen), Escape löst ihn wieder
+                var dockHint = Text(inputCanvas.transform, "DockHint", new Vector2(0f, -60f), new Vector2(160f, 20f), "press_e_hint", 12f).gameObject;
+                inputCanvas.gameObject.AddComponent<CanvasInteractor>().Set("interactionHintUI", dockHint).Set("playerHUD", hud).Set("playerCameraTransform", camera.transform)
+                    .Set("playerStandPoint", Point("InputStandPoint", new Vector3(18.3f, 0f, 8f))).Set("canvasTarget", inputCanvas.transform);
                 Entry("input canvas", inputCanvas.gameObject, true, null, new[] { "InputTutorial" });
                 Entry("FirstRoomTutorial", GuideTrigger("FirstRoomTutorial", "FirstRoomTutorial", new Vector3(16f, 0f, 6f), new Vector3(20f, 2f, 10f), false,
                     Path("DoorFirst", new Vector3(16f, 0f, 5.6f))), false, new[] { "InputTutorial" }, new[] { "FirstRoomTutorial" });

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Regeln, auf denen die Jobs ruhen: Backend-Ziel, Fragenquellen auf dem ausgelieferten JSON, Entfernen auf der Map.</summary>
+    /// <summary>Regeln, auf denen die Jobs ruhen: Backend-Ziel, Fragenquellen auf dem ausgelieferten JSON, Entfernen auf der Map, Weltobjekte nach Fortschritt.</summary>
     public class RulesTests
     {
         [Theory]
@@ -118,6 +118,42 @@ namespace Game.Tests
             Assert.Null(manager.AddFlow(a.Id, a.Id, "selbst", true));
             Assert.Null(manager.AddFlow(a.Id, Guid.NewGuid(), "fehlt", true));
             Assert.Equal("Ware", manager.AddFlow(a.Id, b.Id, "  Ware ", true).Label);
+        }
+
+        private static WorldObjectManager.WorldObjectEntry Entry(string key, GameObject target, bool byDefault, string activeIf, string inactiveIf) =>
+            new WorldObjectManager.WorldObjectEntry
+            {
+                entryKey = key, targetObject = target, defaultState = byDefault,
+                activeIfAnyCompleted = new List<string> { activeIf }, inactiveIfAnyCompleted = new List<string> { inactiveIf },
+            };
+
+        [Fact]
+        public void World_objects_follow_progress_a_veto_beats_an_unlock_and_only_unlocked_unvetoed_objects_take_input()
+        {
+            Frames.Fresh();
+            ToolSessionData.Instance = new FullToolInstanceDto { IntroductionFinished = true, Introduction2Finished = true };
+            var vetoed = new GameObject("vetoed");
+            var unlocked = new GameObject("unlocked");
+            unlocked.SetActive(false);
+            var untouched = new GameObject("untouched");
+            new GameObject("TutorialManager").AddComponent<TutorialManager>();
+            var world = new GameObject("WorldObjectManager").AddComponent<WorldObjectManager>();
+            world.entries = new List<WorldObjectManager.WorldObjectEntry>
+            {
+                Entry("vetoed", vetoed, true, "Introduction", "Introduction2"),
+                Entry("unlocked", unlocked, false, "Introduction", "ShootTutorial"),
+                Entry("untouched", untouched, true, "ShootTutorial", "InputTutorial"),
+            };
+            Frames.Run(2);
+
+            Assert.False(vetoed.activeSelf);
+            Assert.True(unlocked.activeSelf);
+            Assert.True(untouched.activeSelf);
+            Assert.False(world.CanInteractWithObject("vetoed"));
+            Assert.True(world.CanInteractWithObject(" unlocked "));
+            Assert.False(world.CanInteractWithObject("untouched"));
+            Assert.False(world.CanInteractWithObject("missing"));
+            ToolSessionData.Instance = null;
         }
     }
 }

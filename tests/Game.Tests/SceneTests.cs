@@ -13,55 +13,8 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>Die Jobs 1-8 in den echten Szenen aus play/, gegen den Backend-Stand-in, gespielt wie an der Konsole.</summary>
-    public class SceneTests : IDisposable
+    public class SceneTests : GameTest
     {
-        private BackendServer server;
-        private readonly List<string> log = new List<string>();
-        private readonly Action<LogType, string> sink = Debug.Sink;
-
-        public SceneTests()
-        {
-            Frames.Fresh();
-            ToolSessionData.Instance = null;
-            LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.Locales[0];
-            Debug.Sink = (type, line) => { lock (log) log.Add(line); sink(type, line); };
-            server = new BackendServer();
-        }
-
-        public void Dispose()
-        {
-            Debug.Sink = sink;
-            LoginScreen.TestSessionInspector = null;
-            server.Dispose();
-        }
-
-        /// <summary>Startet das Spiel wie `dotnet run --project play`, der TestSessionManager im Inspector auf diesen Server gestellt.</summary>
-        private void StartGame(string scene = "LoginScreen", Action<TestSessionManager> inspector = null)
-        {
-            LoginScreen.TestSessionInspector = t =>
-            {
-                t.Set("backendTarget", TestSessionManager.BackendTarget.Custom).Set("customBackendUrl", server.Url);
-                inspector?.Invoke(t);
-            };
-            Program.RegisterScenes();
-            Player.Start(scene, typeof(AuthManager).Assembly);
-        }
-
-        private static string T(string key) => LocalizationSettings.StringDatabase.GetLocalizedString("UI", key);
-        private static string Text(string path) => Player.Get<TMP_Text>(path).text;
-        private static string Scene => SceneManager.GetActiveScene().name;
-        private bool Logged(string part) { lock (log) return log.Any(l => l.Contains(part)); }
-
-        private static void Register(string name) =>
-            Assert.True(Frames.Await(() => ApiService.Instance.RegisterAsync(new RegisterDto { Username = name, Email = name + "@example.org", Password = "geheim1" })).success);
-
-        private static void LogIn(string name, string password = "geheim1")
-        {
-            Player.Type("Login/UsernameField", name);
-            Player.Type("Login/PasswordField", password);
-            Player.Click("Login/LoginButton");
-        }
-
         private static void FillRegister(string name, string email, string password, string confirm)
         {
             Player.Type("Register/UsernameField", name);
@@ -69,8 +22,6 @@ namespace Game.Tests
             Player.Type("Register/PasswordField", password);
             Player.Type("Register/ConfirmPasswordField", confirm);
         }
-
-        private static FullToolInstanceDto CurrentInstance() => Frames.Await(() => ApiService.Instance.GetCurrentToolInstanceAsync());
 
         [Fact]
         public void Job1_the_backend_target_points_the_game_at_its_server_and_is_kept_for_the_next_start()

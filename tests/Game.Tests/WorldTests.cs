@@ -1,0 +1,220 @@
+using System;
+using System.Reflection;
+using ConsolePlayer;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>Die Jobs 9-14 in der Szene "Tool" aus play/: ankommen, gehen, Tutorials, der Guide, Türen und Schlüssel, Prinzipien.</summary>
+    public class WorldTests : GameTest
+    {
+        public WorldTests()
+        {
+            // Wie ein frischer Start von Unity (Domain Reload): kein Tutorial läuft noch aus einem früheren Spiel.
+            typeof(TutorialManager).GetProperty(nameof(TutorialManager.IsTutorialActive)).SetValue(null, false);
+        }
+
+        /// <summary>Ein Konto mit diesem Fortschritt auf dem Backend; dann eingeloggt, bis die Welt bereit ist.</summary>
+        private void Arrive(string name, Action<FullToolInstanceDto> progress = null)
+        {
+            Register(name);
+            BaseApiClient.Instance.JwtToken = Frames.Await(() => ApiService.Instance.LoginAsync(new LoginDto { UsernameOrEmail = name, Password = "geheim1" })).Token;
+            Assert.True(Frames.Await(() => ApiService.Instance.CreateDefaultToolInstanceAsync()));
+            var dto = CurrentInstance();
+            dto.Guide.Type = GuideEnum.Tiger;
+            progress?.Invoke(dto);
+            Assert.True(Frames.Await(() => ApiService.Instance.UpdateToolInstanceAsync(dto)));
+            BaseApiClient.Instance.JwtToken = "";
+            StartGame();
+            LogIn(name);
+            Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
+            Player.Wait(1f); // die Auslöser werden 0,5 s nach der Initialisierung scharf
+        }
+
+        private static void PlaceAt(FullToolInstanceDto dto, float x, float y, float z) =>
+            dto.PlayerPosition.Position = new SerializableVector3(x, y, z);
+
+        private static bool Active(string path) => Player.Find(path)?.activeInHierarchy == true;
+        private static string Title => Text("TutorialCanvas/DialogueAnchor/DialogBox/Title");
+
+        private static void SkipTutorial()
+        {
+            while (TutorialManager.IsTutorialActive) Player.Key(KeyCode.Space);
+        }
+
+        private static void TalkTo(string guide)
+        {
+            Assert.True(Player.Goto(guide));
+            Assert.True(Player.Look(guide));
+            Assert.True(Active("PressE"));
+            Player.Key(KeyCode.E);
+            Assert.True(Player.WaitUntil(() => TutorialManager.IsTutorialActive));
+        }
+
+        [Fact]
+        public void Job9_a_test_case_arrives_with_the_player_the_guide_and_the_world_where_its_progress_left_them()
+        {
+            Register("tess");
+            StartGame(inspector: t => t.Set("isActive", true).Set("testUsername", "tess").Set("testPassword", "geheim1")
+                .Set("testCase", TestSessionManager.TestCase.Case3_AtPrinciple3_DiaryTaken).Set("testGuide", GuideEnum.Horse));
+            Assert.True(Player.WaitUntil(() => Logged("Test-Session 'Case3_AtPrinciple3_DiaryTaken' initialisiert")));
+            LogIn("tess");
+            Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
+            Player.Wait(1f);
+
+            Assert.True(Vector3.Distance(new Vector3(-0.67f, 2.99f, -2.7f), Player.Require("Player").transform.position) < 0.1f);
+            Assert.True(Active("Horse") && !Active("Tiger"));
+            Assert.True(Vector3.Distance(new Vector3(-1.9f, 3f, 6.26f), Player.Require("Horse").transform.position) < 0.1f);
+            Assert.True(Active("HorseStatic"));
+            Assert.True(Active("ExclamationMark(Clone)"));
+            Assert.True(Active("Principle1") && Active("Principle3") && !Active("Principle4"));
+            Assert.True(Active("Door13") && !Active("Door12") && !Active("Door23") && !Active("DoorFirst"));
+            Assert.False(Active("Key"));
+        }
+
+        [Fact]
+        public void Job10_the_player_walks_and_docks_at_a_canvas_until_escape()
+        {
+            Arrive("walt", dto => dto.IntroductionFinished = true);
+            var player = Player.Require("Player").transform;
+            Vector3 start = player.position;
+            Player.Key(KeyCode.S, 0.5f);
+            Assert.True(player.position.z - start.z > 1f); // er schaut nach Süden (-z) und geht zurück
+
+            Assert.True(Player.Goto("InputTutorial"));
+            Assert.True(Player.Look("InputTutorial"));
+            Assert.True(Active("InputTutorial/DockHint"));
+            Player.Key(KeyCode.E);
+            Assert.True(Vector3.Distance(Player.Require("InputStandPoint").transform.position, player.position) < 0.01f);
+            Assert.False(player.GetComponent<PlayerController>().enabled);
+            Assert.False(Active("PlayerHUD"));
+            Assert.Equal(CursorLockMode.None, Cursor.lockState);
+
+            Player.Key(KeyCode.Escape);
+            Assert.True(player.GetComponent<PlayerController>().enabled);
+            Assert.True(Active("PlayerHUD"));
+            Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        }
+
+        [Fact]
+        public void Job11_the_welcome_is_told_step_by_step_the_typing_exercise_checks_the_word_and_both_are_saved()
+        {
+            Arrive("ines");
+            Assert.True(Player.WaitUntil(() => Active("TutorialCanvas") && Title == "Willkommen!"));
+            Player.Key(KeyCode.Space); // ganzer Text sofort
+            Assert.StartsWith("Hallo, ich bin dein Guide.", Text("TutorialCanvas/DialogueAnchor/DialogBox/Body"));
+            Player.Key(KeyCode.Space); // nächster Schritt
+            Assert.Equal("Steuerung", Title);
+            SkipTutorial();
+            Assert.False(Active("TutorialCanvas"));
+            Assert.True(Active("StartTrigger2"));
+            Assert.True(CurrentInstance().IntroductionFinished);
+
+            Player.Type("InputTutorial/InputField", "verstehe");
+            Player.Goto("InputTutorial");
+            Player.Look("InputTutorial/ConfirmButton");
+            Player.Mouse(0);
+            Assert.True(Active("InputTutorial"));
+            Player.Type("InputTutorial/InputField", " Verstanden ");
+            Player.Mouse(0);
+            Assert.False(Active("InputTutorial"));
+            Assert.True(Active("FirstRoomTutorial"));
+            Assert.True(CurrentInstance().InputTutorialFinished);
+        }
+
+        [Fact]
+        public void Job12_the_guide_walks_to_its_spot_waits_with_a_mark_and_talks_on_E()
+        {
+            Arrive("gus", dto => dto.IntroductionFinished = true);
+            Assert.True(Player.Goto("StartTrigger2"));
+            Assert.True(Player.WaitUntil(() => Active("ExclamationMark(Clone)")));
+            Assert.True(Vector3.Distance(Player.Require("Intro2_0").transform.position, Player.Require("Tiger").transform.position) < 0.7f);
+            var waiting = CurrentInstance().Guide;
+            Assert.True(waiting.IsWaitingForInteraction);
+            Assert.Equal("Introduction2", waiting.PendingTutorialKey);
+
+            TalkTo("Tiger");
+            Assert.False(Active("ExclamationMark(Clone)"));
+            Assert.Equal("Nächste Station", Title);
+            SkipTutorial();
+            Assert.True(Active("extendedTrigger"));
+            Assert.False(CurrentInstance().Guide.IsWaitingForInteraction);
+        }
+
+        [Fact]
+        public void Job12_the_static_guide_turns_to_the_player_and_explains_the_theory_room()
+        {
+            Arrive("stan", dto =>
+            {
+                dto.IntroductionFinished = dto.Introduction2Finished = dto.ShootTutorialFinished = dto.InputTutorialFinished = true;
+                dto.FirstRoomFinished = dto.Principle1TutorialFinished = dto.Principle1CanvasActive = true;
+                PlaceAt(dto, 6f, 3f, -4f);
+            });
+            Assert.True(Player.Goto("TheoryRoomTrigger"));
+            Assert.True(Player.WaitUntil(() => TutorialManager.IsTutorialActive));
+            Assert.Equal("Der Theorieraum", Title);
+            Player.Wait(1.2f);
+            Vector3 toPlayer = Player.Require("Player").transform.position - Player.Require("TigerStatic").transform.position;
+            Assert.True(Vector3.Angle(Player.Require("TigerStatic").transform.forward, new Vector3(toPlayer.x, 0f, toPlayer.z)) < 5f);
+            SkipTutorial();
+            Assert.True(ToolSessionData.Instance.TheoryRoomTutorialFinished);
+        }
+
+        [Fact]
+        public void Job13_the_key_door_stays_shut_until_the_key_is_picked_up_then_opens_and_uses_it()
+        {
+            Arrive("kai", dto =>
+            {
+                dto.Principle3TutorialFinished = dto.Principle3Tutorial2Finished = dto.Principle3Tutorial3Finished = true;
+                PlaceAt(dto, -2.5f, 3f, 4.5f);
+            });
+            Assert.True(Active("Key"));
+            Player.Goto("Door34");
+            Player.Look("Door34");
+            Player.Key(KeyCode.E);
+            Assert.True(Active("Door34"));
+
+            Player.Goto("Key");
+            Player.Look("Key");
+            Player.Key(KeyCode.E);
+            Assert.True(CurrentInstance().Principle3KeyPickedUp);
+
+            Player.Goto("Door34");
+            Player.Look("Door34");
+            Player.Key(KeyCode.E);
+            Assert.False(Active("Door34"));
+            Assert.Null(Player.Find("Key"));
+            Assert.True(Active("Principle4Trigger"));
+        }
+
+        [Fact]
+        public void Job14_a_principle_canvas_shows_its_slides_and_a_talk_stops_when_left_and_is_saved_when_heard()
+        {
+            Arrive("pia", dto =>
+            {
+                dto.FirstRoomFinished = dto.Principle1TutorialFinished = dto.Principle1CanvasActive = dto.TheoryRoomTutorialFinished = true;
+                PlaceAt(dto, 6f, 3f, -4f);
+            });
+            var slide = Player.Get<Image>("Principle1/Canvas/Slide");
+            Assert.Equal("Principle_1_Preview", slide.sprite.name);
+            Player.Look("Principle1/Canvas");
+            Player.Key(KeyCode.E);
+            Assert.Equal("Principle_1", slide.sprite.name);
+            Assert.True(CurrentInstance().Principle1TheoryFinished);
+
+            var talk = Player.Get<AudioSource>("TheoryStation_PJBLOverview");
+            Assert.True(Player.Goto("TheoryStation_PJBLOverview", 0.5f));
+            Assert.True(talk.isPlaying);
+            Player.Key(KeyCode.S, 1.2f);
+            Assert.False(talk.isPlaying);
+            Assert.False(CurrentInstance().PJBLOverviewTutorialFinished);
+
+            Assert.True(Player.Goto("TheoryStation_PJBLOverview", 0.5f));
+            Assert.True(Player.WaitUntil(() => Logged("Backend-Update erfolgreich für PJBLOverview")));
+            Assert.True(CurrentInstance().PJBLOverviewTutorialFinished);
+        }
+    }
+}
