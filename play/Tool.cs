@@ -24,7 +24,7 @@ namespace Play
         {
             EventSystem();
             GameObject player = BuildPlayer(out Camera camera, out GameObject hud);
-            var world = new World(camera, hud);
+            var world = new World(player, camera, hud);
             world.Build();
 
             var toolInstanceManager = new GameObject("ToolInstanceManager").AddComponent<ToolInstanceManager>().Set("player", player);
@@ -56,6 +56,7 @@ namespace Play
             controller.playerCamera = camera;
             player.AddComponent<PlayerGrabAndShoot>();
             player.AddComponent<PlayerControllerManager>();
+            player.AddComponent<ScreenshotCapture>();
 
             // HUD: Fadenkreuz in der Bildmitte, darüber der "E drücken"-Hinweis (beide keine Klickziele)
             Transform hud = Canvas("PlayerHUD").transform;
@@ -98,8 +99,9 @@ namespace Play
                 .Set("titleText1", title)
                 .Set("bodyText1", text)
                 .Set("tutorialAudioSource", voice)
-                // Die Begrüßung beginnt, sobald der Guide da ist; alle anderen Tutorials warten auf E.
-                .Set("immediateStartTutorialKeys", new List<string> { "Introduction" });
+                // Die Begrüßung und die Erklärung am Schreibtisch (der Spieler sitzt) beginnen, sobald der Guide da ist;
+                // alle anderen Tutorials warten auf E.
+                .Set("immediateStartTutorialKeys", new List<string> { "Introduction", "Principle2Tutorial2" });
         }
 
         // ---------- Guides: sechs laufende (GuideManager), sechs statische (StaticNPCManager) ----------

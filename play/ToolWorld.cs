@@ -16,19 +16,21 @@ namespace Play
         /// (x -6..2, z -6..8) und Raum 4 (z 8..15). Ein Auslöser mit Guide-Tutorial heißt wie sein Schlüssel im
         /// WorldObjectManager, seine Wegpunkte liegen unter "Waypoints".
         /// </summary>
-        private sealed class World
+        private sealed partial class World
         {
             private const float Upper = 3f;
+            private static readonly int IgnoreRaycast = LayerMask.NameToLayer("Ignore Raycast");
+            private readonly GameObject player, hud;
             private readonly Camera camera;
-            private readonly GameObject hud;
             private readonly Transform root, waypoints;
             private readonly List<WorldObjectManager.WorldObjectEntry> entries = new List<WorldObjectManager.WorldObjectEntry>();
             private readonly List<PrincipleManager.PrincipleUI> principles = new List<PrincipleManager.PrincipleUI>();
 
             public Transform StaticGuideSpot { get; private set; }
 
-            public World(Camera camera, GameObject hud)
+            public World(GameObject player, Camera camera, GameObject hud)
             {
+                this.player = player;
                 this.camera = camera;
                 this.hud = hud;
                 root = new GameObject("World").transform;
@@ -142,6 +144,7 @@ namespace Play
             {
                 var go = Box(name, min, max);
                 go.GetComponent<BoxCollider>().isTrigger = true;
+                go.layer = IgnoreRaycast; // wie in Unity üblich: Auslöser verdecken nichts, was man anschaut
                 go.SetActive(active);
                 return go;
             }
@@ -174,7 +177,9 @@ namespace Play
                 var dockHint = Text(inputCanvas.transform, "DockHint", new Vector2(0f, -60f), new Vector2(160f, 20f), "press_e_hint", 12f).gameObject;
                 inputCanvas.gameObject.AddComponent<CanvasInteractor>().Set("interactionHintUI", dockHint).Set("playerHUD", hud).Set("playerCameraTransform", camera.transform)
                     .Set("playerStandPoint", Point("InputStandPoint", new Vector3(18.3f, 0f, 8f))).Set("canvasTarget", inputCanvas.transform);
-                Entry("input canvas", inputCanvas.gameObject, true, null, new[] { "InputTutorial" });
+                Entry("input canvas", inputCanvas.gameObject, false, new[] { "ShootTutorial" }, new[] { "InputTutorial" });
+                BuildShootStation(extended.GetComponent<ExtendedTutorialTrigger>(), inputCanvas.gameObject);
+                BuildTutorialDesk();
                 Entry("FirstRoomTutorial", GuideTrigger("FirstRoomTutorial", "FirstRoomTutorial", new Vector3(16f, 0f, 6f), new Vector3(20f, 2f, 10f), false,
                     Path("DoorFirst", new Vector3(16f, 0f, 5.6f))), false, new[] { "InputTutorial" }, new[] { "FirstRoomTutorial" });
                 Entry("door first", Door("DoorFirst", 16f, 4f, 0f, true), true, null, new[] { "FirstRoomTutorial" });
@@ -189,12 +194,14 @@ namespace Play
                 Entry("theoryIntroductionFinished", GuideTrigger("TheoryRoomTrigger", "TheoryRoomTutorial", new Vector3(5f, Upper, -7.6f), new Vector3(7f, Upper + 2f, -6.2f), false,
                     null, GuideType.StaticNPC), false, new[] { "FirstRoomTutorial" }, new[] { "TheoryRoomTutorial" });
                 TheoryStation("PJBLOverview", new Vector3(6f, Upper, -10f));
+                BuildFacingThings();
 
                 // Raum 2, 3, 4: die weiteren Prinzipien; die Türen öffnen die Tutorials, die letzte der Schlüssel
                 Entry("principle 1 - 2 door", Door("Door12", 5f, 2f, Upper, true), true, null, new[] { "Principle1Tutorial3" });
                 Entry("Principle2trigger", GuideTrigger("Principle2Trigger", "Principle2Tutorial", new Vector3(4f, Upper, 2.4f), new Vector3(6f, Upper + 2f, 3.6f), false,
                     Path("Principle2", new Vector3(5f, Upper, 1f), new Vector3(6.5f, Upper, 5f))), false, new[] { "Principle1Tutorial3" }, new[] { "Principle2Tutorial" });
                 Principle("2", new Vector3(7.85f, Upper + 1.6f, 4f), -90f);
+                BuildDesk();
 
                 Entry("principle 2 - 3 door", Door("Door23", 2f, 6f, Upper, false), true, null, new[] { "Principle2Tutorial3" });
                 Entry("principle 1 - 3 door", Door("Door13", 2f, -2.5f, Upper, false), true, null, new[] { "Principle3Tutorial2" });
@@ -257,7 +264,7 @@ namespace Play
             /// <summary>Eine Vortragsstation: Betreten startet den Vortrag; ab 2,5 m warnt der Guide, ab 4 m endet er.</summary>
             private void TheoryStation(string theoryKey, Vector3 floorPoint)
             {
-                var station = new GameObject("TheoryStation_" + theoryKey);
+                var station = new GameObject("TheoryStation_" + theoryKey) { layer = IgnoreRaycast };
                 station.transform.SetParent(root, false);
                 station.transform.position = floorPoint + Vector3.up * 1.6f; // auf Augenhöhe: gemessen wird zur Kamera
                 var warn = station.AddComponent<SphereCollider>();

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Die Jobs 9-14 in der Szene "Tool" aus play/: ankommen, gehen, Tutorials, der Guide, Türen und Schlüssel, Prinzipien.</summary>
+    /// <summary>Die Jobs 9-18 in der Szene "Tool" aus play/: ankommen, gehen, Tutorials, der Guide, Türen und Schlüssel, Prinzipien, Werfen, Schreibtisch, was sich zum Spieler dreht, Bildschirmfoto.</summary>
     public class WorldTests : GameTest
     {
         public WorldTests()
@@ -78,7 +78,7 @@ namespace Game.Tests
         [Fact]
         public void Job10_the_player_walks_and_docks_at_a_canvas_until_escape()
         {
-            Arrive("walt", dto => dto.IntroductionFinished = true);
+            Arrive("walt", dto => dto.IntroductionFinished = dto.Introduction2Finished = dto.ShootTutorialFinished = true);
             var player = Player.Require("Player").transform;
             Vector3 start = player.position;
             Player.Key(KeyCode.S, 0.5f);
@@ -102,7 +102,7 @@ namespace Game.Tests
         [Fact]
         public void Job11_the_welcome_is_told_step_by_step_the_typing_exercise_checks_the_word_and_both_are_saved()
         {
-            Arrive("ines");
+            Arrive("ines", dto => dto.Introduction2Finished = dto.ShootTutorialFinished = true);
             Assert.True(Player.WaitUntil(() => Active("TutorialCanvas") && Title == "Willkommen!"));
             Player.Key(KeyCode.Space); // ganzer Text sofort
             Assert.StartsWith("Hallo, ich bin dein Guide.", Text("TutorialCanvas/DialogueAnchor/DialogBox/Body"));
@@ -215,6 +215,112 @@ namespace Game.Tests
             Assert.True(Player.Goto("TheoryStation_PJBLOverview", 0.5f));
             Assert.True(Player.WaitUntil(() => Logged("Backend-Update erfolgreich für PJBLOverview")));
             Assert.True(CurrentInstance().PJBLOverviewTutorialFinished);
+        }
+
+        [Fact]
+        public void Job15_a_ball_thrown_at_the_target_ends_the_shoot_tutorial_and_one_thrown_out_comes_back()
+        {
+            Arrive("bert", dto =>
+            {
+                dto.IntroductionFinished = dto.Introduction2Finished = true;
+                PlaceAt(dto, 12.5f, 0f, 12f);
+            });
+            Assert.False(Active("InputTutorial"));
+            Player.Look("Ball1");
+            Player.Key(KeyCode.E);
+            Assert.False(Player.Get<Rigidbody>("Ball1").useGravity); // getragen
+            Player.Look("ShootTarget");
+            Player.Mouse(0);
+            Assert.True(Player.WaitUntil(() => Active("InputTutorial")));
+            Assert.False(Active("ShootTarget"));
+            Assert.True(CurrentInstance().ShootTutorialFinished);
+
+            var ball = Player.Require("Ball2").transform;
+            Vector3 start = ball.position;
+            Player.Look("Ball2");
+            Player.Key(KeyCode.E);
+            Player.Look("HallSign");
+            Player.Mouse(0);
+            Assert.True(Player.WaitUntil(() => Logged("'Ball2' hat den Spielbereich verlassen")));
+            Assert.True(Vector3.Distance(start, ball.position) < 0.1f);
+        }
+
+        [Fact]
+        public void Job16_at_the_desk_the_player_sits_opens_the_desktop_from_the_monitor_and_stands_up()
+        {
+            Arrive("dirk", dto =>
+            {
+                dto.Principle1Tutorial3Finished = dto.Principle2TutorialFinished = dto.Principle2CanvasActive = true;
+                PlaceAt(dto, 4f, 3f, 3.5f);
+                dto.Guide.GuidePosition.Position = new SerializableVector3(6.5f, 3f, 5f); // wo Principle2Tutorial ihn ließ
+            });
+            Player.Look("DeskChair");
+            Player.Key(KeyCode.E);
+            Assert.False(Active("Player"));
+            Assert.Same(Player.Get<Camera>("ChairCamera"), Camera.main);
+            Assert.True(Player.WaitUntil(() => TutorialManager.IsTutorialActive)); // der Guide kommt und erklärt im Sitzen
+            SkipTutorial();
+            Assert.True(CurrentInstance().Principle2Tutorial2Finished);
+
+            Player.Look("Monitor");
+            Assert.True(Active("MonitorHint"));
+            Player.Key(KeyCode.E);
+            Assert.True(Active("DesktopUI"));
+            Assert.False(Active("PlayerHUD"));
+            Player.Hover("DesktopUI/CloseButton");
+            Assert.True(Player.Get<Animator>("DesktopUI/CloseButton").GetBool("makeBigger"));
+            Player.Click("DesktopUI/CloseButton");
+            Assert.False(Active("DesktopUI"));
+
+            Player.Look("TurningSign");
+            Player.Key(KeyCode.E);
+            Assert.True(Active("Player"));
+            Assert.True(Active("Principle2Trigger3"));
+        }
+
+        [Fact]
+        public void Job16_the_practice_chair_opens_its_desktop_and_standing_up_ends_the_desktop_tutorial()
+        {
+            Arrive("tina", dto => { dto.IntroductionFinished = true; PlaceAt(dto, 18f, 0f, 15f); });
+            Player.Look("TutorialChair");
+            Player.Key(KeyCode.E);
+            Player.Wait(0.6f);
+            Player.Key(KeyCode.E);
+            Assert.True(Active("TutorialDesktopUI"));
+            Player.Click("TutorialDesktopUI/StandUpButton");
+            Assert.True(Active("Player"));
+            Assert.False(Active("TutorialDesk"));
+            Assert.True(CurrentInstance().DesktopTutorialFinished);
+        }
+
+        [Fact]
+        public void Job17_signs_and_nameplates_turn_toward_the_player_as_it_moves()
+        {
+            Arrive("finn", dto => dto.IntroductionFinished = true);
+            var sign = Player.Require("HallSign").transform;
+            var nameplate = Player.Require("TheoryNameplate").transform;
+            var view = Camera.main.transform;
+            foreach (KeyCode key in new[] { KeyCode.D, KeyCode.A })
+            {
+                Player.Key(key, 0.6f);
+                Vector3 away = sign.position - view.position;
+                away.y = 0f;
+                Assert.True(Vector3.Angle(sign.forward, away) < 1f);
+                Assert.True(Vector3.Angle(nameplate.forward, view.forward) < 1f);
+            }
+            Assert.False(BillboardOverlayZone.PlayerInside);
+        }
+
+        [Fact]
+        public void Job18_U_writes_a_png_of_the_screen()
+        {
+            Arrive("ute", dto => dto.IntroductionFinished = true);
+            Player.Key(KeyCode.U);
+            string file = Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.persistentDataPath, "Screenshots"), "*.png"));
+            byte[] png = System.IO.File.ReadAllBytes(file);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png[..4]);
+            Assert.Equal(1920, png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19]);
+            Assert.Equal(1080, png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23]);
         }
     }
 }

@@ -404,8 +404,10 @@ namespace ConsolePlayer
             if (go.GetComponent<Image>() is Image image && image.sprite != null && !string.IsNullOrEmpty(image.sprite.name)) parts.Add($"[image {image.sprite.name}]");
             foreach (var audio in go.GetComponents<AudioSource>()) if (audio.isPlaying) parts.Add($"[playing {audio.clip.name}]");
             if (go.GetComponent<Scrollbar>() is Scrollbar bar) parts.Add($"[scrollbar {bar.value.ToString("0.00", CultureInfo.InvariantCulture)}]");
-            if (!(go.transform is RectTransform) && (go.GetComponent<Collider>() != null || go.GetComponent<Renderer>() != null || go.GetComponent<Camera>() != null))
-                parts.Add("at " + go.transform.position);
+            if (go.GetComponent<Animator>() is Animator animator && animator.RaisedParameters.Any()) parts.Add($"[animator {string.Join(", ", animator.RaisedParameters)}]");
+            bool worldCanvas = go.GetComponent<Canvas>() is Canvas c && c.isRootCanvas && c.renderMode == RenderMode.WorldSpace;
+            if (worldCanvas || !(go.transform is RectTransform) && (go.GetComponent<Collider>() != null || go.GetComponent<Renderer>() != null || go.GetComponent<Camera>() != null))
+                parts.Add("at " + go.transform.position + (go.transform.rotation == Quaternion.identity ? "" : " facing " + go.transform.forward));
             return string.Join(" ", parts);
         }
     }

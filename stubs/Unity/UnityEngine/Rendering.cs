@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: renderers, Animator and Font. Nothing is drawn or animated; they hold their state.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -64,6 +65,7 @@ namespace UnityEngine
         public bool GetBool(string name) => parameters.TryGetValue(name, out var v) && v is bool b && b;
         public void SetFloat(string name, float value) => parameters[name] = value;
         public float GetFloat(string name) => parameters.TryGetValue(name, out var v) && v is float f ? f : 0f;
+        internal IEnumerable<string> RaisedParameters => parameters.Where(p => p.Value is bool b && b).Select(p => p.Key);
     }
 
     public class Font : Object { }
