@@ -123,7 +123,7 @@ namespace Play
                 var screen = WorldCanvas(monitor.transform, "Screen", new Vector3(4f, Upper + 1.05f, 7.54f), Quaternion.Euler(0f, 180f, 0f), new Vector2(76f, 46f), raycaster: false);
                 var feed = new GameObject("FeedCamera");
                 feed.transform.SetParent(screen.transform, false);
-                feed.transform.localPosition = new Vector3(0f, 0f, -60f);
+                feed.transform.localPosition = new Vector3(0f, 0f, 60f); // vor dem Bildschirm, auf der Raumseite
                 feed.AddComponent<Camera>();
                 feed.AddComponent<CameraCanvasFramer>();
 
