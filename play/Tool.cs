@@ -24,13 +24,14 @@ namespace Play
         {
             EventSystem();
             GameObject player = BuildPlayer(out Camera camera, out GameObject hud);
+            // Der TutorialManager wacht vor der Welt auf (wie mit Unitys Script Execution Order): die Säulen fragen ihn schon in OnEnable.
+            BuildTutorialManager(camera);
             var world = new World(player, camera, hud);
             world.Build();
 
             var toolInstanceManager = new GameObject("ToolInstanceManager").AddComponent<ToolInstanceManager>().Set("player", player);
             new GameObject("ToolSceneInitializer").AddComponent<ToolSceneInitializer>().Set("toolInstanceManager", toolInstanceManager);
 
-            BuildTutorialManager(camera);
             BuildGuides(camera, world);
             world.BuildStory();
         }

@@ -131,7 +131,7 @@ namespace Play
                 var desktop = Canvas("DesktopUI");
                 Text(desktop.transform, "Title", new Vector2(0f, 400f), new Vector2(1000f, 80f), "desktop_title", 48f);
                 var chair = chairBase.parent.gameObject.AddComponent<ChairController>();
-                Button(desktop.transform, "CloseButton", new Vector2(0f, -440f), new Vector2(360f, 64f), "close", () => chair.ToggleDesktopUI(false));
+                Button(desktop.transform, "CloseButton", new Vector2(0f, -440f), new Vector2(360f, 64f), "close", BuildRecorder(desktop.transform, chair).OnExitUIClicked);
                 desktop.gameObject.SetActive(false);
                 new GameObject("ButtonHoverAutomator").AddComponent<ButtonHoverAutomator>().canvasTarget = desktop.transform;
                 foreach (var button in desktop.GetComponentsInChildren<Button>(true)) button.gameObject.AddComponent<Animator>();

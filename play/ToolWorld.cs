@@ -188,6 +188,8 @@ namespace Play
                 GuideTrigger("Principle1Trigger", "Principle1Tutorial", new Vector3(6.2f, Upper, -2.5f), new Vector3(8f, Upper + 2f, -0.5f), true,
                     Path("Principle1", new Vector3(16f, 0f, 3f), new Vector3(16f, 0f, -1.5f), new Vector3(8.4f, Upper, -1.5f), new Vector3(5f, Upper, -2.6f)));
                 Principle("1", new Vector3(3.2f, Upper + 1.6f, -5.85f), 0f);
+                BuildDiaryRoom();
+                BuildDiary();
                 Entry("theorydoor", Door("TheoryDoor", 6f, -6f, Upper, true), true, null, new[] { "Principle1Tutorial" });
 
                 // Theorieraum: der statische Guide erklärt ihn, die Station spielt den Vortrag "PJBLOverview"
@@ -208,6 +210,7 @@ namespace Play
                 GuideTrigger("Principle3Trigger", "Principle3Tutorial", new Vector3(0.5f, Upper, 5f), new Vector3(1.8f, Upper + 2f, 7f), true,
                     Path("Principle3", new Vector3(3.5f, Upper, 6f), new Vector3(0f, Upper, 6f), new Vector3(-1f, Upper, 3f)));
                 Principle("3", new Vector3(-5.85f, Upper + 1.6f, 0f), 90f);
+                Column("Column3", new Vector3(-1.9f, Upper, 7.4f), 180f);
                 Entry("principle3trigger2", GuideTrigger("Principle3Trigger2", "Principle3Tutorial2", new Vector3(-4f, Upper, 0f), new Vector3(1.8f, Upper + 2f, 4f), false,
                     Path("Column3", new Vector3(-1.9f, Upper, 6.26f))), false, new[] { "Principle3Tutorial" }, new[] { "Principle3Tutorial2" });
                 Entry("principle3trigger3", GuideTrigger("Principle3Trigger3", "Principle3Tutorial3", new Vector3(-4f, Upper, 3f), new Vector3(0f, Upper + 2f, 7.5f), false,

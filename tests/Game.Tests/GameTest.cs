@@ -25,6 +25,9 @@ namespace Game.Tests
             LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.Locales[0];
             Debug.Sink = (type, line) => { lock (log) log.Add(line); sink(type, line); };
             server = new BackendServer();
+            // Wie ein frischer Start von Unity (Domain Reload): kein Tutorial läuft noch, kein Manager eines früheren Spiels bleibt stehen.
+            typeof(TutorialManager).GetProperty(nameof(TutorialManager.IsTutorialActive)).SetValue(null, false);
+            typeof(RENRIRENManager).GetProperty(nameof(RENRIRENManager.Instance)).SetValue(null, null);
         }
 
         public void Dispose()
@@ -62,5 +65,42 @@ namespace Game.Tests
         }
 
         protected static FullToolInstanceDto CurrentInstance() => Frames.Await(() => ApiService.Instance.GetCurrentToolInstanceAsync());
+
+        /// <summary>Ein Konto mit diesem Fortschritt auf dem Backend; dann eingeloggt, bis die Welt bereit ist.</summary>
+        protected void Arrive(string name, Action<FullToolInstanceDto> progress = null)
+        {
+            Register(name);
+            BaseApiClient.Instance.JwtToken = Frames.Await(() => ApiService.Instance.LoginAsync(new LoginDto { UsernameOrEmail = name, Password = "geheim1" })).Token;
+            Assert.True(Frames.Await(() => ApiService.Instance.CreateDefaultToolInstanceAsync()));
+            var dto = CurrentInstance();
+            dto.Guide.Type = GuideEnum.Tiger;
+            progress?.Invoke(dto);
+            Assert.True(Frames.Await(() => ApiService.Instance.UpdateToolInstanceAsync(dto)));
+            BaseApiClient.Instance.JwtToken = "";
+            StartGame();
+            LogIn(name);
+            Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
+            Player.Wait(1f); // die Auslöser werden 0,5 s nach der Initialisierung scharf
+        }
+
+        protected static void PlaceAt(FullToolInstanceDto dto, float x, float y, float z) =>
+            dto.PlayerPosition.Position = new SerializableVector3(x, y, z);
+
+        protected static bool Active(string path) => Player.Find(path)?.activeInHierarchy == true;
+        protected static string Title => Text("TutorialCanvas/DialogueAnchor/DialogBox/Title");
+
+        protected static void SkipTutorial()
+        {
+            while (TutorialManager.IsTutorialActive) Player.Key(KeyCode.Space);
+        }
+
+        protected static void TalkTo(string guide)
+        {
+            Assert.True(Player.Goto(guide));
+            Assert.True(Player.Look(guide));
+            Assert.True(Active("PressE"));
+            Player.Key(KeyCode.E);
+            Assert.True(Player.WaitUntil(() => TutorialManager.IsTutorialActive));
+        }
     }
 }

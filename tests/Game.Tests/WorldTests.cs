@@ -11,49 +11,6 @@ namespace Game.Tests
     /// <summary>Die Jobs 9-18 in der Szene "Tool" aus play/: ankommen, gehen, Tutorials, der Guide, Türen und Schlüssel, Prinzipien, Werfen, Schreibtisch, was sich zum Spieler dreht, Bildschirmfoto.</summary>
     public class WorldTests : GameTest
     {
-        public WorldTests()
-        {
-            // Wie ein frischer Start von Unity (Domain Reload): kein Tutorial läuft noch aus einem früheren Spiel.
-            typeof(TutorialManager).GetProperty(nameof(TutorialManager.IsTutorialActive)).SetValue(null, false);
-        }
-
-        /// <summary>Ein Konto mit diesem Fortschritt auf dem Backend; dann eingeloggt, bis die Welt bereit ist.</summary>
-        private void Arrive(string name, Action<FullToolInstanceDto> progress = null)
-        {
-            Register(name);
-            BaseApiClient.Instance.JwtToken = Frames.Await(() => ApiService.Instance.LoginAsync(new LoginDto { UsernameOrEmail = name, Password = "geheim1" })).Token;
-            Assert.True(Frames.Await(() => ApiService.Instance.CreateDefaultToolInstanceAsync()));
-            var dto = CurrentInstance();
-            dto.Guide.Type = GuideEnum.Tiger;
-            progress?.Invoke(dto);
-            Assert.True(Frames.Await(() => ApiService.Instance.UpdateToolInstanceAsync(dto)));
-            BaseApiClient.Instance.JwtToken = "";
-            StartGame();
-            LogIn(name);
-            Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
-            Player.Wait(1f); // die Auslöser werden 0,5 s nach der Initialisierung scharf
-        }
-
-        private static void PlaceAt(FullToolInstanceDto dto, float x, float y, float z) =>
-            dto.PlayerPosition.Position = new SerializableVector3(x, y, z);
-
-        private static bool Active(string path) => Player.Find(path)?.activeInHierarchy == true;
-        private static string Title => Text("TutorialCanvas/DialogueAnchor/DialogBox/Title");
-
-        private static void SkipTutorial()
-        {
-            while (TutorialManager.IsTutorialActive) Player.Key(KeyCode.Space);
-        }
-
-        private static void TalkTo(string guide)
-        {
-            Assert.True(Player.Goto(guide));
-            Assert.True(Player.Look(guide));
-            Assert.True(Active("PressE"));
-            Player.Key(KeyCode.E);
-            Assert.True(Player.WaitUntil(() => TutorialManager.IsTutorialActive));
-        }
-
         [Fact]
         public void Job9_a_test_case_arrives_with_the_player_the_guide_and_the_world_where_its_progress_left_them()
         {
