@@ -228,6 +228,7 @@ namespace Play
                 Entry("principle4trigger", GuideTrigger("Principle4Trigger", "Principle4Tutorial", new Vector3(-3.5f, Upper, 8.4f), new Vector3(-1.5f, Upper + 2f, 9.6f), false,
                     Path("Principle4", new Vector3(-2.5f, Upper, 7f), new Vector3(-3.6f, Upper, 11.4f))), false, null, new[] { "Principle4Tutorial" });
                 Principle("4", new Vector3(-3f, Upper + 1.6f, 14.85f), 180f);
+                BuildCollabCorner();
 
                 new GameObject("WorldObjectManager").AddComponent<WorldObjectManager>().entries = entries;
                 new GameObject("PrincipleManager").AddComponent<PrincipleManager>().Set("principleCanvases", principles);
