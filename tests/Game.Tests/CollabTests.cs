@@ -1,4 +1,3 @@
-using System;
 using ConsolePlayer;
 using UnityEngine;
 using Xunit;
@@ -8,34 +7,6 @@ namespace Game.Tests
     /// <summary>Job 23 in der Szene "Tool" aus play/: einen Kollaborateur in der Ecke von Raum 4 anlegen.</summary>
     public class CollabTests : GameTest
     {
-        public CollabTests() => FreshTutorials();
-
-        // Wie ein frischer Start von Unity (Domain Reload): kein Tutorial läuft noch aus einem früheren Spiel.
-        private static void FreshTutorials() =>
-            typeof(TutorialManager).GetProperty(nameof(TutorialManager.IsTutorialActive)).SetValue(null, false);
-
-        /// <summary>Wie WorldTests: ein Konto mit diesem Fortschritt auf dem Backend; dann eingeloggt, bis die Welt bereit ist.</summary>
-        private void Arrive(string name, Action<FullToolInstanceDto> progress)
-        {
-            Register(name);
-            BaseApiClient.Instance.JwtToken = Frames.Await(() => ApiService.Instance.LoginAsync(new LoginDto { UsernameOrEmail = name, Password = "geheim1" })).Token;
-            Assert.True(Frames.Await(() => ApiService.Instance.CreateDefaultToolInstanceAsync()));
-            var dto = CurrentInstance();
-            dto.Guide.Type = GuideEnum.Tiger;
-            progress(dto);
-            Assert.True(Frames.Await(() => ApiService.Instance.UpdateToolInstanceAsync(dto)));
-            BaseApiClient.Instance.JwtToken = "";
-            EnterWorld(name);
-        }
-
-        private void EnterWorld(string name)
-        {
-            StartGame();
-            LogIn(name);
-            Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
-            Player.Wait(1f);
-        }
-
         [Fact]
         public void Job23_a_collaborator_picked_in_blue_and_named_stands_with_its_nameplate_is_saved_and_is_back_after_a_new_login()
         {
@@ -43,7 +14,7 @@ namespace Game.Tests
             {
                 dto.Principle3TutorialFinished = dto.Principle3Tutorial2Finished = dto.Principle3Tutorial3Finished = dto.Principle3KeyPickedUp = true;
                 dto.Principle4TutorialFinished = dto.Principle4CanvasActive = true;
-                dto.PlayerPosition.Position = new SerializableVector3(-3f, 3f, 11f);
+                PlaceAt(dto, -3f, 3f, 11f);
             });
             Assert.True(Player.Goto("CollabStation"));
             Assert.True(Player.Look("CollabStation/BlueButton"));
@@ -68,8 +39,11 @@ namespace Game.Tests
             // Neu anmelden, wie nach einem neuen Start des Spiels: der Klon steht wieder da
             Frames.Fresh();
             ToolSessionData.Instance = null;
-            FreshTutorials();
-            EnterWorld("cleo");
+            typeof(TutorialManager).GetProperty(nameof(TutorialManager.IsTutorialActive)).SetValue(null, false);
+            StartGame();
+            LogIn("cleo");
+            Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
+            Player.Wait(1f); // der Klon fällt aus 0,5 m auf seinen Platz
             Assert.Equal("Berta", Text(clone + "/NameBillboard(Clone)/Text"));
             Assert.Equal("Blue", Player.Get<MeshRenderer>(clone + "/Body").sharedMaterial.name);
             Assert.True(Vector3.Distance(Player.Require("CollabSpawn_0").transform.position, Player.Require(clone).transform.position) < 0.1f);

@@ -75,13 +75,14 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job21_the_diary_pages_through_its_entries_and_shows_the_collaborators_and_map_tabs()
+        public void Job21_the_diary_pages_through_its_entries_renames_a_collaborator_and_shows_the_map_tab()
         {
             Arrive("fred", dto =>
             {
                 InRoom1(dto);
                 dto.DiaryUnlocked = true;
                 dto.CurrentDiaryPageIndex = 1;
+                dto.Collabs.Add(new Collab { Name = "Anna", MaterialName = "Red" });
                 DiaryWith(new DiaryPage { Problem = "Erstes Problem", Question = "Erste Frage" }, new DiaryPage { Problem = "Zweites Problem" });
             });
             Player.Key(KeyCode.P);
@@ -97,6 +98,11 @@ namespace Game.Tests
             Player.Click("TabCollabs");
             Assert.True(Active("PanelCollabs") && !Active("PanelText"));
             Assert.Equal(T("diary_created_clones"), Text("DiaryCanvas/PageNumber"));
+            Player.Click("CloneLeftPage/DiaryCloneEntry(Clone)/Name");
+            Player.Type("CollabRenamePromptCanvas/Panel/Dialog/NameInputField", "Anni");
+            Player.Click("CollabRenamePromptCanvas/Panel/Dialog/ConfirmButton");
+            Assert.Equal("Anni", Text("CloneLeftPage/DiaryCloneEntry(Clone)/Name"));
+            Assert.Equal("Anni", Assert.Single(CurrentInstance().Collabs).Name);
             Player.Click("TabMap");
             Assert.Equal(T("diary_map_title"), Text("DiaryCanvas/PageNumber"));
             Assert.True(Active("PanelMap/EmptyHint"));
