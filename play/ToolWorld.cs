@@ -232,6 +232,7 @@ namespace Play
                     Path("Principle4", new Vector3(-2.5f, Upper, 7f), new Vector3(-3.6f, Upper, 11.4f))), false, null, new[] { "Principle4Tutorial" });
                 Principle("4", new Vector3(-3f, Upper + 1.6f, 14.85f), 180f);
                 BuildCollabCorner();
+                BuildTerminal();
 
                 new GameObject("WorldObjectManager").AddComponent<WorldObjectManager>().entries = entries;
                 new GameObject("PrincipleManager").AddComponent<PrincipleManager>().Set("principleCanvases", principles);

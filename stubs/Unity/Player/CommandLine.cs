@@ -9,8 +9,8 @@ namespace ConsolePlayer
     public static class CommandLine
     {
         public const string Help =
-            "commands: show [path] | type <path> <text> | click <path> | key <KeyName> [seconds] | mouse <button> | " +
-            "drag <path> <path> | scroll <path> <delta> | hover <path> | look <path> | goto <path> | wait <seconds> | quit";
+            "commands: show [path] | type <path> <text> | click <path> [right|double] | key <KeyName> [seconds] | mouse <button> | " +
+            "drag <path> <path|x,y> | scroll <path> <delta> | hover <path> | look <path> | goto <path> | wait <seconds> | quit";
 
         /// <summary>Spielt Befehle, bis quit, das Ende der Eingabe oder Application.Quit.</summary>
         public static void Run(TextReader input, TextWriter output)
@@ -49,7 +49,13 @@ namespace ConsolePlayer
                     return string.Empty;
                 case "click":
                     {
-                        GameObject hit = Player.Click(line.Substring(6).Trim());
+                        // "click <path> right" klickt mit der rechten Maustaste, "click <path> double" doppelt
+                        string target = line.Substring(6).Trim();
+                        var button = UnityEngine.EventSystems.PointerEventData.InputButton.Left;
+                        int count = 1;
+                        if (target.EndsWith(" right") && Player.Find(target) == null) { target = target[..^6]; button = UnityEngine.EventSystems.PointerEventData.InputButton.Right; }
+                        else if (target.EndsWith(" double") && Player.Find(target) == null) { target = target[..^7]; count = 2; }
+                        GameObject hit = Player.Click(target, button, count);
                         return hit is null ? "(nothing there to click)\n" : $"(clicked {Player.PathOf(hit)})\n";
                     }
                 case "key":

@@ -97,11 +97,28 @@ namespace ConsolePlayer
             return string.Join("/", parts);
         }
 
-        /// <summary>Das Objekt, dessen Pfad so endet (aktive zuerst); null, wenn es keins gibt.</summary>
+        /// <summary>
+        /// Das Objekt, dessen Pfad so endet (aktive zuerst); null, wenn es keins gibt. Tragen mehrere aktive Objekte
+        /// denselben Pfad (etwa Listeneinträge), wählt ein angehängtes "[n]" das n-te von oben (auch mitten im Pfad:
+        /// "Liste[2]/Name").
+        /// </summary>
         public static GameObject Find(string path)
         {
             string wanted = path.Trim().Trim('/');
+            var inner = System.Text.RegularExpressions.Regex.Match(wanted, @"^(.*?\[\d+\])/(.+)$");
+            if (inner.Success)
+            {
+                GameObject parent = Find(inner.Groups[1].Value);
+                if (parent == null) return null;
+                string below = PathOf(parent) + "/" + inner.Groups[2].Value;
+                var under = parent.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).Where(g => PathOf(g) == below).ToList();
+                return under.FirstOrDefault(g => g.activeInHierarchy) ?? under.FirstOrDefault();
+            }
+            int nth = 1;
+            var index = System.Text.RegularExpressions.Regex.Match(wanted, @"^(.*)\[(\d+)\]$");
+            if (index.Success) { wanted = index.Groups[1].Value; nth = int.Parse(index.Groups[2].Value); }
             var matches = Engine.AllObjects().Where(g => PathOf(g) == wanted || PathOf(g).EndsWith("/" + wanted)).ToList();
+            if (index.Success) return matches.Where(g => g.activeInHierarchy).ElementAtOrDefault(nth - 1);
             return matches.FirstOrDefault(g => g.activeInHierarchy) ?? matches.FirstOrDefault();
         }
 
@@ -143,11 +160,12 @@ namespace ConsolePlayer
         public static GameObject TopmostAt(Vector2 position) => Pointer(position).pointerCurrentRaycast.gameObject;
 
         /// <summary>Ein Mausklick an der Bildschirmstelle: Zeiger runter, hoch, Klick an den obersten Treffer (wie Unitys Eingabemodul).</summary>
-        public static GameObject ClickAt(Vector2 position, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
+        public static GameObject ClickAt(Vector2 position, PointerEventData.InputButton button = PointerEventData.InputButton.Left, int clickCount = 1)
         {
             Input.mousePosition = position;
             EventSystem.PointerPosition = position;
             var data = Pointer(position, button);
+            data.clickCount = clickCount;
             GameObject hit = data.pointerCurrentRaycast.gameObject;
             if (hit != null) Engine.Run(() =>
             {
@@ -161,11 +179,14 @@ namespace ConsolePlayer
             return hit;
         }
 
-        /// <summary>Klickt auf ein Objekt — an seiner Bildschirmstelle; liegt etwas darüber, bekommt das den Klick.</summary>
-        public static GameObject Click(string path)
+        /// <summary>
+        /// Klickt auf ein Objekt — an seiner Bildschirmstelle; liegt etwas darüber, bekommt das den Klick. Mit der rechten
+        /// Maustaste oder als Doppelklick (clickCount 2), wo das Spiel danach fragt.
+        /// </summary>
+        public static GameObject Click(string path, PointerEventData.InputButton button = PointerEventData.InputButton.Left, int clickCount = 1)
         {
             GameObject target = Require(path);
-            return Act(() => ClickAt(ScreenPoint(target)));
+            return Act(() => ClickAt(ScreenPoint(target), button, clickCount));
         }
 
         /// <summary>Tippt Text in ein Eingabefeld (klickt es an, ersetzt den Text).</summary>
@@ -180,10 +201,13 @@ namespace ConsolePlayer
             });
         }
 
+        /// <summary>Zieht ein Objekt auf ein anderes – oder auf eine Bildschirmstelle "x,y" (Pixel von unten links).</summary>
         public static void Drag(string fromPath, string toPath)
         {
-            GameObject source = Require(fromPath), target = Require(toPath);
-            Act(() => DragBetween(ScreenPoint(source), ScreenPoint(target)));
+            GameObject source = Require(fromPath);
+            var pixel = System.Text.RegularExpressions.Regex.Match(toPath.Trim(), @"^(\d+),(\d+)$");
+            Vector2 to = pixel.Success ? new Vector2(float.Parse(pixel.Groups[1].Value), float.Parse(pixel.Groups[2].Value)) : ScreenPoint(Require(toPath));
+            Act(() => DragBetween(ScreenPoint(source), to));
         }
 
         private static GameObject DragBetween(Vector2 from, Vector2 to)

@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine: layout components. They only hold their settings; nothing is laid out.
+// Stand-in for the Unity engine: layout components. Vertical and horizontal groups stack their active children (their own sizes,
+// centred across, spacing and padding kept) at the end of each frame and when a rebuild is forced; the others only hold their settings.
 using System;
 using UnityEngine.EventSystems;
 
@@ -42,7 +43,7 @@ namespace UnityEngine.UI
         [field: SerializeField] public TextAnchor childAlignment { get; set; }
     }
 
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    public abstract partial class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
         [field: SerializeField] public float spacing { get; set; }
         [field: SerializeField] public bool childForceExpandWidth { get; set; } = true;
@@ -56,6 +57,31 @@ namespace UnityEngine.UI
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    public abstract partial class HorizontalOrVerticalLayoutGroup
+    {
+        private void LateUpdate() => Arrange();
+
+        /// <summary>Stapelt die aktiven Kinder von oben (bzw. links) nach unten (bzw. rechts), jedes in seiner eigenen Größe.</summary>
+        internal void Arrange()
+        {
+            if (!(transform is RectTransform parent)) return;
+            bool vertical = this is VerticalLayoutGroup;
+            Rect area = parent.rect;
+            float offset = vertical ? area.height / 2f - padding.top : -area.width / 2f + padding.left;
+            foreach (Transform t in parent)
+            {
+                if (!(t is RectTransform child) || !child.gameObject.activeSelf) continue;
+                if (child.GetComponent<LayoutElement>() is LayoutElement e && e.ignoreLayout) continue;
+                Vector2 size = child.rect.size;
+                child.anchorMin = child.anchorMax = new Vector2(0.5f, 0.5f);
+                child.anchoredPosition = vertical
+                    ? new Vector2(child.anchoredPosition.x, offset - size.y * (1f - child.pivot.y))
+                    : new Vector2(offset + size.x * child.pivot.x, child.anchoredPosition.y);
+                offset += vertical ? -(size.y + spacing) : size.x + spacing;
+            }
+        }
+    }
 
     public class GridLayoutGroup : LayoutGroup
     {
@@ -86,7 +112,7 @@ namespace UnityEngine.UI
 
     public static class LayoutRebuilder
     {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) => layoutRoot?.GetComponent<HorizontalOrVerticalLayoutGroup>()?.Arrange();
         public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
 }

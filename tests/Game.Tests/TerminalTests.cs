@@ -1,0 +1,171 @@
+using System.Collections.Generic;
+using System.Linq;
+using ConsolePlayer;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>Die Jobs 24-28 am Terminal: öffnen und verlassen, Ansichten, Rollen, Flows, die Map bearbeiten.</summary>
+    public class TerminalTests : GameTest
+    {
+        private static FullHoloMapDto Map => RENRIRENManager.Instance.CurrentMap;
+
+        /// <summary>Ein Spieler nach Raum 4 (zwei Kollaborateure, alle RENRIREN-Tutorials durch) vor dem Terminal; E öffnet es.</summary>
+        private void AtTerminal(string name)
+        {
+            Arrive(name, dto =>
+            {
+                dto.Principle3TutorialFinished = dto.Principle3Tutorial2Finished = dto.Principle4TutorialFinished = dto.Principle4CanvasActive = true;
+                dto.RenrirenTutorial1Finished = dto.RenrirenTutorial2Finished = dto.RenrirenTutorial3Finished = dto.RenrirenTutorial3_1Finished = true;
+                dto.RenrirenTutorial4Finished = dto.RenrirenTutorial5Finished = dto.RenrirenTutorial6Finished = dto.RenrirenTutorial6_1Finished = true;
+                dto.RenrirenTutorial7Finished = dto.RenrirenTutorial8Finished = dto.RenrirenTutorial9Finished = dto.RenrirenTutorial10Finished = true;
+                dto.Collabs.Add(new Collab { Name = "Berta", MaterialName = "Blue" });
+                dto.Collabs.Add(new Collab { Name = "Carl", MaterialName = "Red" });
+                PlaceAt(dto, 1.76f, 3f, 10.83f);
+                dto.Guide.GuidePosition.Position = new SerializableVector3(-3.6f, 3f, 11.4f);
+            });
+            Player.Look("Terminal");
+            Player.Key(KeyCode.E);
+            Assert.True(Player.WaitUntil(() => Map != null));
+        }
+
+        private static void Place(string entry, string pixel, string role)
+        {
+            Player.Drag(entry, pixel);
+            Player.Type("RolePrompt/Panel/InputField", role);
+            Player.Click("RolePrompt/Panel/ConfirmButton");
+        }
+
+        private static void Link(string from, string to, string label, bool formal = true)
+        {
+            Player.Click(from, PointerEventData.InputButton.Right);
+            Player.Click(to);
+            Player.Type("FlowPrompt/Panel/InputField", label);
+            if (!formal) Player.Click("FormalToggle");
+            Player.Click("FlowPrompt/Panel/ConfirmButton");
+        }
+
+        /// <summary>Du, Berta und Carl auf der Map; ein formeller Flow Du → Berta, ein informeller Carl → Du.</summary>
+        private static void DrawMap()
+        {
+            Place("CollabEntry(Clone)[1]", "400,700", "Schülerin");
+            Place("CollabEntry(Clone)[1]", "1000,700", "Lehrerin");
+            Place("CollabEntry(Clone)[2]", "700,300", "Hausmeister");
+            Link("MapNode(Clone)[1]", "MapNode(Clone)[2]", "Ideen");
+            Link("MapNode(Clone)[3]", "MapNode(Clone)[1]", "Hilfe", formal: false);
+        }
+
+        [Fact]
+        public void Job24_the_terminal_takes_the_controls_and_leaving_it_gives_them_back_and_saves_the_map()
+        {
+            AtTerminal("tom");
+            Assert.True(Active("RENRIRENCanvas"));
+            Assert.False(Player.Get<PlayerController>("Player").enabled);
+            Assert.Equal(CursorLockMode.None, Cursor.lockState);
+            Place("CollabEntry(Clone)[1]", "400,700", "Schülerin");
+
+            Player.Key(KeyCode.Escape);
+            Assert.False(Active("RENRIRENCanvas"));
+            Assert.True(Player.Get<PlayerController>("Player").enabled);
+            Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+            Role you = Assert.Single(Assert.Single(CurrentInstance().VNAs).HoloMap.Roles);
+            Assert.True(you.IsYou);
+            Assert.Equal("Schülerin", you.Description);
+        }
+
+        [Fact]
+        public void Job25_the_navigator_switches_between_map_exchange_impact_and_innovation()
+        {
+            AtTerminal("uwe");
+            var views = new (string button, RENRIRENViewMode mode, string panel)[]
+            {
+                ("ExchangeButton", RENRIRENViewMode.ExchangeAnalysis, "SourceAndSinkPanel"),
+                ("ImpactButton", RENRIRENViewMode.ImpactAnalysis, "ImpactEmptyPanel"),
+                ("InnovationButton", RENRIRENViewMode.InnovationAnalysis, "InnovationEmptyPanel"),
+                ("MapButton", RENRIRENViewMode.Map, "CollabPanel"),
+            };
+            foreach (var (button, mode, panel) in views)
+            {
+                Player.Click(button);
+                Assert.Equal(mode, RENRIRENViewController.Mode);
+                Assert.True(Active(panel));
+                Assert.True(Active("MapViewport"));
+                Assert.Equal(mode == RENRIRENViewMode.Map, Active("CollabPanel"));
+            }
+        }
+
+        [Fact]
+        public void Job26_roles_are_dragged_from_the_list_onto_the_map_and_named()
+        {
+            AtTerminal("vera");
+            Assert.Equal(new[] { "Du", "Berta", "Carl" }, Player.Show("Entries").Split('\n').Where(l => l.Contains("Name")).Select(l => l.Split('"')[1]));
+            Place("CollabEntry(Clone)[1]", "400,700", "Schülerin");
+            Place("CollabEntry(Clone)[1]", "1000,700", "Lehrerin");
+            Assert.Equal(new[] { ("Du", "Schülerin"), ("Berta", "Lehrerin") },
+                new[] { 1, 2 }.Select(i => (Text($"MapNode(Clone)[{i}]/Name"), Text($"MapNode(Clone)[{i}]/Role"))));
+            Assert.Equal(2, Map.Roles.Count);
+            Assert.Equal(Map.Roles[1].MapX - Map.Roles[0].MapX, 600f, 1f); // dort, wo sie abgelegt wurden
+            Assert.Equal(new[] { "Berta", "Carl" }, Player.Show("Entries").Split('\n').Where(l => l.Contains("Name")).Select(l => l.Split('"')[1])); // "Du" steht nur einmal auf der Map
+        }
+
+        [Fact]
+        public void Job27_flows_are_drawn_from_node_to_node_named_and_formal_or_informal()
+        {
+            AtTerminal("wim");
+            DrawMap();
+            Assert.Equal(2, Map.Flows.Count);
+            Flow ideas = Map.Flows.Single(f => f.Label == "Ideen"), help = Map.Flows.Single(f => f.Label == "Hilfe");
+            Assert.Equal((Map.Roles[0].Id, Map.Roles[1].Id, true), (ideas.FromRoleId, ideas.ToRoleId, ideas.IsTangible));
+            Assert.Equal((Map.Roles[2].Id, Map.Roles[0].Id, false), (help.FromRoleId, help.ToRoleId, help.IsTangible));
+            Assert.Equal(new[] { "Ideen", "Hilfe" }, new[] { 1, 2 }.Select(i => Text($"Flow[{i}]/Label")));
+        }
+
+        [Fact]
+        public void Job28_nodes_and_flows_are_moved_renamed_and_deleted_the_view_pans_and_zooms_and_the_map_comes_back_as_left()
+        {
+            AtTerminal("xaver");
+            DrawMap();
+            float before = Map.Roles[2].MapX;
+            Player.Drag("MapNode(Clone)[3]", "900,150");
+            Assert.Equal(before + 200f, Map.Roles[2].MapX, 1f);
+
+            Player.Click("MapNode(Clone)[2]", clickCount: 2);
+            Player.Type("MapNodeRenamePromptCanvas/Panel/Dialog/RoleRow/RoleInputField", "Schulleiterin");
+            Player.Click("MapNodeRenamePromptCanvas/Panel/Dialog/ConfirmButton");
+            Assert.Equal("Schulleiterin", Text("MapNode(Clone)[2]/Role"));
+            Player.Click("Flow[1]", clickCount: 2);
+            Player.Type("LabelInputField", "Gute Ideen");
+            Player.Click("MapFlowRenamePromptCanvas/Panel/Dialog/ConfirmButton");
+            Player.Click("Flow[2]", clickCount: 2);
+            Player.Click("MapFlowRenamePromptCanvas/Panel/Dialog/DeleteButton");
+            Assert.Equal("Gute Ideen", Assert.Single(Map.Flows).Label);
+            Player.Click("MapNode(Clone)[3]/RemoveButton");
+            Assert.Equal(2, Map.Roles.Count);
+
+            var content = (RectTransform)Player.Require("MapViewport/Content").transform;
+            Vector2 panned = content.anchoredPosition;
+            Player.Drag("MapViewport", "900,600");
+            Assert.NotEqual(panned, content.anchoredPosition);
+            Player.Scroll("MapViewport", 1f);
+            Assert.True(content.localScale.x > 1f);
+            Player.Click("MapInfoButton/Button");
+            Assert.True(Active("MapControlsInfoPromptCanvas/Panel"));
+            Player.Click("MapControlsInfoPromptCanvas/Panel/Dialog/CloseButton");
+
+            Player.Key(KeyCode.Escape);
+            Frames.Fresh();
+            ToolSessionData.Instance = null;
+            typeof(TutorialManager).GetProperty(nameof(TutorialManager.IsTutorialActive)).SetValue(null, false);
+            StartGame();
+            LogIn("xaver");
+            Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
+            Player.Look("Terminal");
+            Player.Key(KeyCode.E);
+            Assert.True(Player.WaitUntil(() => Map != null && Active("MapNode(Clone)")));
+            Assert.Equal(new[] { "Schülerin", "Schulleiterin" }, new[] { 1, 2 }.Select(i => Text($"MapNode(Clone)[{i}]/Role")));
+            Assert.Equal("Gute Ideen", Text("Flow/Label"));
+        }
+    }
+}
