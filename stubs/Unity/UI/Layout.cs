@@ -1,5 +1,6 @@
-// Stand-in for the Unity engine: layout components. Vertical and horizontal groups stack their active children (their own sizes,
-// centred across, spacing and padding kept) at the end of each frame and when a rebuild is forced; the others only hold their settings.
+// Stand-in for the Unity engine: layout components. Vertical and horizontal groups size (preferred sizes from LayoutElement, text
+// or nested groups, where they control them) and stack their active children at the end of each frame and when a rebuild is forced;
+// a ContentSizeFitter fits a group or a text to its preferred size; the others only hold their settings.
 using System;
 using UnityEngine.EventSystems;
 
@@ -62,24 +63,68 @@ namespace UnityEngine.UI
     {
         private void LateUpdate() => Arrange();
 
-        /// <summary>Stapelt die aktiven Kinder von oben (bzw. links) nach unten (bzw. rechts), jedes in seiner eigenen Größe.</summary>
+        private bool Vertical => this is VerticalLayoutGroup;
+
+        private System.Collections.Generic.List<RectTransform> LayoutChildren()
+        {
+            var children = new System.Collections.Generic.List<RectTransform>();
+            foreach (Transform t in transform)
+                if (t is RectTransform child && child.gameObject.activeSelf && !(child.GetComponent<LayoutElement>() is LayoutElement e && e.ignoreLayout))
+                    children.Add(child);
+            return children;
+        }
+
+        /// <summary>
+        /// Wie Unitys Gruppe: steuert sie die Größe der Kinder, bekommen sie ihre bevorzugte Länge (LayoutElement, Text,
+        /// eigene Gruppe) und quer die volle Breite; dann werden sie von oben (bzw. links) gestapelt. Ein ContentSizeFitter
+        /// an der Gruppe passt ihre eigene Länge an.
+        /// </summary>
         internal void Arrange()
         {
             if (!(transform is RectTransform parent)) return;
-            bool vertical = this is VerticalLayoutGroup;
+            bool vertical = Vertical;
+            var children = LayoutChildren();
+            if (GetComponent<ContentSizeFitter>() is ContentSizeFitter fitter && (vertical ? fitter.verticalFit : fitter.horizontalFit) == ContentSizeFitter.FitMode.PreferredSize)
+                parent.sizeDelta = vertical ? new Vector2(parent.sizeDelta.x, PreferredLength(true)) : new Vector2(PreferredLength(false), parent.sizeDelta.y);
             Rect area = parent.rect;
             float offset = vertical ? area.height / 2f - padding.top : -area.width / 2f + padding.left;
-            foreach (Transform t in parent)
+            foreach (RectTransform child in children)
             {
-                if (!(t is RectTransform child) || !child.gameObject.activeSelf) continue;
-                if (child.GetComponent<LayoutElement>() is LayoutElement e && e.ignoreLayout) continue;
                 Vector2 size = child.rect.size;
+                if (vertical ? childControlHeight : childControlWidth) size = vertical ? new Vector2(size.x, Preferred(child, true)) : new Vector2(Preferred(child, false), size.y);
+                if ((vertical ? childControlWidth : childControlHeight) && (vertical ? childForceExpandWidth : childForceExpandHeight))
+                    size = vertical ? new Vector2(area.width - padding.horizontal, size.y) : new Vector2(size.x, area.height - padding.vertical);
                 child.anchorMin = child.anchorMax = new Vector2(0.5f, 0.5f);
+                child.sizeDelta = size;
                 child.anchoredPosition = vertical
-                    ? new Vector2(child.anchoredPosition.x, offset - size.y * (1f - child.pivot.y))
-                    : new Vector2(offset + size.x * child.pivot.x, child.anchoredPosition.y);
+                    ? new Vector2((padding.left - padding.right) / 2f + size.x * (child.pivot.x - 0.5f), offset - size.y * (1f - child.pivot.y))
+                    : new Vector2(offset + size.x * child.pivot.x, (padding.bottom - padding.top) / 2f + size.y * (child.pivot.y - 0.5f));
                 offset += vertical ? -(size.y + spacing) : size.x + spacing;
+                child.GetComponent<HorizontalOrVerticalLayoutGroup>()?.Arrange();
             }
+        }
+
+        /// <summary>Die bevorzugte Länge der Gruppe entlang einer Achse: Polster plus Kinder (gestapelt oder das größte).</summary>
+        internal float PreferredLength(bool vertical)
+        {
+            var lengths = LayoutChildren().ConvertAll(c => Preferred(c, vertical));
+            bool along = vertical == Vertical;
+            float content = lengths.Count == 0 ? 0f : along ? Sum(lengths) + spacing * (lengths.Count - 1) : Max(lengths);
+            return content + (vertical ? padding.vertical : padding.horizontal);
+        }
+
+        private static float Sum(System.Collections.Generic.List<float> values) { float s = 0f; foreach (float v in values) s += v; return s; }
+        private static float Max(System.Collections.Generic.List<float> values) { float m = 0f; foreach (float v in values) m = Mathf.Max(m, v); return m; }
+
+        internal static float Preferred(RectTransform child, bool vertical)
+        {
+            if (child.GetComponent<LayoutElement>() is LayoutElement e && (vertical ? e.preferredHeight : e.preferredWidth) >= 0f)
+                return Mathf.Max(vertical ? e.minHeight : e.minWidth, vertical ? e.preferredHeight : e.preferredWidth);
+            if (child.GetComponent<HorizontalOrVerticalLayoutGroup>() is HorizontalOrVerticalLayoutGroup group) return group.PreferredLength(vertical);
+            if (child.GetComponent<TMPro.TMP_Text>() is TMPro.TMP_Text text)
+                return vertical ? text.GetPreferredValues(text.text, child.rect.width > 0f ? child.rect.width : float.PositiveInfinity, float.PositiveInfinity).y : text.preferredWidth;
+            if (child.GetComponent<LayoutElement>() is LayoutElement min && (vertical ? min.minHeight : min.minWidth) >= 0f) return vertical ? min.minHeight : min.minWidth;
+            return vertical ? child.rect.height : child.rect.width;
         }
     }
 
@@ -101,6 +146,14 @@ namespace UnityEngine.UI
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
         [field: SerializeField] public FitMode horizontalFit { get; set; }
         [field: SerializeField] public FitMode verticalFit { get; set; }
+
+        // Ohne Gruppe passt er einen Text an dessen bevorzugte Größe an (mit Gruppe tut es die Gruppe).
+        private void LateUpdate()
+        {
+            if (!(transform is RectTransform rect) || GetComponent<HorizontalOrVerticalLayoutGroup>() != null || GetComponent<TMPro.TMP_Text>() == null) return;
+            if (horizontalFit == FitMode.PreferredSize) rect.sizeDelta = new Vector2(HorizontalOrVerticalLayoutGroup.Preferred(rect, false), rect.sizeDelta.y);
+            if (verticalFit == FitMode.PreferredSize) rect.sizeDelta = new Vector2(rect.sizeDelta.x, HorizontalOrVerticalLayoutGroup.Preferred(rect, true));
+        }
     }
 
     public class AspectRatioFitter : UIBehaviour
