@@ -167,5 +167,35 @@ namespace Game.Tests
             Assert.Equal(new[] { "Schülerin", "Schulleiterin" }, new[] { 1, 2 }.Select(i => Text($"MapNode(Clone)[{i}]/Role")));
             Assert.Equal("Gute Ideen", Text("Flow/Label"));
         }
+
+        [Fact]
+        public void Job29_roles_dropped_on_sources_and_sinks_keep_their_reason_can_be_removed_and_the_reflection_is_answered()
+        {
+            AtTerminal("yara");
+            DrawMap();
+            Player.Click("ExchangeButton");
+            Player.Drag("MapNode(Clone)[2]", "SourcesZone");
+            Assert.False(Player.Get<UnityEngine.UI.Button>("ExchangeReasonPromptCanvas/Panel/Dialog/ConfirmButton").interactable); // ohne Begründung nicht
+            Player.Type("ReasonInputField", "Sie bringt Ideen.");
+            Player.Click("ExchangeReasonPromptCanvas/Panel/Dialog/ConfirmButton");
+            Player.Drag("MapNode(Clone)[3]", "SinksZone");
+            Player.Type("ReasonInputField", "Er bekommt mehr, als er gibt.");
+            Player.Click("ExchangeReasonPromptCanvas/Panel/Dialog/ConfirmButton");
+            Player.Hover("SourcesZone/Entries/Entry");
+            Assert.Equal("Sie bringt Ideen.", Text("ExchangeReasonTooltip/Text"));
+            Player.Click("SinksZone/Entries/Entry/Remove");
+            Assert.True(Active("SinksZone/Entries/Hint"));
+
+            Player.Click("RENRIRENReflectionAnswerView", clickCount: 2);
+            Player.Type("AnswerInputField", "Wir brauchen mehr Austausch.");
+            Player.Click("RENRIRENReflectionAnswerPromptCanvas/Panel/Dialog/ConfirmButton");
+            Assert.Equal("Wir brauchen mehr Austausch.", Text("RENRIRENReflectionAnswerView/Answer"));
+
+            Player.Key(KeyCode.Escape);
+            var saved = Assert.Single(CurrentInstance().VNAs);
+            Role source = Assert.Single(saved.ExchangeAnalysis.Sources);
+            Assert.Equal("Berta", saved.HoloMap.Roles.Single(r => r.Id == source.Id).Name);
+            Assert.Empty(saved.ExchangeAnalysis.Sinks);
+        }
     }
 }
