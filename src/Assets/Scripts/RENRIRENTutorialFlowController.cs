@@ -717,7 +717,7 @@ public class RENRIRENTutorialFlowController : MonoBehaviour
     /// </summary>
     private void RefreshExchangeChecklist()
     {
-        if (stage == Stage.Collabs || stage == Stage.Flows) { RemoveChecklist(); return; }
+        if (stage == Stage.Collabs || stage == Stage.Flows || stage == Stage.Flows2) { RemoveChecklist(); return; }
 
         List<RENRIRENTutorialChecklist.Item> items = new List<RENRIRENTutorialChecklist.Item>();
 
