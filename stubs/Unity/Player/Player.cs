@@ -409,6 +409,14 @@ namespace ConsolePlayer
             foreach (Transform child in go.transform) Describe(child.gameObject, depth + 1, sb);
         }
 
+        /// <summary>Was ein Sprite zeigt: seine häufigsten Farben mit ihrer Pixelzahl (so sieht man, ob und womit gemalt wurde).</summary>
+        private static string Pixels(Texture2D texture)
+        {
+            var colours = texture.GetPixels32().GroupBy(p => (p.r, p.g, p.b, p.a)).OrderByDescending(g => g.Count()).Take(3)
+                .Select(g => $"{g.Count()} #{g.Key.r:X2}{g.Key.g:X2}{g.Key.b:X2}{(g.Key.a == 255 ? "" : g.Key.a.ToString("X2"))}");
+            return $"[sprite {texture.width}x{texture.height}: {string.Join(", ", colours)}]";
+        }
+
         private static string State(GameObject go)
         {
             var parts = new List<string>();
@@ -426,6 +434,7 @@ namespace ConsolePlayer
             if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown)
                 parts.Add("[dropdown " + string.Join(" | ", dropdown.options.Select((o, i) => (i == dropdown.value ? "*" : "") + o.text)) + "]");
             if (go.GetComponent<Image>() is Image image && image.sprite != null && !string.IsNullOrEmpty(image.sprite.name)) parts.Add($"[image {image.sprite.name}]");
+            if (go.GetComponent<SpriteRenderer>() is SpriteRenderer sprite && sprite.sprite != null && sprite.sprite.texture != null) parts.Add(Pixels(sprite.sprite.texture));
             foreach (var audio in go.GetComponents<AudioSource>()) if (audio.isPlaying) parts.Add($"[playing {audio.clip.name}]");
             if (go.GetComponent<Scrollbar>() is Scrollbar bar) parts.Add($"[scrollbar {bar.value.ToString("0.00", CultureInfo.InvariantCulture)}]");
             if (go.GetComponent<Animator>() is Animator animator && animator.RaisedParameters.Any()) parts.Add($"[animator {string.Join(", ", animator.RaisedParameters)}]");

@@ -116,6 +116,9 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public Vector4 border { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
+        // Das Rechteck in Einheiten (Pixel durch pixelsPerUnit) um den Pivot (der hier wie bei Create normiert bleibt).
+        public Bounds bounds => new Bounds(new Vector3((0.5f - pivot.x) * rect.width, (0.5f - pivot.y) * rect.height, 0f) / pixelsPerUnit,
+            new Vector3(rect.width, rect.height, 0f) / pixelsPerUnit);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>

@@ -26,7 +26,7 @@ namespace UnityEngine
 
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
-        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+        public virtual Bounds bounds => new Bounds(transform.position, transform.lossyScale);
 
         private readonly HashSet<Material> owned = new HashSet<Material>();
         private MaterialPropertyBlock block;
@@ -51,6 +51,21 @@ namespace UnityEngine
     {
         [field: SerializeField] public Sprite sprite { get; set; }
         [field: SerializeField] public Color color { get; set; } = Color.white;
+
+        // Wie Unity: die Weltbox um das gedrehte, skalierte Rechteck des Sprites (flach, ohne Tiefe).
+        public override Bounds bounds
+        {
+            get
+            {
+                if (sprite == null) return new Bounds(transform.position, Vector3.zero);
+                Bounds local = sprite.bounds;
+                var world = new Bounds(transform.TransformPoint(local.min), Vector3.zero);
+                world.Encapsulate(transform.TransformPoint(local.max));
+                world.Encapsulate(transform.TransformPoint(new Vector3(local.min.x, local.max.y, 0f)));
+                world.Encapsulate(transform.TransformPoint(new Vector3(local.max.x, local.min.y, 0f)));
+                return world;
+            }
+        }
     }
 
     public class Animator : Behaviour
