@@ -233,6 +233,7 @@ namespace Play
                 Principle("4", new Vector3(-3f, Upper + 1.6f, 14.85f), 180f);
                 BuildCollabCorner();
                 BuildTerminal();
+                BuildDrawingRoom();
 
                 new GameObject("WorldObjectManager").AddComponent<WorldObjectManager>().entries = entries;
                 new GameObject("PrincipleManager").AddComponent<PrincipleManager>().Set("principleCanvases", principles);
