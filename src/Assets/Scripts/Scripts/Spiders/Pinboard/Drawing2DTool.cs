@@ -207,8 +207,8 @@ namespace DrawingSystem
                 if (hit.collider.gameObject != gameObject) return;
 
                 Vector3 local = transform.InverseTransformPoint(hit.point);
-                float width = spriteRenderer.bounds.size.x;
-                float height = spriteRenderer.bounds.size.y;
+                float width = spriteRenderer.sprite.bounds.size.x;
+                float height = spriteRenderer.sprite.bounds.size.y;
 
                 int pixelX = (int)((local.x / width + 0.5f) * spriteWidth);
                 int pixelY = (int)((local.y / height + 0.5f) * spriteHeight);
