@@ -200,6 +200,7 @@ public class PlayerInteraction : MonoBehaviour
                     
                     if (brushInRoom != null)
                     {
+                        if (brushInRoom.drawing2DTool != null) tool = brushInRoom.drawing2DTool; // die Pinnwand stellt die Stifte aufs neue Bild um
                         if (tool != null)
                         {
                             // Pen (Tag: Brush) im 3D-Raum: Aktiv setzen und dann direkt zeichnen

@@ -68,6 +68,14 @@ namespace Game.Tests
             Assert.Equal("", Text("Picture(Clone)/NameLabel/Text"));
             Assert.Same(Player.Get<Drawing2DTool>("Picture(Clone)/DrawingCanvas"), Player.Get<Brush>("Pen_Red").drawing2DTool);
             Assert.True(Player.Get<PlayerController>("Player").enabled);
+
+            // Der Stift malt jetzt auf das frische Bild
+            Assert.True(Player.Goto("Pen_Red"));
+            Player.Look("Pen_Red");
+            Player.Key(KeyCode.E);
+            Player.Wait(0.5f);
+            Player.Mouse(0);
+            Assert.NotEqual(Color.white, Player.Get<SpriteRenderer>("Picture(Clone)/DrawingCanvas").sprite.texture.GetPixel(512, 512));
         }
 
         [Fact]
