@@ -13,47 +13,12 @@ namespace Game.Tests
     /// <summary>Die Jobs 30-31 am Terminal: Wirkungs- und Innovationsanalyse auf einer selbst gezeichneten Map.</summary>
     public class AnalysisTests : GameTest
     {
-        private static FullHoloMapDto Map => RENRIRENManager.Instance.CurrentMap;
 
         // Pfade der Fragebögen, Auswertungen und Übersichten; "Impact" oder "Innovation" davor.
         private static string Prompt(string kind) => $"{kind}FlowPromptCanvas/Panel/Dialog";
         private static string Docked(string kind) => $"{kind}EmptyPanel/{kind}FlowPromptDocked";
         private static string Review(string kind) => $"{kind}FlowReviewPromptCanvas/Panel/Dialog";
         private static string Overview(string kind) => $"{kind}OverviewPromptCanvas/Panel/Dialog";
-
-        /// <summary>Wie in den Terminal-Tests: nach Raum 4 mit Berta und Carl, alle RENRIREN-Tutorials durch; E öffnet das Terminal.</summary>
-        private void AtTerminal(string name)
-        {
-            Arrive(name, dto =>
-            {
-                dto.Principle3TutorialFinished = dto.Principle3Tutorial2Finished = dto.Principle4TutorialFinished = dto.Principle4CanvasActive = true;
-                dto.RenrirenTutorial1Finished = dto.RenrirenTutorial2Finished = dto.RenrirenTutorial3Finished = dto.RenrirenTutorial3_1Finished = true;
-                dto.RenrirenTutorial4Finished = dto.RenrirenTutorial5Finished = dto.RenrirenTutorial6Finished = dto.RenrirenTutorial6_1Finished = true;
-                dto.RenrirenTutorial7Finished = dto.RenrirenTutorial8Finished = dto.RenrirenTutorial9Finished = dto.RenrirenTutorial10Finished = true;
-                dto.Collabs.Add(new Collab { Name = "Berta", MaterialName = "Blue" });
-                dto.Collabs.Add(new Collab { Name = "Carl", MaterialName = "Red" });
-                PlaceAt(dto, 1.76f, 3f, 10.83f);
-                dto.Guide.GuidePosition.Position = new SerializableVector3(-3.6f, 3f, 11.4f);
-            });
-            Player.Look("Terminal");
-            Player.Key(KeyCode.E);
-            Assert.True(Player.WaitUntil(() => Map != null));
-        }
-
-        private static void Place(string entry, string pixel, string role)
-        {
-            Player.Drag(entry, pixel);
-            Player.Type("RolePrompt/Panel/InputField", role);
-            Player.Click("RolePrompt/Panel/ConfirmButton");
-        }
-
-        private static void Link(string from, string to, string label)
-        {
-            Player.Click(from, PointerEventData.InputButton.Right);
-            Player.Click(to);
-            Player.Type("FlowPrompt/Panel/InputField", label);
-            Player.Click("FlowPrompt/Panel/ConfirmButton");
-        }
 
         /// <summary>Du, Berta und Carl; Flow[1] „Rat“ Berta → Du, Flow[2] „Hilfe“ Carl → Du, Flow[3] „Ideen“ Du → Berta.</summary>
         private static void DrawMap()
@@ -92,12 +57,7 @@ namespace Game.Tests
         private void Again(string name)
         {
             Player.Key(KeyCode.Escape);
-            Frames.Fresh();
-            ToolSessionData.Instance = null;
-            typeof(TutorialManager).GetProperty(nameof(TutorialManager.IsTutorialActive)).SetValue(null, false);
-            StartGame();
-            LogIn(name);
-            Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
+            LogInAgain(name);
             Player.Look("Terminal");
             Player.Key(KeyCode.E);
             Assert.True(Player.WaitUntil(() => Map != null && Active("Flow")));

@@ -37,13 +37,7 @@ namespace Game.Tests
             CollabPreviewStudio.Release();
 
             // Neu anmelden, wie nach einem neuen Start des Spiels: der Klon steht wieder da
-            Frames.Fresh();
-            ToolSessionData.Instance = null;
-            typeof(TutorialManager).GetProperty(nameof(TutorialManager.IsTutorialActive)).SetValue(null, false);
-            StartGame();
-            LogIn("cleo");
-            Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
-            Player.Wait(1f); // der Klon fällt aus 0,5 m auf seinen Platz
+            LogInAgain("cleo"); // der Klon fällt dabei aus 0,5 m auf seinen Platz
             Assert.Equal("Berta", Text(clone + "/NameBillboard(Clone)/Text"));
             Assert.Equal("Blue", Player.Get<MeshRenderer>(clone + "/Body").sharedMaterial.name);
             Assert.True(Vector3.Distance(Player.Require("CollabSpawn_0").transform.position, Player.Require(clone).transform.position) < 0.1f);

@@ -5,6 +5,7 @@ using ConsolePlayer;
 using Play;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.Localization.Settings;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -101,6 +102,55 @@ namespace Game.Tests
             Assert.True(Active("PressE"));
             Player.Key(KeyCode.E);
             Assert.True(Player.WaitUntil(() => TutorialManager.IsTutorialActive));
+        }
+
+        /// <summary>Neu anmelden, wie nach einem neuen Start des Spiels, bis die Welt bereit ist.</summary>
+        protected void LogInAgain(string name)
+        {
+            Frames.Fresh();
+            ToolSessionData.Instance = null;
+            typeof(TutorialManager).GetProperty(nameof(TutorialManager.IsTutorialActive)).SetValue(null, false);
+            StartGame();
+            LogIn(name);
+            Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
+            Player.Wait(1f);
+        }
+
+        protected static FullHoloMapDto Map => RENRIRENManager.Instance.CurrentMap;
+
+        /// <summary>Ein Spieler nach Raum 4 (zwei Kollaborateure, alle RENRIREN-Tutorials durch) vor dem Terminal; E öffnet es.</summary>
+        protected void AtTerminal(string name)
+        {
+            Arrive(name, dto =>
+            {
+                dto.Principle3TutorialFinished = dto.Principle3Tutorial2Finished = dto.Principle4TutorialFinished = dto.Principle4CanvasActive = true;
+                dto.RenrirenTutorial1Finished = dto.RenrirenTutorial2Finished = dto.RenrirenTutorial3Finished = dto.RenrirenTutorial3_1Finished = true;
+                dto.RenrirenTutorial4Finished = dto.RenrirenTutorial5Finished = dto.RenrirenTutorial6Finished = dto.RenrirenTutorial6_1Finished = true;
+                dto.RenrirenTutorial7Finished = dto.RenrirenTutorial8Finished = dto.RenrirenTutorial9Finished = dto.RenrirenTutorial10Finished = true;
+                dto.Collabs.Add(new Collab { Name = "Berta", MaterialName = "Blue" });
+                dto.Collabs.Add(new Collab { Name = "Carl", MaterialName = "Red" });
+                PlaceAt(dto, 1.76f, 3f, 10.83f);
+                dto.Guide.GuidePosition.Position = new SerializableVector3(-3.6f, 3f, 11.4f);
+            });
+            Player.Look("Terminal");
+            Player.Key(KeyCode.E);
+            Assert.True(Player.WaitUntil(() => Map != null));
+        }
+
+        protected static void Place(string entry, string pixel, string role)
+        {
+            Player.Drag(entry, pixel);
+            Player.Type("RolePrompt/Panel/InputField", role);
+            Player.Click("RolePrompt/Panel/ConfirmButton");
+        }
+
+        protected static void Link(string from, string to, string label, bool formal = true)
+        {
+            Player.Click(from, PointerEventData.InputButton.Right);
+            Player.Click(to);
+            Player.Type("FlowPrompt/Panel/InputField", label);
+            if (!formal) Player.Click("FormalToggle");
+            Player.Click("FlowPrompt/Panel/ConfirmButton");
         }
     }
 }

@@ -29,21 +29,6 @@ namespace Game.Tests
             Player.Wait(0.5f);
         }
 
-        private static void Place(string entry, string pixel, string role)
-        {
-            Player.Drag(entry, pixel);
-            Player.Type("RolePrompt/Panel/InputField", role);
-            Player.Click("RolePrompt/Panel/ConfirmButton");
-        }
-
-        private static void Link(string from, string to, string label)
-        {
-            Player.Click(from, PointerEventData.InputButton.Right);
-            Player.Click(to);
-            Player.Type("FlowPrompt/Panel/InputField", label);
-            Player.Click("FlowPrompt/Panel/ConfirmButton");
-        }
-
         [Fact]
         public void Job33_a_new_player_is_led_stage_by_stage_and_finished_tutorials_are_not_told_again()
         {
@@ -72,12 +57,7 @@ namespace Game.Tests
             Assert.True(saved.RenrirenTutorial1Finished && saved.RenrirenTutorial2Finished && saved.RenrirenTutorial3Finished && saved.RenrirenTutorial3_1Finished);
             Assert.False(saved.RenrirenTutorial4Finished);
 
-            Frames.Fresh();
-            ToolSessionData.Instance = null;
-            typeof(TutorialManager).GetProperty(nameof(TutorialManager.IsTutorialActive)).SetValue(null, false);
-            StartGame();
-            LogIn("nele");
-            Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
+            LogInAgain("nele");
             OpenTerminal("nele", fresh: false);
             Assert.Equal("Wertaustauschanalyse", PanelTitle);
             Assert.Equal(3, RENRIRENManager.Instance.CurrentMap.Roles.Count);

@@ -10,43 +10,6 @@ namespace Game.Tests
     /// <summary>Die Jobs 24-28 am Terminal: öffnen und verlassen, Ansichten, Rollen, Flows, die Map bearbeiten.</summary>
     public class TerminalTests : GameTest
     {
-        private static FullHoloMapDto Map => RENRIRENManager.Instance.CurrentMap;
-
-        /// <summary>Ein Spieler nach Raum 4 (zwei Kollaborateure, alle RENRIREN-Tutorials durch) vor dem Terminal; E öffnet es.</summary>
-        private void AtTerminal(string name)
-        {
-            Arrive(name, dto =>
-            {
-                dto.Principle3TutorialFinished = dto.Principle3Tutorial2Finished = dto.Principle4TutorialFinished = dto.Principle4CanvasActive = true;
-                dto.RenrirenTutorial1Finished = dto.RenrirenTutorial2Finished = dto.RenrirenTutorial3Finished = dto.RenrirenTutorial3_1Finished = true;
-                dto.RenrirenTutorial4Finished = dto.RenrirenTutorial5Finished = dto.RenrirenTutorial6Finished = dto.RenrirenTutorial6_1Finished = true;
-                dto.RenrirenTutorial7Finished = dto.RenrirenTutorial8Finished = dto.RenrirenTutorial9Finished = dto.RenrirenTutorial10Finished = true;
-                dto.Collabs.Add(new Collab { Name = "Berta", MaterialName = "Blue" });
-                dto.Collabs.Add(new Collab { Name = "Carl", MaterialName = "Red" });
-                PlaceAt(dto, 1.76f, 3f, 10.83f);
-                dto.Guide.GuidePosition.Position = new SerializableVector3(-3.6f, 3f, 11.4f);
-            });
-            Player.Look("Terminal");
-            Player.Key(KeyCode.E);
-            Assert.True(Player.WaitUntil(() => Map != null));
-        }
-
-        private static void Place(string entry, string pixel, string role)
-        {
-            Player.Drag(entry, pixel);
-            Player.Type("RolePrompt/Panel/InputField", role);
-            Player.Click("RolePrompt/Panel/ConfirmButton");
-        }
-
-        private static void Link(string from, string to, string label, bool formal = true)
-        {
-            Player.Click(from, PointerEventData.InputButton.Right);
-            Player.Click(to);
-            Player.Type("FlowPrompt/Panel/InputField", label);
-            if (!formal) Player.Click("FormalToggle");
-            Player.Click("FlowPrompt/Panel/ConfirmButton");
-        }
-
         /// <summary>Du, Berta und Carl auf der Map; ein formeller Flow Du → Berta, ein informeller Carl → Du.</summary>
         private static void DrawMap()
         {
@@ -155,12 +118,7 @@ namespace Game.Tests
             Player.Click("MapControlsInfoPromptCanvas/Panel/Dialog/CloseButton");
 
             Player.Key(KeyCode.Escape);
-            Frames.Fresh();
-            ToolSessionData.Instance = null;
-            typeof(TutorialManager).GetProperty(nameof(TutorialManager.IsTutorialActive)).SetValue(null, false);
-            StartGame();
-            LogIn("xaver");
-            Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
+            LogInAgain("xaver");
             Player.Look("Terminal");
             Player.Key(KeyCode.E);
             Assert.True(Player.WaitUntil(() => Map != null && Active("MapNode(Clone)")));
@@ -196,6 +154,62 @@ namespace Game.Tests
             Role source = Assert.Single(saved.ExchangeAnalysis.Sources);
             Assert.Equal("Berta", saved.HoloMap.Roles.Single(r => r.Id == source.Id).Name);
             Assert.Empty(saved.ExchangeAnalysis.Sinks);
+        }
+
+        [Fact]
+        public void Job32_the_new_flow_questions_after_an_innovation_answer_create_and_name_a_new_flow_and_role_on_the_map()
+        {
+            const string prompt = "InnovationFlowPromptCanvas/Panel/Dialog";
+            Arrive("zora", dto =>
+            {
+                dto.Principle3TutorialFinished = dto.Principle3Tutorial2Finished = dto.Principle4TutorialFinished = true;
+                dto.RenrirenTutorial1Finished = dto.RenrirenTutorial2Finished = dto.RenrirenTutorial3Finished = dto.RenrirenTutorial3_1Finished = true;
+                dto.RenrirenTutorial4Finished = dto.RenrirenTutorial5Finished = dto.RenrirenTutorial6Finished = dto.RenrirenTutorial6_1Finished = true;
+                dto.RenrirenTutorial7Finished = dto.RenrirenTutorial8Finished = true;
+                dto.Collabs.Add(new Collab { Name = "Berta", MaterialName = "Blue" });
+                PlaceAt(dto, 1.76f, 3f, 10.83f);
+            });
+            Player.Look("Terminal");
+            Player.Key(KeyCode.E);
+            Assert.True(Player.WaitUntil(() => Map != null));
+            Player.Click("MapButton");
+            Place("CollabEntry(Clone)[1]", "400,700", "Schülerin");
+            Place("CollabEntry(Clone)[1]", "1000,700", "Lehrerin");
+            Link("MapNode(Clone)[1]", "MapNode(Clone)[2]", "Ideen");
+            Player.Click("InnovationButton");
+            Player.Click("Flow");
+            for (int i = 0; i < 7; i++)
+            {
+                Player.Click(prompt + "/RatingRow/Rating1");
+                Player.Click(prompt + "/NextButton");
+            }
+            Player.Type(prompt + "/AnswerInputField", "Ideen sammeln");
+            Player.Click(prompt + "/NextButton");
+            Player.Click("InnovationFlowReviewPromptCanvas/Panel/Dialog/CloseButton");
+            while (RENRIRENTutorialGuideManager.IsRenrirenTutorialActive) Player.Key(KeyCode.Space); // Tutorial 9
+
+            Assert.Equal("Frage 1 von 5", Text(prompt + "/Progress"));
+            Player.Type(prompt + "/AnswerInputField", "Ein Ideen-Markt");
+            Player.Click(prompt + "/NextButton");
+            Player.Click(prompt + "/RatingRow/Rating0"); // ja, ein neuer Wertfluss
+            Player.Click(prompt + "/NextButton");
+            Player.Click(prompt + "/RatingRow/Rating0"); // ja, eine neue Rolle
+            Player.Click(prompt + "/NextButton");
+            Player.Type(prompt + "/AnswerInputField", "Ideen-Markt");
+            Player.Click(prompt + "/NextButton");
+            Player.Type(prompt + "/AnswerInputField", "Marktleitung");
+            Player.Click(prompt + "/NextButton");
+            Player.Click("InnovationFlowReviewPromptCanvas/Panel/Dialog/CloseButton");
+
+            Flow created = Map.Flows.Single(f => f.IsNew);
+            Flow trigger = Map.Flows.Single(f => f.Label == "Ideen");
+            Assert.Equal(("Ideen-Markt", trigger.FromRoleId, trigger.ToRoleId), (created.Label, created.FromRoleId, created.ToRoleId)); // von dir zu der Rolle, die ihn erhält
+            Assert.Single(Map.Roles, r => r.Name == "Marktleitung");
+            Assert.Equal("Geschafft!", Text("TutorialPanel/Title"));
+            Player.Key(KeyCode.Escape);
+            var saved = Assert.Single(CurrentInstance().VNAs);
+            Assert.Equal(3, saved.HoloMap.Roles.Count);
+            Assert.Contains(saved.HoloMap.Flows, f => f.IsNew && f.Label == "Ideen-Markt");
         }
     }
 }
