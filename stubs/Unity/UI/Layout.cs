@@ -2,6 +2,8 @@
 // or nested groups, where they control them) and stack their active children at the end of each frame and when a rebuild is forced;
 // a ContentSizeFitter fits a group or a text to its preferred size; the others only hold their settings.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine
@@ -61,13 +63,19 @@ namespace UnityEngine.UI
 
     public abstract partial class HorizontalOrVerticalLayoutGroup
     {
-        private void LateUpdate() => Arrange();
+        // Eine Gruppe, die ihre äußere Gruppe mit anordnet, wartet darauf (sonst liefe sie zweimal im Frame).
+        private void LateUpdate()
+        {
+            if (!(transform.parent != null && transform.parent.GetComponent<HorizontalOrVerticalLayoutGroup>() is HorizontalOrVerticalLayoutGroup outer
+                  && outer.isActiveAndEnabled && outer.LayoutChildren().Contains(transform)))
+                Arrange();
+        }
 
         private bool Vertical => this is VerticalLayoutGroup;
 
-        private System.Collections.Generic.List<RectTransform> LayoutChildren()
+        private List<RectTransform> LayoutChildren()
         {
-            var children = new System.Collections.Generic.List<RectTransform>();
+            var children = new List<RectTransform>();
             foreach (Transform t in transform)
                 if (t is RectTransform child && child.gameObject.activeSelf && !(child.GetComponent<LayoutElement>() is LayoutElement e && e.ignoreLayout))
                     children.Add(child);
@@ -109,12 +117,9 @@ namespace UnityEngine.UI
         {
             var lengths = LayoutChildren().ConvertAll(c => Preferred(c, vertical));
             bool along = vertical == Vertical;
-            float content = lengths.Count == 0 ? 0f : along ? Sum(lengths) + spacing * (lengths.Count - 1) : Max(lengths);
+            float content = lengths.Count == 0 ? 0f : along ? lengths.Sum() + spacing * (lengths.Count - 1) : lengths.Max();
             return content + (vertical ? padding.vertical : padding.horizontal);
         }
-
-        private static float Sum(System.Collections.Generic.List<float> values) { float s = 0f; foreach (float v in values) s += v; return s; }
-        private static float Max(System.Collections.Generic.List<float> values) { float m = 0f; foreach (float v in values) m = Mathf.Max(m, v); return m; }
 
         internal static float Preferred(RectTransform child, bool vertical)
         {
