@@ -58,9 +58,7 @@ namespace Game.Tests
         {
             Player.Key(KeyCode.Escape);
             LogInAgain(name);
-            Player.Look("Terminal");
-            Player.Key(KeyCode.E);
-            Assert.True(Player.WaitUntil(() => Map != null && Active("Flow")));
+            OpenTerminal();
         }
 
         [Fact]

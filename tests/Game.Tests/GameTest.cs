@@ -118,23 +118,32 @@ namespace Game.Tests
 
         protected static FullHoloMapDto Map => RENRIRENManager.Instance.CurrentMap;
 
-        /// <summary>Ein Spieler nach Raum 4 (zwei Kollaborateure, alle RENRIREN-Tutorials durch) vor dem Terminal; E öffnet es.</summary>
-        protected void AtTerminal(string name)
+        /// <summary>
+        /// Ein Spieler nach Raum 4 (zwei Kollaborateure) vor dem Terminal, mit allen RENRIREN-Tutorials durch oder keinem;
+        /// E öffnet es.
+        /// </summary>
+        protected void AtTerminal(string name, bool tutorialsDone = true)
         {
             Arrive(name, dto =>
             {
                 dto.Principle3TutorialFinished = dto.Principle3Tutorial2Finished = dto.Principle4TutorialFinished = dto.Principle4CanvasActive = true;
-                dto.RenrirenTutorial1Finished = dto.RenrirenTutorial2Finished = dto.RenrirenTutorial3Finished = dto.RenrirenTutorial3_1Finished = true;
-                dto.RenrirenTutorial4Finished = dto.RenrirenTutorial5Finished = dto.RenrirenTutorial6Finished = dto.RenrirenTutorial6_1Finished = true;
-                dto.RenrirenTutorial7Finished = dto.RenrirenTutorial8Finished = dto.RenrirenTutorial9Finished = dto.RenrirenTutorial10Finished = true;
+                dto.RenrirenTutorial1Finished = dto.RenrirenTutorial2Finished = dto.RenrirenTutorial3Finished = dto.RenrirenTutorial3_1Finished = tutorialsDone;
+                dto.RenrirenTutorial4Finished = dto.RenrirenTutorial5Finished = dto.RenrirenTutorial6Finished = dto.RenrirenTutorial6_1Finished = tutorialsDone;
+                dto.RenrirenTutorial7Finished = dto.RenrirenTutorial8Finished = dto.RenrirenTutorial9Finished = dto.RenrirenTutorial10Finished = tutorialsDone;
                 dto.Collabs.Add(new Collab { Name = "Berta", MaterialName = "Blue" });
                 dto.Collabs.Add(new Collab { Name = "Carl", MaterialName = "Red" });
                 PlaceAt(dto, 1.76f, 3f, 10.83f);
                 dto.Guide.GuidePosition.Position = new SerializableVector3(-3.6f, 3f, 11.4f);
             });
+            OpenTerminal();
+        }
+
+        /// <summary>Schaut aufs Terminal und öffnet es mit E, bis die Map geladen und ihre Knoten gebaut sind.</summary>
+        protected static void OpenTerminal()
+        {
             Player.Look("Terminal");
             Player.Key(KeyCode.E);
-            Assert.True(Player.WaitUntil(() => Map != null));
+            Assert.True(Player.WaitUntil(() => Map != null && Active("MapNode(Clone)") == (Map.Roles.Count > 0)));
         }
 
         protected static void Place(string entry, string pixel, string role)

@@ -12,27 +12,10 @@ namespace Game.Tests
         private static string PanelTitle => Text("TutorialPanel/Title");
         private static string Checklist => Player.Show("RENRIRENTutorialChecklist");
 
-        private void OpenTerminal(string name, bool fresh = true)
-        {
-            if (fresh)
-                Arrive(name, dto =>
-                {
-                    dto.Principle3TutorialFinished = dto.Principle3Tutorial2Finished = dto.Principle4TutorialFinished = dto.Principle4CanvasActive = true;
-                    dto.Collabs.Add(new Collab { Name = "Berta", MaterialName = "Blue" });
-                    dto.Collabs.Add(new Collab { Name = "Carl", MaterialName = "Red" });
-                    PlaceAt(dto, 1.76f, 3f, 10.83f);
-                    dto.Guide.GuidePosition.Position = new SerializableVector3(-3.6f, 3f, 11.4f);
-                });
-            Player.Look("Terminal");
-            Player.Key(KeyCode.E);
-            Assert.True(Player.WaitUntil(() => RENRIRENManager.Instance.CurrentMap != null && Active("MapNode(Clone)") == (RENRIRENManager.Instance.CurrentMap.Roles.Count > 0)));
-            Player.Wait(0.5f);
-        }
-
         [Fact]
         public void Job33_a_new_player_is_led_stage_by_stage_and_finished_tutorials_are_not_told_again()
         {
-            OpenTerminal("nele");
+            AtTerminal("nele", tutorialsDone: false);
             Assert.Equal("Deine Rolle", PanelTitle);
             Player.Drag("CollabEntry(Clone)[2]", "1000,700");
             Assert.False(Active("RolePrompt/Panel")); // erst sich selbst
@@ -58,7 +41,7 @@ namespace Game.Tests
             Assert.False(saved.RenrirenTutorial4Finished);
 
             LogInAgain("nele");
-            OpenTerminal("nele", fresh: false);
+            OpenTerminal();
             Assert.Equal("Wertaustauschanalyse", PanelTitle);
             Assert.Equal(3, RENRIRENManager.Instance.CurrentMap.Roles.Count);
         }
@@ -72,7 +55,7 @@ namespace Game.Tests
                 dto.RenrirenTutorial1Finished = dto.RenrirenTutorial2Finished = dto.RenrirenTutorial3Finished = true;
                 PlaceAt(dto, 1.76f, 3f, 10.83f);
             });
-            OpenTerminal("otto", fresh: false);
+            OpenTerminal();
             Assert.Equal("Alle Wertflüsse?", PanelTitle);
             Player.Click("ExchangeButton");
             Assert.Null(Player.Find("RENRIRENTutorialChecklist/Row"));
@@ -91,7 +74,8 @@ namespace Game.Tests
             LogIn("tess");
             Assert.True(Player.WaitUntil(() => Scene == "Tool" && ToolInstanceManager.IsReady));
             Player.Wait(1f);
-            OpenTerminal("tess", fresh: false);
+            OpenTerminal();
+            Player.Wait(0.5f);
             Assert.Equal(view, RENRIRENViewController.Mode);
             Assert.Equal(roles, RENRIRENManager.Instance.CurrentMap.Roles.Count);
             Assert.Equal(roles, Player.Show("Content").Split('\n').Count(l => l.Trim() == "MapNode(Clone)"));

@@ -119,9 +119,7 @@ namespace Game.Tests
 
             Player.Key(KeyCode.Escape);
             LogInAgain("xaver");
-            Player.Look("Terminal");
-            Player.Key(KeyCode.E);
-            Assert.True(Player.WaitUntil(() => Map != null && Active("MapNode(Clone)")));
+            OpenTerminal();
             Assert.Equal(new[] { "Schülerin", "Schulleiterin" }, new[] { 1, 2 }.Select(i => Text($"MapNode(Clone)[{i}]/Role")));
             Assert.Equal("Gute Ideen", Text("Flow/Label"));
         }
@@ -169,9 +167,7 @@ namespace Game.Tests
                 dto.Collabs.Add(new Collab { Name = "Berta", MaterialName = "Blue" });
                 PlaceAt(dto, 1.76f, 3f, 10.83f);
             });
-            Player.Look("Terminal");
-            Player.Key(KeyCode.E);
-            Assert.True(Player.WaitUntil(() => Map != null));
+            OpenTerminal();
             Player.Click("MapButton");
             Place("CollabEntry(Clone)[1]", "400,700", "Schülerin");
             Place("CollabEntry(Clone)[1]", "1000,700", "Lehrerin");
