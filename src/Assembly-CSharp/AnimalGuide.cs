@@ -58,6 +58,7 @@ public class AnimalGuide : MonoBehaviour
     [SerializeField] private float orbitCheckDistance = 2.0f; // Distanz ab der wir anfangen Drehungen aufzusummieren
     private float accumulatedOrbitAngle = 0f;
     private float lastFrameRelativeAngle = 0f;
+    private bool hasLastFrameRelativeAngle = false; // erst ab dem zweiten Frame nach dem Zurücksetzen gibt es ein Delta
 
     [Header("Endpoint Failsafe")]
     [SerializeField] private float endpointArrivedDistance = 2.0f; // Sofortiger Stopp bei Start am letzten Wegpunkt
@@ -328,7 +329,7 @@ public class AnimalGuide : MonoBehaviour
                 
                 if (distance2D < (dynamicStopDistance + 2.0f)) // Kleiner Puffer nahe am Ziel
                 {
-                    float deltaAngleRot = Mathf.DeltaAngle(lastFrameRelativeAngle, currentRelativeAngleRot);
+                    float deltaAngleRot = hasLastFrameRelativeAngle ? Mathf.DeltaAngle(lastFrameRelativeAngle, currentRelativeAngleRot) : 0f;
                     accumulatedOrbitAngle += Mathf.Abs(deltaAngleRot);
 
                     // Falls die Rotation im Nahbereich hier > 180 Grad (halber Kreis) ist, Wegpunkt als erreicht werten.
@@ -341,6 +342,7 @@ public class AnimalGuide : MonoBehaviour
                     }
                 }
                 lastFrameRelativeAngle = currentRelativeAngleRot;
+                hasLastFrameRelativeAngle = true;
 
                 // Sobald ein Schwellwert erreicht ist, loslaufen
                 if (angleDifference <= startMoveAngle || angleDifference <= 5.0f)
@@ -475,7 +477,7 @@ public class AnimalGuide : MonoBehaviour
             if (distance2D < (dynamicStopDistance + orbitCheckDistance))
             {
                 // Wie stark hat sich die relative Ausrichtung im letzten Frame geändert?
-                float deltaAngle = Mathf.DeltaAngle(lastFrameRelativeAngle, currentRelativeAngle);
+                float deltaAngle = hasLastFrameRelativeAngle ? Mathf.DeltaAngle(lastFrameRelativeAngle, currentRelativeAngle) : 0f;
                 accumulatedOrbitAngle += Mathf.Abs(deltaAngle);
 
                 Debug.Log($"<color=yellow>⚠️ [Failsafe-Check]</color> Im Nahbereich! Frame-Winkeländerung (Delta): {deltaAngle:F1}° | Aufsummierte Drehung: {accumulatedOrbitAngle:F1}° / {maxAllowedOrbitRotation}°");
@@ -497,6 +499,7 @@ public class AnimalGuide : MonoBehaviour
 
             // Letzten Winkel für den nächsten Frame sichern
             lastFrameRelativeAngle = currentRelativeAngle;
+            hasLastFrameRelativeAngle = true;
 
             Vector3 forwardPlanar = transform.forward;
             forwardPlanar.y = 0; 
@@ -532,6 +535,7 @@ public class AnimalGuide : MonoBehaviour
     {
         accumulatedOrbitAngle = 0f;
         lastFrameRelativeAngle = 0f;
+        hasLastFrameRelativeAngle = false;
     }
 
     private void AdvanceWaypoint()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using ConsolePlayer;
 using TMPro;
@@ -102,6 +103,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void Job12_a_near_waypoint_behind_the_guide_is_walked_to_after_turning_not_skipped()
+        {
+            Arrive("olga", dto => dto.IntroductionFinished = true);
+            var tiger = Player.Require("Tiger").transform;
+            var spot = new GameObject("BehindSpot").transform;
+            spot.position = tiger.position + Quaternion.Euler(0f, 160f, 0f) * tiger.forward * 2.4f;
+            Engine.Run(() => GuideManager.Instance.StartGuide(GuideType.MovingGuide, new List<Transform> { spot }, "Introduction2"));
+            Assert.True(Player.WaitUntil(() => Active("ExclamationMark(Clone)")));
+            Assert.True(Vector3.Distance(spot.position, tiger.position) < 0.7f);
+        }
+
+        [Fact]
         public void Job12_the_static_guide_turns_to_the_player_and_explains_the_theory_room()
         {
             Arrive("stan", dto =>
@@ -175,6 +188,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void Job14_the_theory_warning_ends_once_though_space_is_pressed_while_it_still_shows()
+        {
+            Arrive("wendy", dto =>
+            {
+                dto.FirstRoomFinished = dto.Principle1TutorialFinished = dto.Principle1CanvasActive = dto.TheoryRoomTutorialFinished = true;
+                PlaceAt(dto, 6f, 3f, -4f);
+            });
+            Assert.True(Player.Goto("TheoryStation_PJBLOverview", 0.5f));
+            Player.Key(KeyCode.S, 0.75f);
+            Assert.True(Player.WaitUntil(() => TutorialManager.IsTutorialActive, 1f)); // die Warnung zwischen 2,5 und 4 m
+            Player.Key(KeyCode.Space);
+            Player.Key(KeyCode.Space); // beendet sie; sie bleibt noch 1 s stehen
+            Player.Key(KeyCode.Space);
+            lock (log) Assert.Single(log, l => l.Contains("Beende Tutorial: TheoryWarning"));
+        }
+
+        [Fact]
         public void Job15_a_ball_thrown_at_the_target_ends_the_shoot_tutorial_and_one_thrown_out_comes_back()
         {
             Arrive("bert", dto =>
@@ -200,6 +230,24 @@ namespace Game.Tests
             Player.Mouse(0);
             Assert.True(Player.WaitUntil(() => Logged("'Ball2' hat den Spielbereich verlassen")));
             Assert.True(Vector3.Distance(start, ball.position) < 0.1f);
+        }
+
+        [Fact]
+        public void Job15_a_hit_while_the_guide_still_explains_ends_the_shoot_tutorial_for_good()
+        {
+            Arrive("hank", dto => dto.IntroductionFinished = dto.Introduction2Finished = true);
+            Assert.True(Player.Goto("extendedTrigger", 0.2f));
+            Assert.True(Player.WaitUntil(() => Active("ExclamationMark(Clone)")));
+            TalkTo("Tiger");
+            Player.Goto("Ball1");
+            Player.Look("Ball1");
+            Player.Key(KeyCode.E);
+            Player.Look("ShootTarget");
+            Player.Mouse(0);
+            Assert.True(Player.WaitUntil(() => !TutorialManager.IsTutorialActive));
+            Assert.False(Player.Get<AudioSource>("TutorialManager").isPlaying);
+            Player.Wait(8f);
+            Assert.False(Logged("Alle Schritte beendet")); // kein späterer Schritt des beendeten Tutorials
         }
 
         [Fact]

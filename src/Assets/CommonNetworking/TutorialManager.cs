@@ -48,6 +48,7 @@ public class TutorialManager : MonoBehaviour
     private Coroutine typingCoroutine;
     private Coroutine autoNextCoroutine; 
     private bool bodyFullyTyped;
+    private bool isFinishing; // Tutorial beendet, der Canvas bleibt nur noch waitAfterFinish stehen
 
     [Header("Interaktions-Ausnahmen")]
     [Tooltip("Tutorial-Keys, die SOFORT starten sollen, sobald der Guide am Ziel ankommt (ohne E zu drücken).")]
@@ -93,7 +94,7 @@ public class TutorialManager : MonoBehaviour
 
     private void Update()
     {
-        if (!IsTutorialActive) return;
+        if (!IsTutorialActive || isFinishing) return;
 
         if (Input.GetKeyDown(KeyCode.Space))
         {
@@ -547,11 +548,13 @@ public class TutorialManager : MonoBehaviour
        
         TutorialFinished?.Invoke(finishedKey);
     
+        isFinishing = true;
         if (waitAfterFinish > 0)
             await Task.Delay(Mathf.RoundToInt(waitAfterFinish * 1000));
     
         if (activeCanvas != null)  activeCanvas.SetActive(false);
         IsTutorialActive = false;
+        isFinishing = false;
         currentTutorialKey = null;
     }
     
@@ -559,14 +562,19 @@ public class TutorialManager : MonoBehaviour
     {
 
         currentTutorialKey = currentTutorialKeyExtern;
+        if (typingCoroutine != null) StopCoroutine(typingCoroutine);
+        if (autoNextCoroutine != null) StopCoroutine(autoNextCoroutine);
+        StopTutorialAudio();
         SaveProgress(currentTutorialKeyExtern);
         TutorialFinished?.Invoke(currentTutorialKeyExtern);
     
+        isFinishing = true;
         if (waitAfterFinish > 0)
             await Task.Delay(Mathf.RoundToInt(waitAfterFinish * 1000));
     
         if (activeCanvas != null)  activeCanvas.SetActive(false);
         IsTutorialActive = false;
+        isFinishing = false;
         currentTutorialKey = null;
         if (!string.IsNullOrEmpty(nextTutorialKey)) 
         {
@@ -580,6 +588,7 @@ public class TutorialManager : MonoBehaviour
 
     private async Task SaveProgress(string key)
     {
+        if (ToolSessionData.Instance == null) return;
         SetTutorialFinishedInDto(key, ToolSessionData.Instance);
         
         var api = ApiService.Instance;

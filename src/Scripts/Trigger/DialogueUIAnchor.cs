@@ -78,7 +78,7 @@ public class DialogueUIAnchor : MonoBehaviour
         // Optional: Face camera
         if (faceCamera)
         {
-            transform.LookAt(targetCamera.transform);
+            transform.rotation = Quaternion.LookRotation(transform.position - targetCamera.transform.position); // Vorderseite (-forward) zur Kamera, sonst erscheint der Text gespiegelt
         }
     }
 
@@ -95,7 +95,7 @@ public class DialogueUIAnchor : MonoBehaviour
         
         if (faceCamera)
         {
-            transform.LookAt(targetCamera.transform);
+            transform.rotation = Quaternion.LookRotation(transform.position - targetCamera.transform.position); // Vorderseite (-forward) zur Kamera, sonst erscheint der Text gespiegelt
         }
         
         Debug.Log($"[DialogueUIAnchor] SnapToPosition → H:{horizontalPosition:F2} V:{verticalPosition:F2} Dist:{distanceFromCamera:F1}");

@@ -52,10 +52,11 @@ public class ToolSceneInitializer : MonoBehaviour
             Debug.LogWarning(
                 $"<color=orange>[AudioCheck]</color> {listeners.Length} AudioListener gefunden. Bereinige Szene...");
 
+            // Behalte genau einen Listener: den ersten als "MainCamera" getaggten, sonst den ersten gefundenen
+            AudioListener keep = Array.Find(listeners, l => l.gameObject.CompareTag("MainCamera")) ?? listeners[0];
             for (int i = 0; i < listeners.Length; i++)
             {
-                // Behalte nur die Listener, die als "MainCamera" getaggt sind
-                if (!listeners[i].gameObject.CompareTag("MainCamera"))
+                if (listeners[i] != keep)
                 {
                     Destroy(listeners[i]);
                     Debug.Log(

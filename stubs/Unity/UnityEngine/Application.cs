@@ -15,6 +15,7 @@ namespace UnityEngine
         public static string productName { get; set; } = "Game";
         public static bool isPlaying => true;
         public static bool isEditor => false;
+        public static bool isMobilePlatform => false; // der Konsolen-Spieler ist ein Desktop-Player
 
         /// <summary>Persistente Daten liegen unter ~/.local/share/unity3d/&lt;Produkt&gt;, wie beim Linux-Player; die Umgebungsvariable UNITY_PERSISTENT_DATA_PATH setzt einen anderen Ort.</summary>
         public static string persistentDataPath

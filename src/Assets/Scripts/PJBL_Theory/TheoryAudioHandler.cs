@@ -121,6 +121,7 @@ public class TheoryAudioHandler : MonoBehaviour
         if (!wasStoppedManually)
         {
             Debug.Log($"<color=green>[AudioHandler]</color> 🏁 Audio {theoryKey} natürlich beendet.");
+            if (isWarningActive) HideWarning();
             MarkAsFinished();
         }
         isChecking = false;

@@ -64,7 +64,7 @@ public class TutorialTrigger : MonoBehaviour
         Debug.Log($"<color=green>⏳ [TutorialTrigger]</color> Trigger für '{tutorialKey}' wurde nach Szenen-Init + {activationDelay}s sicher scharf geschaltet.");
 
         // Overlap-Check
-        Collider[] cols = Physics.OverlapBox(triggerCollider.bounds.center, triggerCollider.bounds.extents, transform.rotation);
+        Collider[] cols = Physics.OverlapBox(triggerCollider.bounds.center, triggerCollider.bounds.extents, Quaternion.identity); // bounds sind schon achsenparallel in Weltkoordinaten
         foreach (var col in cols)
         {
             if (col.CompareTag("Player"))

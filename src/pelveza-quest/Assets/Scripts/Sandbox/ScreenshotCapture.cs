@@ -38,7 +38,8 @@ public class ScreenshotCapture : MonoBehaviour
         string fileName = $"Screenshot_{System.DateTime.Now:yyyy-MM-dd_HH-mm-ss}.png";
         string path = Path.Combine(TargetFolder, fileName);
 
-        ScreenCapture.CaptureScreenshot(path, Mathf.Max(1, superSize));
+        // Auf Mobilgeräten (Quest) hängt die Engine den Dateinamen selbst an persistentDataPath an: dort nur der relative Pfad.
+        ScreenCapture.CaptureScreenshot(Application.isMobilePlatform ? Path.Combine(subFolder, fileName) : path, Mathf.Max(1, superSize));
         Debug.Log($"<color=green>[Screenshot]</color> gespeichert: {path}");
     }
 }
