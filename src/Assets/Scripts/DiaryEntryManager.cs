@@ -237,7 +237,8 @@ public class DiaryEntryManager : MonoBehaviour
 
         // Problem und Frage vorhanden und Principle3Tutorial2 abgeschlossen → principle3trigger3 ausloesen.
         if (!string.IsNullOrEmpty(page.Problem) && !string.IsNullOrEmpty(page.Question)
-            && TutorialManager.Instance.IsTutorialFinished("Principle3Tutorial2"))
+            && TutorialManager.Instance != null && TutorialManager.Instance.IsTutorialFinished("Principle3Tutorial2")
+            && WorldObjectManager.Instance != null)
         {
             WorldObjectManager.Instance.TriggerObject("principle3trigger3", true);
         }
