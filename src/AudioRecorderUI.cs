@@ -140,6 +140,9 @@ public class AudioRecorderUI : MonoBehaviour
 
     public async void OnStopPressed()
     {
+        // Die Zeitanzeige, die dieser Stopp beendet (Aufnahme oder Wiedergabe).
+        Coroutine timerToStop = activeTimerCoroutine;
+
         if (isRecording)
         {
             int pos = Microphone.GetPosition(microphoneName);
@@ -188,6 +191,9 @@ public class AudioRecorderUI : MonoBehaviour
                 }
             }
         }
+
+        // Während der Transkription neu gestartete Aufnahme oder Wiedergabe läuft weiter, samt ihrer Zeitanzeige.
+        if (activeTimerCoroutine != timerToStop) return;
 
         if (audioSource.isPlaying) audioSource.Stop();
         if (activeTimerCoroutine != null) StopCoroutine(activeTimerCoroutine);
