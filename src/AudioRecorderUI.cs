@@ -239,7 +239,10 @@ public class AudioRecorderUI : MonoBehaviour
         
         currentPage.AudioFileName = audioFilename + ".wav";
         currentPage.AudioEnteredAt = DateTime.Now;
-        currentPage.ContextAudioContent = diaryInputField.text;
+        // Die Status-Texte (Transkription läuft / fehlgeschlagen) sind kein Inhalt der Aufnahme.
+        bool isStatusText = diaryInputField.text == TranscribingMessage.GetLocalizedString()
+            || diaryInputField.text == TranscriptionFailedMessage.GetLocalizedString();
+        currentPage.ContextAudioContent = isStatusText ? "" : diaryInputField.text;
 
         // --- 2. DiaryManager aktualisieren (für die lokale UI) ---
         if (DiaryManager.Instance != null)

@@ -31,6 +31,6 @@ public class DiaryWhisperService : MonoBehaviour
                 return result.Result.Trim();
             }
         }
-        return "Erkennung fehlgeschlagen.";
+        throw new System.Exception("Erkennung fehlgeschlagen.");
     }
 }
