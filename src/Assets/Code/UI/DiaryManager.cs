@@ -432,6 +432,8 @@ public class DiaryManager : MonoBehaviour
 
         if (sceneClone != null)
         {
+            // Ein nur über seinen Namen gefundener Klon heißt mit um, sonst findet ihn die Suche danach nicht mehr.
+            if (sceneClone.name != $"TargetModel_Klon_{collab.Id}") sceneClone.name = newName;
             TMP_Text cloneNameLabel = sceneClone.GetComponentInChildren<TMP_Text>(true);
             if (cloneNameLabel != null) cloneNameLabel.text = newName;
         }
