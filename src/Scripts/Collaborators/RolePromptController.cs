@@ -100,14 +100,15 @@ public class RolePromptController : MonoBehaviour
     public void Show(Action<string> confirmCallback)
     {
         onConfirm = confirmCallback;
+        // Panel first: an input field on an inactive object cannot be focused.
+        if (panel != null)
+        {
+            panel.SetActive(true);
+        }
         if (inputField != null)
         {
             inputField.text = string.Empty;
             inputField.ActivateInputField();
-        }
-        if (panel != null)
-        {
-            panel.SetActive(true);
         }
     }
 

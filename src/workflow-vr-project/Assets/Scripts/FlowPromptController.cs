@@ -113,6 +113,11 @@ public class FlowPromptController : MonoBehaviour
     public void Show(Action<string, bool> confirmCallback)
     {
         onConfirm = confirmCallback;
+        // Erst das Panel: ein Eingabefeld auf einem inaktiven Objekt lässt sich nicht fokussieren.
+        if (panel != null)
+        {
+            panel.SetActive(true);
+        }
         if (inputField != null)
         {
             inputField.text = string.Empty;
@@ -121,10 +126,6 @@ public class FlowPromptController : MonoBehaviour
         if (formalToggle != null)
         {
             formalToggle.isOn = true; // Standard: formeller Workflow.
-        }
-        if (panel != null)
-        {
-            panel.SetActive(true);
         }
     }
 
