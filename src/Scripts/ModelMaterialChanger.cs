@@ -147,7 +147,7 @@ public class ModelMaterialChanger : MonoBehaviour
             }
         }
 
-        if (ToolSessionData.Instance != null && ToolSessionData.Instance != null)
+        if (ToolSessionData.Instance != null && ApiService.Instance != null)
         {
             string activeMatName = currentActiveMaterial != null ? currentActiveMaterial.name : "DefaultMaterial";
             
