@@ -26,6 +26,7 @@ public class DiaryMapView : MonoBehaviour
     private static readonly Color NewFlowColor = new Color(0.6f, 0.3f, 0.85f);
     private const float DashPeriod = 16f;
     private static Shader dashShader;
+    private readonly List<Material> dashMaterials = new();
     private const float ZoomSpeed = 0.05f;
     private const float MinZoom = 0.1f;
     private const float MaxZoom = 2.5f;
@@ -120,6 +121,10 @@ public class DiaryMapView : MonoBehaviour
 
     private void Rebuild()
     {
+        // The old content's own materials (font copies from fontMaterial, dash materials) go with it.
+        foreach (var text in content.GetComponentsInChildren<TMP_Text>(true)) Destroy(text.fontMaterial);
+        foreach (var dash in dashMaterials) Destroy(dash);
+        dashMaterials.Clear();
         for (int i = content.childCount - 1; i >= 0; i--)
             Destroy(content.GetChild(i).gameObject);
 
@@ -345,6 +350,7 @@ public class DiaryMapView : MonoBehaviour
         mat.SetColor("_MainColor", Color.white);
         mat.SetFloat("_DashCount", Mathf.Max(1f, Mathf.Round(segmentLength / DashPeriod)));
         line.material = mat;
+        dashMaterials.Add(mat);
     }
 
     /// <summary>Local-space distance from a node center (at the content origin) to its
