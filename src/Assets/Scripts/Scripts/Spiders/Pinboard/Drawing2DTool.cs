@@ -272,6 +272,9 @@ namespace DrawingSystem
             // Template-Index resetten, damit die neue Leinwand clean startet
             currentTemplateIndex = -1;
 
+            // Alte Leinwand freigeben, InitializeTexture legt Textur und Sprite neu an
+            if (spriteRenderer.sprite != null) Destroy(spriteRenderer.sprite);
+            if (drawingTexture != null) Destroy(drawingTexture);
             InitializeTexture();
             lastPixelCoord = null;
             Debug.Log("<color=cyan>[DrawingTool]</color> Leinwand inklusive Templates neu initialisiert.");
