@@ -140,6 +140,9 @@ public class AudioRecorderUI : MonoBehaviour
 
     public async void OnStopPressed()
     {
+        // Die Zeitanzeige, die dieser Stopp beendet (Aufnahme oder Wiedergabe).
+        Coroutine timerToStop = activeTimerCoroutine;
+
         if (isRecording)
         {
             int pos = Microphone.GetPosition(microphoneName);
@@ -189,6 +192,9 @@ public class AudioRecorderUI : MonoBehaviour
             }
         }
 
+        // Während der Transkription neu gestartete Aufnahme oder Wiedergabe läuft weiter, samt ihrer Zeitanzeige.
+        if (activeTimerCoroutine != timerToStop) return;
+
         if (audioSource.isPlaying) audioSource.Stop();
         if (activeTimerCoroutine != null) StopCoroutine(activeTimerCoroutine);
         if (recordingClip != null) timerText.text = FormatTime(recordingClip.length);
@@ -233,7 +239,10 @@ public class AudioRecorderUI : MonoBehaviour
         
         currentPage.AudioFileName = audioFilename + ".wav";
         currentPage.AudioEnteredAt = DateTime.Now;
-        currentPage.ContextAudioContent = diaryInputField.text;
+        // Die Status-Texte (Transkription läuft / fehlgeschlagen) sind kein Inhalt der Aufnahme.
+        bool isStatusText = diaryInputField.text == TranscribingMessage.GetLocalizedString()
+            || diaryInputField.text == TranscriptionFailedMessage.GetLocalizedString();
+        currentPage.ContextAudioContent = isStatusText ? "" : diaryInputField.text;
 
         // --- 2. DiaryManager aktualisieren (für die lokale UI) ---
         if (DiaryManager.Instance != null)
