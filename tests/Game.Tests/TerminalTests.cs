@@ -39,6 +39,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void Job24_a_role_moved_while_the_map_is_being_saved_stays_moved_and_is_saved_on_leaving()
+        {
+            AtTerminal("tia");
+            Place("CollabEntry(Clone)[1]", "400,700", "Schülerin");
+            var manager = RENRIRENManager.Instance;
+            System.Threading.Tasks.Task save = null;
+            Engine.Run(() =>
+            {
+                save = manager.SaveMapAsync();
+                manager.UpdateRolePosition(manager.YouRoleId, new Vector2(123f, 45f)); // die Antwort des Servers steht noch aus
+            });
+            Frames.Until(() => save.IsCompleted);
+            Assert.Equal(123f, Assert.Single(Map.Roles).MapX);
+
+            Player.Key(KeyCode.Escape);
+            Assert.Equal(123f, Assert.Single(Assert.Single(CurrentInstance().VNAs).HoloMap.Roles).MapX);
+        }
+
+        [Fact]
         public void Job25_the_navigator_switches_between_map_exchange_impact_and_innovation()
         {
             AtTerminal("uwe");

@@ -913,15 +913,17 @@ public class RENRIRENManager : MonoBehaviour
             
             if (isDirty || force)
             {
+                isDirty = false; // Änderungen während des Hochladens setzen es wieder
                 var savedMap = await ApiService.Instance.UpsertHoloMapAsync(CurrentMap);
                 if (savedMap != null)
                 {
-                    currentRenriren.HoloMap = savedMap;
-                    isDirty = false;
+                    if (!isDirty) // sonst bleibt die lokale Map mit den neueren Änderungen
+                        currentRenriren.HoloMap = savedMap;
                     RelinkExchangeRoles();
                 }
                 else
                 {
+                    isDirty = true;
                     mapSaveFailed = true;
                     Debug.LogError("[RENRIRENManager] Map konnte nicht gespeichert werden – Backend nicht erreichbar?");
                 }
