@@ -112,6 +112,37 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void Job30_answers_whose_row_could_not_be_added_are_saved_on_the_next_leave()
+        {
+            AtTerminal("ilka");
+            Place("CollabEntry(Clone)[1]", "400,700", "Schülerin");
+            Place("CollabEntry(Clone)[1]", "1000,700", "Lehrerin");
+            Link("MapNode(Clone)[2]", "MapNode(Clone)[1]", "Rat");
+            Player.Click("ImpactButton");
+            Player.Click("Flow[1]");
+            AnswerRest("Impact", 1);
+            Player.Click(Review("Impact") + "/CloseButton");
+
+            string url = BaseApiClient.Instance.BaseUrl;
+            var before = Debug.Sink;
+            Debug.Sink = (type, line) =>
+            {
+                if (line.Contains("POST api/impact-analyses/") && line.Contains("/rows"))
+                    BaseApiClient.Instance.BaseUrl = "http://127.0.0.1:1"; // das Backend ist gerade nicht erreichbar
+                before(type, line);
+            };
+            Player.Key(KeyCode.Escape);
+            Frames.Until(() => Logged("Fehler beim Speichern einer Wirkungsanalyse-Zeile"));
+            Debug.Sink = before;
+            BaseApiClient.Instance.BaseUrl = url;
+            Assert.Empty(Assert.Single(CurrentInstance().VNAs).ImpactAnalysis.Rows);
+
+            OpenTerminal();
+            Player.Key(KeyCode.Escape);
+            Assert.Single(Assert.Single(CurrentInstance().VNAs).ImpactAnalysis.Rows);
+        }
+
+        [Fact]
         public void Job31_innovation_questions_on_your_own_flow_review_card_edit_overview_and_back_after_a_new_login()
         {
             AtTerminal("ivo");

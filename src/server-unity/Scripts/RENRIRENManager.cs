@@ -998,15 +998,18 @@ public class RENRIRENManager : MonoBehaviour
         foreach (var row in existing.Rows ?? new List<TableRowFilled>())
             await ApiService.Instance.DeleteImpactRowAsync(analysis.Id, row.Id);
 
+        bool rowsSaved = true;
         foreach (var row in analysis.Rows ?? new List<TableRowFilled>())
         {
-            await ApiService.Instance.AddImpactRowAsync(analysis.Id, new AddRowToAnalysisDto
+            rowsSaved &= await ApiService.Instance.AddImpactRowAsync(analysis.Id, new AddRowToAnalysisDto
             {
                 FlowId = row.FlowId,
                 RowLabel = row.RowLabel ?? string.Empty,
                 Values = row.Values ?? new Dictionary<int, string>()
             });
         }
+        if (!rowsSaved)
+            return; // bleibt ungespeichert – das nächste Speichern legt die Zeilen erneut an
 
         isImpactDirty = false;
         Debug.Log($"<color=green>[RENRIRENManager]</color> Wirkungsanalyse gespeichert ({analysis.Rows?.Count ?? 0} Wertflüsse).");
@@ -1035,15 +1038,18 @@ public class RENRIRENManager : MonoBehaviour
         foreach (var row in existing.Rows ?? new List<TableRowFilled>())
             await ApiService.Instance.DeleteValueCreationRowAsync(analysis.Id, row.Id);
 
+        bool rowsSaved = true;
         foreach (var row in analysis.Rows ?? new List<TableRowFilled>())
         {
-            await ApiService.Instance.AddValueCreationRowAsync(analysis.Id, new AddRowToAnalysisDto
+            rowsSaved &= await ApiService.Instance.AddValueCreationRowAsync(analysis.Id, new AddRowToAnalysisDto
             {
                 FlowId = row.FlowId,
                 RowLabel = row.RowLabel ?? string.Empty,
                 Values = row.Values ?? new Dictionary<int, string>()
             });
         }
+        if (!rowsSaved)
+            return; // bleibt ungespeichert – das nächste Speichern legt die Zeilen erneut an
 
         isInnovationDirty = false;
         Debug.Log($"<color=green>[RENRIRENManager]</color> Innovationsanalyse gespeichert ({analysis.Rows?.Count ?? 0} Wertflüsse).");
@@ -1070,15 +1076,18 @@ public class RENRIRENManager : MonoBehaviour
         foreach (var row in existing.Rows ?? new List<TableRowFilled>())
             await ApiService.Instance.DeleteNewFlowCreationRowAsync(analysis.Id, row.Id);
 
+        bool rowsSaved = true;
         foreach (var row in analysis.Rows ?? new List<TableRowFilled>())
         {
-            await ApiService.Instance.AddNewFlowCreationRowAsync(analysis.Id, new AddRowToAnalysisDto
+            rowsSaved &= await ApiService.Instance.AddNewFlowCreationRowAsync(analysis.Id, new AddRowToAnalysisDto
             {
                 FlowId = row.FlowId,
                 RowLabel = row.RowLabel ?? string.Empty,
                 Values = row.Values ?? new Dictionary<int, string>()
             });
         }
+        if (!rowsSaved)
+            return; // bleibt ungespeichert – das nächste Speichern legt die Zeilen erneut an
 
         isNewFlowCreationDirty = false;
         Debug.Log($"<color=green>[RENRIRENManager]</color> Fragebogen 'Neue Wertflüsse/Rollen' gespeichert ({analysis.Rows?.Count ?? 0} Wertflüsse).");
