@@ -759,6 +759,10 @@ public class InnovationFlowReviewPrompt : MonoBehaviour
         LocalizedString.ChangeHandler handler = value =>
         {
             ratingPrefix = value;
+            if (IsOpen)
+            {
+                Rebuild(currentFlowId, source); // schon gebaute Bewertungs-Chips mit dem neuen Präfix
+            }
         };
         localized.StringChanged += handler;
         bindings.Add((localized, handler));

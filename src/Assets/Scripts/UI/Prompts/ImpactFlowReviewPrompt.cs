@@ -38,6 +38,7 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
 {
     static ImpactFlowReviewPrompt instance;
     string ratingPrefix = "";
+    Guid currentFlowId;
     readonly List<(LocalizedString entry, LocalizedString.ChangeHandler handler)> bindings = new();
 
     static readonly Color OverlayColor = new(0f, 0f, 0f, 0.6f);
@@ -160,6 +161,7 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
 
     void Rebuild(Guid flowId)
     {
+        currentFlowId = flowId;
         ImpactQuestionData data = ImpactQuestionData.Load();
         RebuildView(docked, flowId, data);
         RebuildView(full, flowId, data);
@@ -758,7 +760,11 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
     void BindRatingPrefix()
     {
         var entry = new LocalizedString("UI", "impact_review_rating_prefix");
-        LocalizedString.ChangeHandler handler = value => ratingPrefix = value;
+        LocalizedString.ChangeHandler handler = value =>
+        {
+            ratingPrefix = value;
+            if (IsOpen) Rebuild(currentFlowId); // schon gebaute Bewertungs-Chips mit dem neuen Präfix
+        };
         entry.StringChanged += handler;
         bindings.Add((entry, handler));
     }
