@@ -84,9 +84,10 @@ public class RENRIRENTutorialChecklist : MonoBehaviour
 
     public void Close()
     {
+        if (this == null)
+            return;
         Clear();
-        if (this != null)
-            Destroy(gameObject);
+        Destroy(gameObject);
     }
 
     private void CreateRow(Item item)
