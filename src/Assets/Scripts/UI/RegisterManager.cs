@@ -35,6 +35,7 @@ public class RegisterManager : MonoBehaviour
 
     private ApiService _service;
     private bool _isRegistering = false;
+    private int _statusVersion = 0; // jede neue Statusmeldung (oder ein Reset) macht noch ladende ältere ungültig
 
     void Awake()
     {
@@ -62,6 +63,7 @@ public class RegisterManager : MonoBehaviour
     
     void ResetStatus()
     {
+        _statusVersion++;
         if (statusText != null)
         {
             statusText.text = "";
@@ -241,9 +243,11 @@ public class RegisterManager : MonoBehaviour
     private async Task SetStatusAsync(LocalizedString locString, Color color)
     {
         if (statusText == null || locString.IsEmpty) return;
+        int version = ++_statusVersion;
         
         var handle = locString.GetLocalizedStringAsync();
         while (!handle.IsDone) await Task.Yield();
+        if (version != _statusVersion) return;
 
         if (handle.Status == UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationStatus.Succeeded)
         {

@@ -57,6 +57,7 @@ public class WelcomeMessage : MonoBehaviour
         {
             await Task.Yield();
         }
+        if (this == null) return; // inzwischen zerstört (Szenenwechsel)
 
         if (handle.Status == UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationStatus.Succeeded)
         {

@@ -149,7 +149,7 @@ public class TestSessionManager : MonoBehaviour
         Debug.Log($"<color=cyan>[TestSessionManager]</color> Backend: {target} -> {BaseApiClient.Instance.BaseUrl}");
     }
 
-    private void Awake()
+    private async void Awake()
     {
         if (Instance == null) Instance = this;
         else { Destroy(this); return; }
@@ -160,7 +160,7 @@ public class TestSessionManager : MonoBehaviour
         PlayerPrefs.SetString(CustomBackendUrlPrefsKey, customBackendUrl);
 
         if (!isActive) return;
-        InitializeTestSessionAsync();
+        await InitializeTestSessionAsync(); // ein Fehler beim Aufsetzen landet so im Log, statt im Task zu verschwinden
     }
 
     private async Task InitializeTestSessionAsync()
