@@ -424,6 +424,7 @@ public class TutorialManager : MonoBehaviour
 
     public async void FinishCurrentTutorial()
     {
+        if (isFinishing) return; // schon beendet, der Canvas steht nur noch waitAfterFinish
         
         if (GuideManager.Instance != null)
         {
