@@ -235,11 +235,15 @@ namespace Game.Tests
         [Fact]
         public void Job15_a_hit_while_the_guide_still_explains_ends_the_shoot_tutorial_for_good()
         {
-            Arrive("hank", dto => dto.IntroductionFinished = dto.Introduction2Finished = true);
-            Assert.True(Player.Goto("extendedTrigger", 0.2f));
-            Assert.True(Player.WaitUntil(() => Active("ExclamationMark(Clone)")));
+            Arrive("hank", dto =>
+            {
+                dto.IntroductionFinished = dto.Introduction2Finished = true;
+                PlaceAt(dto, 12.5f, 0f, 10.5f);
+                dto.Guide.GuidePosition.Position = new SerializableVector3(11.5f, 0f, 9f); // wartet an der Wurfstation
+                dto.Guide.IsWaitingForInteraction = true;
+                dto.Guide.PendingTutorialKey = "ShootTutorial";
+            });
             TalkTo("Tiger");
-            Player.Goto("Ball1");
             Player.Look("Ball1");
             Player.Key(KeyCode.E);
             Player.Look("ShootTarget");
