@@ -238,7 +238,7 @@ namespace Game.Tests
             Arrive("hank", dto =>
             {
                 dto.IntroductionFinished = dto.Introduction2Finished = true;
-                PlaceAt(dto, 12.5f, 0f, 10.5f);
+                PlaceAt(dto, 12.8f, 0f, 9.7f); // im extendedTrigger: er feuert beim Ankommen, nicht erst im Gespräch
                 dto.Guide.GuidePosition.Position = new SerializableVector3(11.5f, 0f, 9f); // wartet an der Wurfstation
                 dto.Guide.IsWaitingForInteraction = true;
                 dto.Guide.PendingTutorialKey = "ShootTutorial";
