@@ -25,14 +25,14 @@ public class BaseApiClient
 
     public async Task<T> GetAsync<T>(string endpoint)
     {
-        var req = UnityWebRequest.Get(FullUrl(endpoint));
+        using var req = UnityWebRequest.Get(FullUrl(endpoint));
         return await SendRequestAsync<T>(req, "GET");
     }
 
     public async Task<T> PostAsync<T>(string endpoint, object body)
     {
         string json = JsonConvert.SerializeObject(body);
-        var req = new UnityWebRequest(FullUrl(endpoint), "POST");
+        using var req = new UnityWebRequest(FullUrl(endpoint), "POST");
         req.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(json));
         req.downloadHandler = new DownloadHandlerBuffer();
         req.SetRequestHeader("Content-Type", "application/json");
@@ -42,7 +42,7 @@ public class BaseApiClient
     public async Task<T> PutAsync<T>(string endpoint, object body)
     {
         string json = JsonConvert.SerializeObject(body);
-        var req = new UnityWebRequest(FullUrl(endpoint), "PUT");
+        using var req = new UnityWebRequest(FullUrl(endpoint), "PUT");
         req.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(json));
         req.downloadHandler = new DownloadHandlerBuffer();
         req.SetRequestHeader("Content-Type", "application/json");
@@ -51,7 +51,7 @@ public class BaseApiClient
 
     public async Task DeleteAsync(string endpoint)
     {
-        var req = UnityWebRequest.Delete(FullUrl(endpoint));
+        using var req = UnityWebRequest.Delete(FullUrl(endpoint));
         await SendRequestAsync<object>(req, "DELETE");
     }
 
