@@ -15,9 +15,6 @@ namespace Game.Tests
         public static void Fresh()
         {
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid()));
-            // Anfragen des vorigen Spiels erst landen lassen: Reset leert die Warteschlange, und eine verlorene
-            // Fertigmeldung ließe ihr await ewig weiterpollen (dann wird kein Frame mehr ruhig).
-            ConsolePlayer.Player.WaitUntil(() => !Engine.Busy, 15f);
             Engine.Reset();
         }
 

@@ -332,6 +332,14 @@ namespace UnityEngine
         /// <summary>Vor dem ersten Frame oder zwischen Tests: alles entfernen und die Zeit zurücksetzen.</summary>
         public static void Reset()
         {
+            // Anfragen des vorigen Spiels erst landen lassen (höchstens 15 s, im Takt der Frames): ihre Fertigmeldung steht
+            // in der Warteschlange, die hier geleert wird; ginge sie verloren, pollte ihr await ewig weiter.
+            var waited = System.Diagnostics.Stopwatch.StartNew();
+            while (Busy && waited.Elapsed.TotalSeconds < 15)
+            {
+                Frame();
+                Thread.Sleep(TimeSpan.FromSeconds(Time.FrameSeconds));
+            }
             foreach (var root in Roots()) DestroyNow(root);
             roots.Clear(); dontDestroy.Clear(); behaviours.Clear(); enabledCalled.Clear();
             coroutines.Clear(); invokes.Clear(); destroyQueue.Clear();
