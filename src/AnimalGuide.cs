@@ -312,7 +312,7 @@ public class AnimalGuide : MonoBehaviour
                 Quaternion targetRot = Quaternion.LookRotation(directionToTarget);
                 transform.rotation = Quaternion.Slerp(transform.rotation, targetRot, rotationSpeed * Time.deltaTime);
 
-                // FIX: Planare Winkelprüfung (Y-Achse ignorieren) für Gelände/Hügel
+                // Planare Winkelprüfung (Y-Achse ignorieren) für Gelände/Hügel
                 Vector3 forwardPlanar = transform.forward;
                 forwardPlanar.y = 0; 
                 forwardPlanar.Normalize();
@@ -323,7 +323,7 @@ public class AnimalGuide : MonoBehaviour
 
                 float angleDifference = Vector3.Angle(forwardPlanar, directionPlanar);
 
-                // --- NEU: Winkel-Tracker im Rotating-Zweig (Überwachung der Drehung um den Ziel-Punkt) ---
+                // --- Winkel-Tracker im Rotating-Zweig (Überwachung der Drehung um den Ziel-Punkt) ---
                 Vector3 relativeDirRot = transform.InverseTransformDirection(directionToTarget);
                 float currentRelativeAngleRot = Mathf.Atan2(relativeDirRot.x, relativeDirRot.z) * Mathf.Rad2Deg;
                 
@@ -421,7 +421,7 @@ public class AnimalGuide : MonoBehaviour
             exclamationRenderer.SetPropertyBlock(propertyBlock);
         }
 
-        // HINT: Check player interaction
+        // Check player interaction
         if (Input.GetKeyDown(KeyCode.E) && GetHintDistanceToPlayer() <= HintDistance)
         {
             isWaitingForPlayerInteraction = false;
@@ -433,7 +433,7 @@ public class AnimalGuide : MonoBehaviour
 
     private void HandleWalking()
     {
-        // HINT: Check walking status
+        // Check walking status
         Transform currentTarget = currentWaypoints[currentWaypointIndex];
         
         currentStepTimer += Time.deltaTime;
@@ -465,7 +465,7 @@ public class AnimalGuide : MonoBehaviour
 
         if (directionToTarget.sqrMagnitude > 0.001f)
         {
-            // --- NEU: Winkel-Tracker (Robustes Mathematisches Vorzeichen-Tracking) ---
+            // --- Winkel-Tracker (Robustes Mathematisches Vorzeichen-Tracking) ---
             // Wir brechen den Winkel auf, in welche Richtung das Ziel dreht.
             // Wechselt das Vorzeichen (links -> rechts), drehen wir am Ziel vorbei (Orbiting).
             Vector3 relativeDir = transform.InverseTransformDirection(directionToTarget);
@@ -482,7 +482,7 @@ public class AnimalGuide : MonoBehaviour
 
                 Debug.Log($"<color=yellow>⚠️ [Failsafe-Check]</color> Im Nahbereich! Frame-Winkeländerung (Delta): {deltaAngle:F1}° | Aufsummierte Drehung: {accumulatedOrbitAngle:F1}° / {maxAllowedOrbitRotation}°");
 
-                // FIX: Wenn sich der Guide um das Ziel dreht (Kreisbewegung)
+                // Wenn sich der Guide um das Ziel dreht (Kreisbewegung)
                 if (accumulatedOrbitAngle >= maxAllowedOrbitRotation)
                 {
                     Debug.Log($"<color=red>🚨 [AnimalGuide] Orbiting via Vektor-Tracking erkannt!</color> Kumulierte Drehung: {accumulatedOrbitAngle:F1}°. Erzwinge Wegpunkt-Erreicht.");
@@ -506,7 +506,7 @@ public class AnimalGuide : MonoBehaviour
             forwardPlanar.Normalize();
             float relativeAngle = Vector3.Angle(forwardPlanar, directionToTarget.normalized);
             
-            // FIX 1: Tangenten-Check bei verfehlten Wegpunkten (Ziel fast erreicht, aber Winkel zu groß)
+            // Tangenten-Check bei verfehlten Wegpunkten (Ziel fast erreicht, aber Winkel zu groß)
             if (distance2D < (dynamicStopDistance + 1.0f) && relativeAngle > 75f)
             {
                 Debug.Log($"<color=cyan>↩️ [AnimalGuide]</color> Wegpunkt verfehlt. Distanz: {distance2D:F2}m, Winkel zum Ziel: {relativeAngle:F1}°. Akzeptiere ihn als erreicht.");
@@ -515,7 +515,7 @@ public class AnimalGuide : MonoBehaviour
                 return;
             }
             
-            // FIX 2: Kleinerer Rotations-Trigger für mehr Roboterhaftigkeit (25° statt 45°) 
+            // Kleinerer Rotations-Trigger für mehr Roboterhaftigkeit (25° statt 45°) 
             if (distance2D > (dynamicStopDistance + 1.5f) && relativeAngle > 25f)
             {
                 Debug.Log($"[AnimalGuide] Wechsle zurück zu Rotating. Winkel zum Ziel: {relativeAngle:F1}° ist zu groß.");

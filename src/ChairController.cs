@@ -31,7 +31,7 @@ public class ChairController : MonoBehaviour
 
     [Header("Interaktion (Raycast)")]
     [SerializeField] GameObject desktopUI; 
-    [SerializeField] GameObject interactionHintCanvas; // ANGEPASST: Weltraum-Text statt UI-Image
+    [SerializeField] GameObject interactionHintCanvas; // Weltraum-Text statt UI-Image
     [SerializeField] LayerMask interactableLayer; 
 
     [Header("Sicherheit")]
@@ -52,7 +52,7 @@ public class ChairController : MonoBehaviour
             if (Time.time < sitTimestamp) return;
             if (PauseMenuManager.IsPaused) return;
 
-            // --- NEU: Tutorial-Sperre prüfen ---
+            // --- Tutorial-Sperre prüfen ---
             if (lockedByTutorialKey != null)
             {
                 // Prüfen, ob das Tutorial (z.B. "Principle2Tutorial2") von selbst beendet wurde
@@ -101,7 +101,7 @@ public class ChairController : MonoBehaviour
         }
     }
 
-    // --- NEU: Raycast-Prüfung für Weltraum-Text-Anzeige ---
+    // --- Raycast-Prüfung für Weltraum-Text-Anzeige ---
     private void UpdateInteractionHint()
     {
         if (interactionHintCanvas == null) return;
@@ -180,7 +180,7 @@ public class ChairController : MonoBehaviour
     {
         if (isOccupied) return;
 
-        // --- NEU: Absicherung ---
+        // --- Absicherung ---
         // Solange das allererste Tutorial noch nicht fertig ist, darf man sich NICHT hinsetzen
         if (TutorialManager.Instance != null && !TutorialManager.Instance.IsTutorialFinished("Principle2Tutorial"))
         {
@@ -210,7 +210,7 @@ public class ChairController : MonoBehaviour
         chairCamera.gameObject.SetActive(true);
         chairCamera.enabled = true;
 
-        // --- NEU: Den Spieler selbst aus dem Rendering des Stuhl-Bildes ausschließen ---
+        // --- Den Spieler selbst aus dem Rendering des Stuhl-Bildes ausschließen ---
         int playerLayer = LayerMask.NameToLayer("Player");
         if (playerLayer != -1)
         {
@@ -223,7 +223,7 @@ public class ChairController : MonoBehaviour
         Cursor.visible = false;
         SetAudioListener(true);
 
-        // --- NEU: Moving Guide starten ---
+        // --- Moving Guide starten ---
         if (TutorialManager.Instance != null && 
             !TutorialManager.Instance.IsTutorialFinished("Principle2Tutorial2") &&
             TutorialManager.Instance.IsTutorialFinished("Principle2Tutorial")) // <-- Sicherstellen, dass Principle2Tutorial abgeschlossen ist
@@ -313,7 +313,7 @@ public class ChairController : MonoBehaviour
         }
     }
 
-    // --- NEU: Methode zum Abrufen des Status von außen ---
+    // --- Methode zum Abrufen des Status von außen ---
     public bool IsOccupied()
     {
         return isOccupied;
