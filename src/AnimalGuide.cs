@@ -114,8 +114,8 @@ public class AnimalGuide : MonoBehaviour
 
             // walkColliderRadius > 0: expliziter Inspector-Wert gewinnt immer. walkColliderRadius <= 0 (Default): der am Tiger erprobte Lauf-Radius greift automatisch, sofern er den Collider verkleinert.
             bool manualRadius = walkColliderRadius > 0f;
-            float pathRef = Mathf.Max(0.0001f, Mathf.Abs(transform.localScale.x));
-            float targetRadius = manualRadius ? walkColliderRadius : TigerWalkColliderWorldRadius / pathRef;
+            float scaleX = Mathf.Max(0.0001f, Mathf.Abs(transform.localScale.x));
+            float targetRadius = manualRadius ? walkColliderRadius : TigerWalkColliderWorldRadius / scaleX;
 
             if (manualRadius || targetRadius < cc.radius)
             {
@@ -636,12 +636,12 @@ public class AnimalGuide : MonoBehaviour
         
         // 3. Ziel-Rotationen berechnen
         Quaternion targetPlayerRot;
-        CalculateTargetRotations(chair, isSitting, out Quaternion startPenguinRot, out Quaternion targetPenguinRot, 
+        CalculateTargetRotations(chair, isSitting, out Quaternion startGuideRot, out Quaternion targetGuideRot, 
                                   out float startY, out float targetY, out Quaternion startCamRot, out targetPlayerRot);
         
         // 4. SmoothStep-Lerp ausführen
         yield return StartCoroutine(ApplySmoothStepLerp(chair, isSitting, targetPlayerPos, 
-                                                        startPenguinRot, targetPenguinRot, 
+                                                        startGuideRot, targetGuideRot, 
                                                         startY, targetY, startCamRot));
         
         // 5. Finale Werte sicherstellen
@@ -708,21 +708,21 @@ public class AnimalGuide : MonoBehaviour
     }
     
     private void CalculateTargetRotations(ChairController chair, bool isSitting,
-                                          out Quaternion startPenguinRot, out Quaternion targetPenguinRot,
+                                          out Quaternion startGuideRot, out Quaternion targetGuideRot,
                                           out float startY, out float targetY,
                                           out Quaternion startCamRot, out Quaternion targetPlayerRot)
     {
         // Start-Rotationen
-        startPenguinRot = transform.rotation;
+        startGuideRot = transform.rotation;
         Vector3 dirToPlayerHorizontal = playerTransform.position - transform.position;
         dirToPlayerHorizontal.y = 0;
-        targetPenguinRot = dirToPlayerHorizontal.sqrMagnitude > 0.001f 
-                            ? Quaternion.LookRotation(dirToPlayerHorizontal) : startPenguinRot;
+        targetGuideRot = dirToPlayerHorizontal.sqrMagnitude > 0.001f 
+                            ? Quaternion.LookRotation(dirToPlayerHorizontal) : startGuideRot;
         
-        Vector3 dirToPenguinHorizontal = transform.position - playerTransform.position;
-        dirToPenguinHorizontal.y = 0;
-        targetPlayerRot = dirToPenguinHorizontal.sqrMagnitude > 0.001f 
-                           ? Quaternion.LookRotation(dirToPenguinHorizontal) : playerTransform.rotation;
+        Vector3 dirToGuideHorizontal = transform.position - playerTransform.position;
+        dirToGuideHorizontal.y = 0;
+        targetPlayerRot = dirToGuideHorizontal.sqrMagnitude > 0.001f 
+                           ? Quaternion.LookRotation(dirToGuideHorizontal) : playerTransform.rotation;
         
         // Kamera-Start
         startCamRot = playerCameraTransform != null ? playerCameraTransform.localRotation : Quaternion.identity;
@@ -747,7 +747,7 @@ public class AnimalGuide : MonoBehaviour
     
     private IEnumerator ApplySmoothStepLerp(ChairController chair, bool isSitting,
                                             Vector3 targetPlayerPos,
-                                            Quaternion startPenguinRot, Quaternion targetPenguinRot,
+                                            Quaternion startGuideRot, Quaternion targetGuideRot,
                                             float startY, float targetY, Quaternion startCamRot)
     {
         float elapsed = 0f;
@@ -762,7 +762,7 @@ public class AnimalGuide : MonoBehaviour
             float t = Mathf.SmoothStep(0f, 1f, elapsed / rotationDuration);
             
             // Guide-Rotation
-            transform.rotation = Quaternion.Slerp(startPenguinRot, targetPenguinRot, t);
+            transform.rotation = Quaternion.Slerp(startGuideRot, targetGuideRot, t);
             
             // Spieler-Position (nur außerhalb des Sessels)
             if (!isSitting)
@@ -792,7 +792,7 @@ public class AnimalGuide : MonoBehaviour
         }
         
         // Endzustand sicherstellen
-        transform.rotation = targetPenguinRot;
+        transform.rotation = targetGuideRot;
         
         if (isSitting)
         {

@@ -99,8 +99,8 @@ public class PlayerInteraction : MonoBehaviour
             if (HasMatchingTag(hitObj))
             {
                 // Prüfen ob die Tür zum getroffenen Objekt gehört und ob sie offen ist
-                DoorInteraction doorInMsg = hitObj.GetComponentInParent<DoorInteraction>() ?? hitObj.GetComponentInChildren<DoorInteraction>();
-                bool isOpenDoor = doorInMsg != null && doorInMsg.IsOpen;
+                DoorInteraction hitDoor = hitObj.GetComponentInParent<DoorInteraction>() ?? hitObj.GetComponentInChildren<DoorInteraction>();
+                bool isOpenDoor = hitDoor != null && hitDoor.IsOpen;
                 
                 bool isSittingOnlyTag = HasSittingOnlyTag(hitObj);
                 bool isPlayerSitting = chairController != null && chairController.isOccupied;

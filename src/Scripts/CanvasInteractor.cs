@@ -160,8 +160,8 @@ public class CanvasInteractor : MonoBehaviour
         if (movementScript != null) movementScript.enabled = true;
         if (playerInteractionScript != null) playerInteractionScript.enabled = true; // Reaktiviert den Hit-Check
 
-        CharacterController ccNew = playerObj.GetComponent<CharacterController>();
-        if (ccNew != null) ccNew.enabled = true;
+        CharacterController cc = playerObj.GetComponent<CharacterController>();
+        if (cc != null) cc.enabled = true;
 
         // Fokus säubern
         if (EventSystem.current != null)

@@ -16,14 +16,14 @@ public class ToolSceneInitializer : MonoBehaviour
         Debug.Log("ToolSceneInitializer: Starte Initialisierung der Tool-Szene...");
 
         // Boden der Szene sicher finden
-        var dom = GameObject.Find("Floor_01");
+        var floor = GameObject.Find("Floor_01");
         
         EnsureSingleAudioListener();
         // Warten, bis der Boden der Szene geladen ist
-        for (int attempts = 0; dom == null && attempts < 50; attempts++)
+        for (int attempts = 0; floor == null && attempts < 50; attempts++)
         {
             await Task.Delay(100);
-            dom = GameObject.Find("Floor_01");
+            floor = GameObject.Find("Floor_01");
         }
 
         // Sicherstellen, dass der ToolInstanceManager vorhanden ist
