@@ -74,7 +74,7 @@ public class WorldObjectManager : MonoBehaviour
         // Ist keines der Freischalt-Tutorials abgeschlossen, ist kein Input erlaubt
         if (entry.activeIfAnyCompleted != null && entry.activeIfAnyCompleted.Count > 0)
         {
-            bool isUnlocked = System.Linq.Enumerable.Any(entry.activeIfAnyCompleted,
+            bool isUnlocked = entry.activeIfAnyCompleted.Any(
                 tKey => TutorialManager.Instance != null && TutorialManager.Instance.IsTutorialFinished(tKey));
 
             if (!isUnlocked) return false;
@@ -83,7 +83,7 @@ public class WorldObjectManager : MonoBehaviour
         // Ist ein Veto-Tutorial abgeschlossen, ist kein Input erlaubt
         if (entry.inactiveIfAnyCompleted != null && entry.inactiveIfAnyCompleted.Count > 0)
         {
-            bool isVetoed = System.Linq.Enumerable.Any(entry.inactiveIfAnyCompleted,
+            bool isVetoed = entry.inactiveIfAnyCompleted.Any(
                 tKey => TutorialManager.Instance != null && TutorialManager.Instance.IsTutorialFinished(tKey));
 
             if (isVetoed) return false;
