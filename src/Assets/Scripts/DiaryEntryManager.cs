@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization;
-using UnityEngine.Localization.Tables;
 
 public class DiaryEntryManager : MonoBehaviour
 {
@@ -120,7 +119,7 @@ public class DiaryEntryManager : MonoBehaviour
 
     private void BindPromptText(string key, Action<string> apply)
     {
-        var localized = new LocalizedString((TableReference)"UI", (TableEntryReference)key);
+        var localized = new LocalizedString("UI", key);
         LocalizedString.ChangeHandler handler = value =>
         {
             apply(value);

@@ -410,13 +410,12 @@ public class DiaryManager : MonoBehaviour
 
         button.targetGraphic = nameText;
 
-        Collab capturedCollab = collab;
         button.onClick.RemoveAllListeners();
         button.onClick.AddListener(() =>
         {
-            CollabRenamePrompt.Show(capturedCollab.Name, (newName) =>
+            CollabRenamePrompt.Show(collab.Name, (newName) =>
             {
-                ApplyRename(capturedCollab, newName);
+                ApplyRename(collab, newName);
             });
         });
     }

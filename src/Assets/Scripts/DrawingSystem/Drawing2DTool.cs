@@ -95,8 +95,7 @@ namespace DrawingSystem
             RectTransform rect = GetComponent<RectTransform>();
             if (rect != null)
             {
-                float widthPerUnit = (float)spriteWidth / rect.rect.width;
-                pixelsPerUnit = widthPerUnit;
+                pixelsPerUnit = spriteWidth / rect.rect.width;
             }
 
             spriteRenderer.sprite = Sprite.Create(drawingTexture, new Rect(0, 0, spriteWidth, spriteHeight), new Vector2(0.5f, 0.5f), pixelsPerUnit);
