@@ -125,10 +125,10 @@ public static class CollabPreviewStudio
         foreach (var canvas in copy.GetComponentsInChildren<Canvas>(true))
             canvas.gameObject.SetActive(false);
 
-        foreach (var name in copy.GetComponentsInChildren<Transform>(true))
+        foreach (var child in copy.GetComponentsInChildren<Transform>(true))
         {
-            if (name.name.Contains("Billboard") || name.name.Contains("NameTag") || name.name.Contains("Shield"))
-                name.gameObject.SetActive(false);
+            if (child.name.Contains("Billboard") || child.name.Contains("NameTag") || child.name.Contains("Shield"))
+                child.gameObject.SetActive(false);
         }
     }
 

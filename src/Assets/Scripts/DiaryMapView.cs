@@ -151,9 +151,9 @@ public class DiaryMapView : MonoBehaviour
     private void BuildNode(RectTransform parent, Role role)
     {
         var node = CreateRect("Node", parent, new Vector2(role.MapX, role.MapY), new Vector2(NodeSize, NodeSize));
-        var city = node.gameObject.AddComponent<Image>();
-        city.color = Color.white;
-        city.raycastTarget = false;
+        var nodeImage = node.gameObject.AddComponent<Image>();
+        nodeImage.color = Color.white;
+        nodeImage.raycastTarget = false;
 
         // Icon fills the node except a border strip.
         var previewObject = new GameObject("Preview", typeof(RectTransform));

@@ -49,12 +49,12 @@ public class CameraCanvasFramer : MonoBehaviour
 
         // Bildschirm-Basis = Canvas (Ebene und Ausrichtung)
         Vector3 normal = targetCanvas.forward,
-                wT = targetCanvas.right,
-                hT = targetCanvas.up;
+                right = targetCanvas.right,
+                up = targetCanvas.up;
 
         Vector3 target;
         float width, height;
-        if (!TryGetTargetFrame(wT, hT, normal, out target, out width, out height))
+        if (!TryGetTargetFrame(right, up, normal, out target, out width, out height))
             GetCanvasFrame(out target, out width, out height);
 
         // Projektions-Ebene maßstäblich (in derselben Tiefe wie das Canvas)
@@ -65,7 +65,7 @@ public class CameraCanvasFramer : MonoBehaviour
         {
             float side = Vector3.Dot(cam.transform.position - target, normal) < 0 ? -1f : 1f;
             cam.transform.position = target + normal * (side * d);
-            cam.transform.rotation = Quaternion.LookRotation(-side * normal, hT);
+            cam.transform.rotation = Quaternion.LookRotation(-side * normal, up);
         }
 
         if (d < 1e-4f) return;
@@ -149,9 +149,9 @@ public class CameraCanvasFramer : MonoBehaviour
         // Tiefe aus der Canvas-Ebene, Mitte aus der Renderer-Ausdehnung
         targetCanvas.GetWorldCorners(corners);
         Vector3 canvasCenter = (corners[0] + corners[2]) * 0.5f;
-        float cz = (minR + maxR) * 0.5f, cu = (minU + maxU) * 0.5f;
+        float cr = (minR + maxR) * 0.5f, cu = (minU + maxU) * 0.5f;
         float w = Vector3.Dot(canvasCenter, normal);
-        center = right * cz + up * cu + normal * w;
+        center = right * cr + up * cu + normal * w;
         return true;
     }
 }

@@ -81,15 +81,15 @@ public class DemoEndPrompt : MonoBehaviour
 
     Button BuildButton(RectTransform dialog, string name, Vector2 position, Color color, Color labelColor, string labelKey)
     {
-        RectTransform provider = CreateRect(name, dialog, position, ButtonSize);
-        Image image = provider.gameObject.AddComponent<Image>();
+        RectTransform buttonRect = CreateRect(name, dialog, position, ButtonSize);
+        Image image = buttonRect.gameObject.AddComponent<Image>();
         image.sprite = UISprites.RoundedRect;
         image.type = Image.Type.Sliced;
         image.color = color;
-        Button button = provider.gameObject.AddComponent<Button>();
+        Button button = buttonRect.gameObject.AddComponent<Button>();
         button.targetGraphic = image;
 
-        TextMeshProUGUI label = CreateText("Label", provider, Vector2.zero, Vector2.zero, 28f, labelColor);
+        TextMeshProUGUI label = CreateText("Label", buttonRect, Vector2.zero, Vector2.zero, 28f, labelColor);
         StretchToParent(label.transform as RectTransform);
         label.alignment = TextAlignmentOptions.Center;
         BindLocalized(label, labelKey);

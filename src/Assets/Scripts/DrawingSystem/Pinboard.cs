@@ -69,11 +69,11 @@ namespace DrawingSystem
             GameObject pictureRoot = FindPictureRoot(pendingImage);
             if (pictureRoot != null)
             {
-                TextMeshProUGUI debugName = pictureRoot.GetComponentInChildren<TextMeshProUGUI>();
-                if (debugName != null)
+                TextMeshProUGUI nameText = pictureRoot.GetComponentInChildren<TextMeshProUGUI>();
+                if (nameText != null)
                 {
-                    debugName.text = pName;
-                    debugName.raycastTarget = false;
+                    nameText.text = pName;
+                    nameText.raycastTarget = false;
                 }
 
                 SpawnNewPicture();

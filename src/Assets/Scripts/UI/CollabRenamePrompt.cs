@@ -25,7 +25,7 @@ public class CollabRenamePrompt : MonoBehaviour
 
     private static CollabRenamePrompt instance;
 
-    private readonly List<(LocalizedString key, LocalizedString.ChangeHandler handler)> bindings
+    private readonly List<(LocalizedString localized, LocalizedString.ChangeHandler handler)> bindings
         = new List<(LocalizedString, LocalizedString.ChangeHandler)>();
 
     private GameObject panel;
@@ -293,7 +293,7 @@ public class CollabRenamePrompt : MonoBehaviour
 
         foreach (var binding in bindings)
         {
-            binding.key.StringChanged -= binding.handler;
+            binding.localized.StringChanged -= binding.handler;
         }
         bindings.Clear();
     }
