@@ -79,8 +79,8 @@ public class DiaryManager : MonoBehaviour
 
     [Header("Dynamische Klon-Vorschau im Tab 2 (Zwei Seiten)")]
     [SerializeField] private GameObject diaryCloneEntryPrefab;
-    [SerializeField] private RectTransform cloneLeftPageContainer;  // <--- Anweisung 2: Linke Seite
-    [SerializeField] private RectTransform cloneRightPageContainer; // <--- Anweisung 2: Rechte Seite
+    [SerializeField] private RectTransform cloneLeftPageContainer;  // Linke Seite
+    [SerializeField] private RectTransform cloneRightPageContainer; // Rechte Seite
 
     private int currentTab = 0;
 
