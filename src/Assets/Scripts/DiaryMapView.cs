@@ -108,7 +108,7 @@ public class DiaryMapView : MonoBehaviour
         var relay = catcherObject.AddComponent<DiaryMapInputRelay>();
         relay.Owner = this;
 
-        emptyHint = CreateText("EmptyHint", viewport, Vector2.zero, new Vector2(600f, 80f), LabelPadding, new Color(0.25f, 0.25f, 0.25f, 0.8f));
+        emptyHint = CreateText("EmptyHint", viewport, Vector2.zero, new Vector2(600f, 80f), 24f, new Color(0.25f, 0.25f, 0.25f, 0.8f));
         emptyHint.alignment = TextAlignmentOptions.Center;
         emptyHint.gameObject.SetActive(false);
         BindLocalized(emptyHint, "diary_map_empty");
@@ -151,9 +151,9 @@ public class DiaryMapView : MonoBehaviour
     private void BuildNode(RectTransform parent, Role role)
     {
         var node = CreateRect("Node", parent, new Vector2(role.MapX, role.MapY), new Vector2(NodeSize, NodeSize));
-        var city = node.gameObject.AddComponent<Image>();
-        city.color = Color.white;
-        city.raycastTarget = false;
+        var nodeImage = node.gameObject.AddComponent<Image>();
+        nodeImage.color = Color.white;
+        nodeImage.raycastTarget = false;
 
         // Icon fills the node except a border strip.
         var previewObject = new GameObject("Preview", typeof(RectTransform));

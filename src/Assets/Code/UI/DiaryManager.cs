@@ -79,8 +79,8 @@ public class DiaryManager : MonoBehaviour
 
     [Header("Dynamische Klon-Vorschau im Tab 2 (Zwei Seiten)")]
     [SerializeField] private GameObject diaryCloneEntryPrefab;
-    [SerializeField] private RectTransform cloneLeftPageContainer;  // <--- Anweisung 2: Linke Seite
-    [SerializeField] private RectTransform cloneRightPageContainer; // <--- Anweisung 2: Rechte Seite
+    [SerializeField] private RectTransform cloneLeftPageContainer;  // Linke Seite
+    [SerializeField] private RectTransform cloneRightPageContainer; // Rechte Seite
 
     private int currentTab = 0;
 
@@ -410,13 +410,12 @@ public class DiaryManager : MonoBehaviour
 
         button.targetGraphic = nameText;
 
-        Collab capturedCollab = collab;
         button.onClick.RemoveAllListeners();
         button.onClick.AddListener(() =>
         {
-            CollabRenamePrompt.Show(capturedCollab.Name, (newName) =>
+            CollabRenamePrompt.Show(collab.Name, (newName) =>
             {
-                ApplyRename(capturedCollab, newName);
+                ApplyRename(collab, newName);
             });
         });
     }
