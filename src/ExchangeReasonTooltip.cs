@@ -63,7 +63,7 @@ public class ExchangeReasonTooltip : MonoBehaviour
         background.raycastTarget = false;
 
         var layout = tooltipObject.AddComponent<VerticalLayoutGroup>();
-        layout.padding = new RectOffset(12, 12, 12, 12);
+        layout.padding = new RectOffset((int)Padding, (int)Padding, (int)Padding, (int)Padding);
         layout.childControlWidth = true;
         layout.childControlHeight = true;
         layout.childForceExpandWidth = true;

@@ -43,7 +43,7 @@ public class CollabListEntry : MonoBehaviour,
         RenrirenTextStyle.ApplyToHierarchy(gameObject);
         isYou = true;
         collab = null;
-        RawImageUtil.SetTexture(preview, RawImageUtil.LoadCachedTexture("output-smallpngtools"));
+        RawImageUtil.SetTexture(preview, RawImageUtil.LoadCachedTexture(RawImageUtil.PersonIconResourceName));
         if (preview != null) preview.color = Color.black;
         if (nameText != null) nameText.color = Color.black;
         youLabel = new LocalizedString("UI", "you");

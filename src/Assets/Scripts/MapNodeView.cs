@@ -90,7 +90,7 @@ public class MapNodeView : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndD
         if (role.IsYou)
         {
             previewCollab = null;
-            RawImageUtil.SetTexture(preview, RawImageUtil.LoadCachedTexture("output-smallpngtools"));
+            RawImageUtil.SetTexture(preview, RawImageUtil.LoadCachedTexture(RawImageUtil.PersonIconResourceName));
             if (preview != null)
             {
                 preview.color = Color.black;
@@ -106,7 +106,7 @@ public class MapNodeView : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndD
         else if (role.CollabId == Guid.Empty)
         {
             previewCollab = null;
-            RawImageUtil.SetTexture(preview, RawImageUtil.LoadCachedTexture("output-smallpngtools"));
+            RawImageUtil.SetTexture(preview, RawImageUtil.LoadCachedTexture(RawImageUtil.PersonIconResourceName));
             if (preview != null)
             {
                 preview.color = !string.IsNullOrEmpty(role.TintColor)
