@@ -226,8 +226,7 @@ public class MapFlowRenamePrompt : MonoBehaviour
 
     void BindLocalized(TMP_Text target, string key)
     {
-        const string table = "UI";
-        var localized = new LocalizedString(table, key);
+        var localized = new LocalizedString("UI", key);
         LocalizedString.ChangeHandler handler = value =>
         {
             if (target != null) target.text = value;

@@ -310,10 +310,9 @@ public class SourceSinkPanelView : MonoBehaviour
         var button = buttonGo.AddComponent<Button>();
         button.targetGraphic = buttonImage;
 
-        var capturedRoleId = role.Id;
         button.onClick.AddListener(() =>
         {
-            RENRIRENManager.Instance?.RemoveRoleFromExchange(capturedRoleId, isSource);
+            RENRIRENManager.Instance?.RemoveRoleFromExchange(roleId, isSource);
         });
     }
 
