@@ -132,7 +132,7 @@ public class RENRIRENReflectionAnswerView : MonoBehaviour, IPointerClickHandler
 
     private void Refresh()
     {
-        currentAnswer = RENRIRENManager.Instance?.GetQuestionAnswer(0) ?? string.Empty;
+        currentAnswer = RENRIRENManager.Instance?.GetQuestionAnswer(RENRIRENManager.ReflectionQuestionId) ?? string.Empty;
         ApplyAnswerText();
     }
 
@@ -173,7 +173,7 @@ public class RENRIRENReflectionAnswerView : MonoBehaviour, IPointerClickHandler
 
         RENRIRENReflectionAnswerPrompt.Show(currentAnswer, answer =>
         {
-            RENRIRENManager.Instance?.SetQuestionAnswer(0, answer);
+            RENRIRENManager.Instance?.SetQuestionAnswer(RENRIRENManager.ReflectionQuestionId, answer);
         });
     }
 
