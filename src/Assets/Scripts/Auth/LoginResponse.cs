@@ -11,9 +11,9 @@ public class LoginResponse
 
     public RoleType? Role { get; set; }
     
-    // NEU: maschinenlesbarer Ablehnungsgrund, z. B. "client_outdated".
+    // Maschinenlesbarer Ablehnungsgrund, z. B. "client_outdated".
     public string ErrorCode { get; set; }
 
-    // NEU: Mindestversion, die der Server verlangt, wenn ErrorCode = "client_outdated".
+    // Mindestversion, die der Server verlangt, wenn ErrorCode = "client_outdated".
     public string RequiredVersion { get; set; }
 }

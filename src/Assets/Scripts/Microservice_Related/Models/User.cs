@@ -14,7 +14,7 @@ public class User {
 
     public RoleType Type { get; set; }
     
-    // NEU: Passwort-Wiederherstellung
+    // Passwort-Wiederherstellung
     public string ResetPasswordToken { get; set; }
     public DateTime? ResetPasswordTokenExpiry { get; set; }
 }
