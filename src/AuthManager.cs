@@ -54,9 +54,9 @@ public class AuthManager : MonoBehaviour
 
     private async void OnLoginButtonPressed()
     {
-        string command = usernameOrEmailField?.text?.Trim() ?? "";
+        string usernameOrEmail = usernameOrEmailField?.text?.Trim() ?? "";
         string pass = passwordField?.text ?? "";
-        await LoginWithCredentialsAsync(command, pass);
+        await LoginWithCredentialsAsync(usernameOrEmail, pass);
     }
 
     public void PrefillCredentials(string usernameOrEmail, string password)
@@ -109,10 +109,10 @@ public class AuthManager : MonoBehaviour
 
         try
         {
-            (bool hasChecked, string minimumVersion) = await OutdatedClientMessage.CheckAsync(_service);
-            if (hasChecked)
+            (bool versionBlocked, string requiredVersion) = await OutdatedClientMessage.CheckAsync(_service);
+            if (versionBlocked)
             {
-                await OutdatedClientMessage.ShowAsync(statusTarget != null ? statusTarget : statusText, minimumVersion);
+                await OutdatedClientMessage.ShowAsync(statusTarget != null ? statusTarget : statusText, requiredVersion);
                 return false;
             }
 

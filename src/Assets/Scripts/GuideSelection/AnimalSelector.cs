@@ -62,14 +62,14 @@ public class AnimalSelector : MonoBehaviour
     public async void FinishSelection()
     {
         // 1. Setze das im Datenmodell hinterlegte Tier aus dem Index
-        ToolSessionData.Instance.Guide.Type = SetGuideFromIndex();
+        ToolSessionData.Instance.Guide.Type = GetGuideFromIndex();
         
         // 2. Aktualisiere den Datenbankeintrag
         await ApiService.Instance.UpdateToolInstanceAsync(ToolSessionData.Instance);
         //3. Szene inklusive Tutorial laden
         SceneManager.LoadScene("Tool");
     }
-    public GuideEnum SetGuideFromIndex()
+    public GuideEnum GetGuideFromIndex()
     {
         switch (currentIndex)
         {

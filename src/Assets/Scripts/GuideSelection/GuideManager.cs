@@ -55,19 +55,19 @@ public class GuideManager : MonoBehaviour
             activeGuideInstance.SetActive(true);
 
 
-            string orbTag = "ePress";
+            string interactTag = "ePress";
             try
             {
                 // Tag für die Buttons setzen
-                activeGuideInstance.tag = orbTag;
-                activeGuideInstance.transform.root.gameObject.tag = orbTag;
-                SetTagRecursively(activeGuideInstance.transform, orbTag);
+                activeGuideInstance.tag = interactTag;
+                activeGuideInstance.transform.root.gameObject.tag = interactTag;
+                SetTagRecursively(activeGuideInstance.transform, interactTag);
 
                 Debug.Log($"<color=green>[GuideManager]</color> {activeGuideInstance.name} erfolgreich getagged! Aktueller Tag im Code: '{activeGuideInstance.tag}'");
             }
             catch (System.Exception ex)
             {
-                Debug.LogError($"[GuideManager] Fehler beim Setzen des Tags: {ex.Message}. Ist der Tag '{orbTag}' wirklich in den Unity Project Settings angelegt?");
+                Debug.LogError($"[GuideManager] Fehler beim Setzen des Tags: {ex.Message}. Ist der Tag '{interactTag}' wirklich in den Unity Project Settings angelegt?");
             }
         }
         else

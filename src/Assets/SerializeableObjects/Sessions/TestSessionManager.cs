@@ -587,7 +587,7 @@ public class TestSessionManager : MonoBehaviour
             return;
         }
 
-        var ffNew = new AddRowToAnalysisDto
+        var newFlowRowComplete = new AddRowToAnalysisDto
         {
             FlowId   = flowToTest1,
             RowLabel = "Zu Test1",
@@ -598,9 +598,9 @@ public class TestSessionManager : MonoBehaviour
                 [1]   = "1", [2] = "0", [3] = null, [103] = null, [4] = null, [104] = null
             }
         };
-        await ApiService.Instance.AddNewFlowCreationRowAsync(newFlowCreation.Id, ffNew);
+        await ApiService.Instance.AddNewFlowCreationRowAsync(newFlowCreation.Id, newFlowRowComplete);
 
-        var ffIncomplete = new AddRowToAnalysisDto
+        var newFlowRowIncomplete = new AddRowToAnalysisDto
         {
             FlowId   = flowToTest2,
             RowLabel = "Zu Test2",
@@ -610,7 +610,7 @@ public class TestSessionManager : MonoBehaviour
                 [3] = null, [103] = null
             }
         };
-        await ApiService.Instance.AddNewFlowCreationRowAsync(newFlowCreation.Id, ffIncomplete);
+        await ApiService.Instance.AddNewFlowCreationRowAsync(newFlowCreation.Id, newFlowRowIncomplete);
 
         var reloadedNewFlow = await ApiService.Instance.GetNewFlowCreationAnalysisAsync(newFlowCreation.Id);
 
