@@ -84,7 +84,7 @@ if (player != null)
 {
     if (Current.PlayerPosition?.Position != null)
     {
-        Vector3 targetPosition = (Vector3)Current.PlayerPosition.Position;
+        Vector3 targetPosition = Current.PlayerPosition.Position;
         SerializableVector3 rot = Current.PlayerPosition.Rotation;
 
         // CharacterController kurzzeitig deaktivieren, um Konflikte zu vermeiden

@@ -34,7 +34,7 @@ public class AnimalStaticNPC : MonoBehaviour
     {
         if (isRotating) return;
 
-        if (TutorialManager.Instance != null && TutorialManager.Instance != null)
+        if (TutorialManager.Instance != null)
         {
             TutorialManager.Instance.SetCanvasTarget(transform);
         }
