@@ -284,8 +284,8 @@ public class ImpactOverviewPrompt : MonoBehaviour
         BuildFromCell(row, fromRole);
 
         // Spalte 3: fest "Du" -- der Wertfluss ist per Definition eingehend.
-        var fromText = CreateCellText(row, ToColumnIndex, InkColor);
-        BindRowLocalized(fromText, "you");
+        var toText = CreateCellText(row, ToColumnIndex, InkColor);
+        BindRowLocalized(toText, "you");
 
         var visual = new RowVisual { flowId = flowId, background = bg, wasComplete = complete };
 
@@ -787,15 +787,15 @@ public class ImpactOverviewPrompt : MonoBehaviour
         headerContent.anchoredPosition = Vector2.zero;
         headerContent.sizeDelta = new Vector2(GetContentWidth(), HeaderHeight);
 
-        var nameHome = CreateHeaderCellText(headerContent, FlowNameColumnIndex, InkColor);
-        nameHome.fontStyle = FontStyles.Bold;
-        BindLocalized(nameHome, "impact_overview_flow_name");
-        var fromHome = CreateHeaderCellText(headerContent, FromColumnIndex, InkColor);
-        fromHome.fontStyle = FontStyles.Bold;
-        BindLocalized(fromHome, "impact_overview_from");
-        var toHome = CreateHeaderCellText(headerContent, ToColumnIndex, InkColor);
-        toHome.fontStyle = FontStyles.Bold;
-        BindLocalized(toHome, "impact_overview_to");
+        var nameHeader = CreateHeaderCellText(headerContent, FlowNameColumnIndex, InkColor);
+        nameHeader.fontStyle = FontStyles.Bold;
+        BindLocalized(nameHeader, "impact_overview_flow_name");
+        var fromHeader = CreateHeaderCellText(headerContent, FromColumnIndex, InkColor);
+        fromHeader.fontStyle = FontStyles.Bold;
+        BindLocalized(fromHeader, "impact_overview_from");
+        var toHeader = CreateHeaderCellText(headerContent, ToColumnIndex, InkColor);
+        toHeader.fontStyle = FontStyles.Bold;
+        BindLocalized(toHeader, "impact_overview_to");
 
         // Trennlinie unter der Kopfzeile
         var separatorGo = new GameObject("HeaderSeparator", typeof(RectTransform));

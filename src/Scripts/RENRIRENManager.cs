@@ -592,10 +592,10 @@ public class RENRIRENManager : MonoBehaviour
     /// <summary>Prüft, ob eine Rolle bereits als Quelle/Senke in der gespeicherten Wertaustauschanalyse steht.</summary>
     public bool IsRoleInExchange(Guid roleId, bool isSource)
     {
-        var anal = currentRenriren?.ExchangeAnalysis;
-        if (anal == null)
+        var analysis = currentRenriren?.ExchangeAnalysis;
+        if (analysis == null)
             return false;
-        return (isSource ? anal.Sources : anal.Sinks).Any(r => r.Id == roleId);
+        return (isSource ? analysis.Sources : analysis.Sinks).Any(r => r.Id == roleId);
     }
 
     /// <summary>
@@ -712,12 +712,12 @@ public class RENRIRENManager : MonoBehaviour
     /// </summary>
     private void RelinkExchangeRoles()
     {
-        var anal = currentRenriren?.ExchangeAnalysis;
-        if (anal == null || CurrentMap?.Roles == null)
+        var analysis = currentRenriren?.ExchangeAnalysis;
+        if (analysis == null || CurrentMap?.Roles == null)
             return;
 
-        anal.Sources = Relink(anal.Sources);
-        anal.Sinks = Relink(anal.Sinks);
+        analysis.Sources = Relink(analysis.Sources);
+        analysis.Sinks = Relink(analysis.Sinks);
 
         List<Role> Relink(List<Role> roles)
             => roles.Select(r => CurrentMap.Roles.FirstOrDefault(m => m.Id == r.Id))

@@ -58,7 +58,7 @@ public class InnovationOverviewPrompt : MonoBehaviour
     private static readonly float[] ColumnWidths =
     {
         50f, // Hide
-        200f, // Novation Flow
+        200f, // Flow Name
         90f, // From
         240f, // To
         220f, // Question 1
@@ -519,9 +519,9 @@ public class InnovationOverviewPrompt : MonoBehaviour
         collabName.text = collab != null ? collab.Name : toRole.Name;
 
         var roleColor = MapController.Instance != null ? MapController.Instance.RoleTextColor : InkColor;
-        var roleName = CreateStackedCellText(rowRect, textX, -11f, textWidth, roleColor);
-        roleName.fontStyle = FontStyles.Italic;
-        roleName.text = toRole.Description ?? string.Empty;
+        var roleDescription = CreateStackedCellText(rowRect, textX, -11f, textWidth, roleColor);
+        roleDescription.fontStyle = FontStyles.Italic;
+        roleDescription.text = toRole.Description ?? string.Empty;
     }
 
     // An invisible click catcher above a question's cells that forwards left clicks to open the cell's
@@ -550,7 +550,7 @@ public class InnovationOverviewPrompt : MonoBehaviour
         return image;
     }
 
-    // Visible columns in order: [Hide][Novation Flow][From][To][question1]...[question8] and hidden columns are
+    // Visible columns in order: [Hide][Flow Name][From][To][question1]...[question8] and hidden columns are
     // skipped entirely, shifting everything after them left
     private bool IsColumnVisible(int columnIndex)
     {
@@ -606,8 +606,8 @@ public class InnovationOverviewPrompt : MonoBehaviour
         var columnWidth = ColumnWidths[columnIndex];
         var centerX = columnLeft + columnWidth - RowPaddingX - 4f;
 
-        var numberButton =new GameObject($"HideColumn{columnIndex}", typeof(RectTransform));
-        var buttonRect = (RectTransform)numberButton.transform;
+        var hideButton = new GameObject($"HideColumn{columnIndex}", typeof(RectTransform));
+        var buttonRect = (RectTransform)hideButton.transform;
         var centerYPosition = 90f;
         buttonRect.SetParent(parent, false);
         buttonRect.anchorMin = new Vector2(0f, 0.5f);
@@ -615,11 +615,11 @@ public class InnovationOverviewPrompt : MonoBehaviour
         buttonRect.pivot = new Vector2(0.5f, 0.5f);
         buttonRect.anchoredPosition = new Vector2(centerX + ColumnGap, centerYPosition);
         buttonRect.sizeDelta = new Vector2(ColumnToggleButtonSize, ColumnToggleButtonSize);
-        var background = numberButton.AddComponent<Image>();
+        var background = hideButton.AddComponent<Image>();
         background.sprite = UISprites.RoundedRect;
         background.type = Image.Type.Sliced;
         background.color = HideButtonColor;
-        var button = numberButton.AddComponent<Button>();
+        var button = hideButton.AddComponent<Button>();
         button.targetGraphic = background;
         button.onClick.AddListener(() =>
         {
@@ -638,19 +638,19 @@ public class InnovationOverviewPrompt : MonoBehaviour
         var columnLeft = GetColumnX(RowHideColumnIndex);
         var columnWidth = ColumnWidths[RowHideColumnIndex];
 
-        var numberButton = new GameObject("HideRow", typeof(RectTransform));
-        var buttonRect = (RectTransform)numberButton.transform;
+        var hideButton = new GameObject("HideRow", typeof(RectTransform));
+        var buttonRect = (RectTransform)hideButton.transform;
         buttonRect.SetParent(rowRect, false);
         buttonRect.anchorMin = new Vector2(0f, 0.5f);
         buttonRect.anchorMax = new Vector2(0f, 0.5f);
         buttonRect.pivot = new Vector2(0.5f, 0.5f);
         buttonRect.anchoredPosition = new Vector2(columnLeft + columnWidth / 2f, 0f);
         buttonRect.sizeDelta = new Vector2(RowHideButtonSize, RowHideButtonSize);
-        var background = numberButton.AddComponent<Image>();
+        var background = hideButton.AddComponent<Image>();
         background.sprite = UISprites.RoundedRect;
         background.type = Image.Type.Sliced;
         background.color = HideButtonColor;
-        var button = numberButton.AddComponent<Button>();
+        var button = hideButton.AddComponent<Button>();
         button.targetGraphic = background;
         button.onClick.AddListener(() =>
         {

@@ -369,10 +369,10 @@ public class InnovationFlowPrompt : MonoBehaviour
         Vector2 buttonSize;
         if (wrap)
         {
-            float fitThreeWidth =
+            float fitWidth =
                 (DockedContentWidth - (options.Length - 1) * spacing) / options.Length;
             buttonSize = new Vector2(
-                Mathf.Max(DockedRatingButtonMinWidth, fitThreeWidth),
+                Mathf.Max(DockedRatingButtonMinWidth, fitWidth),
                 DockedRatingButtonSize.y);
         }
         else
@@ -587,16 +587,16 @@ public class InnovationFlowPrompt : MonoBehaviour
 
     void BuildDockedScrollView(Widgets v, RectTransform parent)
     {
-        RectTransform scrollRect = CreateStretchMiddle(
+        RectTransform viewportRect = CreateStretchMiddle(
             parent, "Viewport", topInset: 52f, bottomInset: 70f);
-        scrollRect.gameObject.AddComponent<RectMask2D>();
-        Image viewportImage = scrollRect.gameObject.AddComponent<Image>();
+        viewportRect.gameObject.AddComponent<RectMask2D>();
+        Image viewportImage = viewportRect.gameObject.AddComponent<Image>();
         viewportImage.color = new Color(0f, 0f, 0f, 0f);
         viewportImage.raycastTarget = true;
 
         dockedContentRoot = new GameObject(
             "Content", typeof(RectTransform)).GetComponent<RectTransform>();
-        dockedContentRoot.SetParent(scrollRect, false);
+        dockedContentRoot.SetParent(viewportRect, false);
         dockedContentRoot.anchorMin = new Vector2(0f, 1f);
         dockedContentRoot.anchorMax = new Vector2(1f, 1f);
         dockedContentRoot.pivot = new Vector2(0.5f, 1f);
@@ -629,9 +629,9 @@ public class InnovationFlowPrompt : MonoBehaviour
 
         BuildDockedAnswerField(v, dockedContentRoot);
 
-        ScrollRect scroll = scrollRect.gameObject.AddComponent<ScrollRect>();
+        ScrollRect scroll = viewportRect.gameObject.AddComponent<ScrollRect>();
         scroll.content = dockedContentRoot;
-        scroll.viewport = scrollRect;
+        scroll.viewport = viewportRect;
         scroll.horizontal = false;
         scroll.vertical = true;
         scroll.movementType = ScrollRect.MovementType.Clamped;

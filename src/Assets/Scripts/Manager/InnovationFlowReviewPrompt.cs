@@ -556,14 +556,14 @@ public class InnovationFlowReviewPrompt : MonoBehaviour
 
     private Button BuildFullCloseButton(RectTransform dialog)
     {
-        RectTransform footerRt = CreateRect("CloseButton", dialog, new Vector2(0f, -480f), FullCloseButtonSize);
-        Image bg = footerRt.gameObject.AddComponent<Image>();
+        RectTransform closeRt = CreateRect("CloseButton", dialog, new Vector2(0f, -480f), FullCloseButtonSize);
+        Image bg = closeRt.gameObject.AddComponent<Image>();
         bg.sprite = UISprites.RoundedRect;
         bg.type = Image.Type.Sliced;
         bg.color = CloseColor;
-        Button btn = footerRt.gameObject.AddComponent<Button>();
+        Button btn = closeRt.gameObject.AddComponent<Button>();
         btn.targetGraphic = bg;
-        TextMeshProUGUI label = CreateText("Label", footerRt, Vector2.zero, Vector2.zero, 22f, Color.white);
+        TextMeshProUGUI label = CreateText("Label", closeRt, Vector2.zero, Vector2.zero, 22f, Color.white);
         StretchToParent((RectTransform)label.transform);
         label.alignment = TextAlignmentOptions.Center;
         BindLocalized(label, "close");

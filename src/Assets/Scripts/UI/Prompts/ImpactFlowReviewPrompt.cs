@@ -249,14 +249,14 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
 
     void BuildRatingChip(RectTransform card, string optionLabel)
     {
-        var behavior = new GameObject("RatingChip", typeof(RectTransform));
-        behavior.transform.SetParent(card, false);
+        var chip = new GameObject("RatingChip", typeof(RectTransform));
+        chip.transform.SetParent(card, false);
 
-        var le = behavior.AddComponent<LayoutElement>();
+        var le = chip.AddComponent<LayoutElement>();
         le.minHeight = RatingChipHeight;
         le.preferredHeight = RatingChipHeight;
 
-        var image = behavior.AddComponent<Image>();
+        var image = chip.AddComponent<Image>();
         image.sprite = UISprites.RoundedRect;
         image.type = Image.Type.Sliced;
         image.color = RatingChipBackgroundColor;
@@ -264,7 +264,7 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
 
         var labelGo = new GameObject("Label", typeof(RectTransform));
         var labelRt = labelGo.GetComponent<RectTransform>();
-        labelRt.SetParent(behavior.transform, false);
+        labelRt.SetParent(chip.transform, false);
         labelRt.anchorMin = Vector2.zero;
         labelRt.anchorMax = Vector2.one;
         labelRt.offsetMin = new Vector2(SectionSpacing, 0f);
@@ -355,9 +355,9 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
 
         canvasObject.AddComponent<GraphicRaycaster>();
 
-        var instance = canvasObject.AddComponent<ImpactFlowReviewPrompt>();
-        instance.Build(canvasObject.transform);
-        return instance;
+        var prompt = canvasObject.AddComponent<ImpactFlowReviewPrompt>();
+        prompt.Build(canvasObject.transform);
+        return prompt;
     }
 
     void Build(Transform canvasTransform)
