@@ -361,7 +361,7 @@ public class ImpactOverviewPrompt : MonoBehaviour
             }
         }
 
-        UnityEngine.UI.LayoutRebuilder.ForceRebuildLayoutImmediate(content);
+        LayoutRebuilder.ForceRebuildLayoutImmediate(content);
     }
 
     private void RefreshToggleLabel()

@@ -141,9 +141,7 @@ public class RENRIRENTutorialFlowController : MonoBehaviour
     private void TryAutoOpenNewFlowCreationFor(System.Guid flowId)
     {
         if (!NeedsNewFlowCreationFollowUp(flowId)) return;
-        System.Guid capturedFlowId = flowId;
-        IFlowQuestionSource source = NewFlowCreationQuestionSource.Instance;
-        InnovationFlowPrompt.Show(capturedFlowId, null, source);
+        InnovationFlowPrompt.Show(flowId, null, NewFlowCreationQuestionSource.Instance);
     }
 
     /// <summary>
@@ -177,9 +175,7 @@ public class RENRIRENTutorialFlowController : MonoBehaviour
             .FirstOrDefault(f => NeedsNewFlowCreationFollowUp(f.Id));
         if (pending == null) return;
 
-        System.Guid pendingFlowId = pending.Id;
-        IFlowQuestionSource source = NewFlowCreationQuestionSource.Instance;
-        InnovationFlowPrompt.Show(pendingFlowId, null, source);
+        InnovationFlowPrompt.Show(pending.Id, null, NewFlowCreationQuestionSource.Instance);
     }
 
     /// <summary>Wirkungsanalyse vollständig und kein Prüffragen-Pop-up mehr offen.</summary>
@@ -539,9 +535,7 @@ public class RENRIRENTutorialFlowController : MonoBehaviour
         Flow triggerFlow = GetTriggerInnovationFlow();
         if (triggerFlow == null) { CompleteNewFlowCreationWorkStage(); return; } // kein Trigger-Flow gefunden — nicht auf ein Pop-up warten
 
-        System.Guid triggerFlowId = triggerFlow.Id;
-        IFlowQuestionSource source = NewFlowCreationQuestionSource.Instance;
-        InnovationFlowPrompt.Show(triggerFlowId, null, source);
+        InnovationFlowPrompt.Show(triggerFlow.Id, null, NewFlowCreationQuestionSource.Instance);
     }
 
     private void CompleteNewFlowCreationWorkStage()
@@ -705,7 +699,7 @@ public class RENRIRENTutorialFlowController : MonoBehaviour
         if (stage != Stage.Collabs)
         {
             bool flowsChecked = stage != Stage.Flows && stage != Stage.Flows2;
-            System.Action onFlowsChecked = stage == Stage.Flows2 ? (System.Action)CompleteFlows2Stage : CompleteFlowsStage;
+            System.Action onFlowsChecked = stage == Stage.Flows2 ? CompleteFlows2Stage : CompleteFlowsStage;
             items.Add(new RENRIRENTutorialChecklist.Item(FlowsKey, flowsChecked, onFlowsChecked));
         }
 

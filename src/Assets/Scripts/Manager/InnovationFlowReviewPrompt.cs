@@ -246,7 +246,7 @@ public class InnovationFlowReviewPrompt : MonoBehaviour
         bg.raycastTarget = false;
 
         GameObject labelGo = new GameObject("Label", typeof(RectTransform));
-        RectTransform labelRt = (RectTransform)labelGo.GetComponent<RectTransform>();
+        RectTransform labelRt = labelGo.GetComponent<RectTransform>();
         labelRt.SetParent(go.transform, false);
         labelRt.anchorMin = Vector2.zero;
         labelRt.anchorMax = Vector2.one;
@@ -458,7 +458,7 @@ public class InnovationFlowReviewPrompt : MonoBehaviour
         trackImage.color = ScrollbarTrackColor;
 
         GameObject handleGo = new GameObject("Handle", typeof(RectTransform));
-        RectTransform handleRt = (RectTransform)handleGo.GetComponent<RectTransform>();
+        RectTransform handleRt = handleGo.GetComponent<RectTransform>();
         handleRt.SetParent(track, false);
         handleRt.anchorMin = Vector2.zero;
         handleRt.anchorMax = Vector2.one;
@@ -588,7 +588,7 @@ public class InnovationFlowReviewPrompt : MonoBehaviour
     {
         IFlowQuestionSource newSource = ReferenceEquals(source, InnovationQuestionSource.Instance)
             ? NewFlowCreationQuestionSource.Instance
-            : (IFlowQuestionSource)InnovationQuestionSource.Instance;
+            : InnovationQuestionSource.Instance;
         Rebuild(currentFlowId, newSource);
     }
 
