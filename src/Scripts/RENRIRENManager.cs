@@ -83,7 +83,7 @@ public class RENRIRENManager : MonoBehaviour
     /// <summary>Mindestabstand zwischen einer neu hinzugefügten Rolle und einem bestehenden Wertstrom (eine Linie auf der Map), damit sich die Rolle nicht mit der Linie überlappt.</summary>
     private const float NewRoleFlowClearance = 110f;
 
-    /// <summary>Feste Frage-Id der Reflexionsfrage im Wirkungs-Fragebogen.</summary>
+    /// <summary>Feste Frage-Id der Reflexionsfrage in der Wertaustauschanalyse.</summary>
     public const int ReflectionQuestionId = 0;
     /// <summary>Offset der Freitext-Antwort gegenüber der Rating-Antwort im Wert-Dictionary der Wirkungsanalyse.</summary>
     private const int ImpactAnswerTextOffset = 100;

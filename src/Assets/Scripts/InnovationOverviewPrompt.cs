@@ -1019,15 +1019,15 @@ public class InnovationOverviewPrompt : MonoBehaviour
         headerContent.anchoredPosition = Vector2.zero;
         headerContent.sizeDelta = new Vector2(GetContentWidth(), HeaderHeight);
 
-        var nameHeader = CreateHeaderCellText(headerContent, 1, InkColor);
+        var nameHeader = CreateHeaderCellText(headerContent, FlowNameColumnIndex, InkColor);
         nameHeader.fontStyle = FontStyles.Bold;
         BindLocalized(nameHeader, "innovation_overview_flow_name");
 
-        var fromHeader = CreateHeaderCellText(headerContent, 2, InkColor);
+        var fromHeader = CreateHeaderCellText(headerContent, FromColumnIndex, InkColor);
         fromHeader.fontStyle = FontStyles.Bold;
         BindLocalized(fromHeader, "innovation_overview_from");
 
-        var toHeader = CreateHeaderCellText(headerContent, 3, InkColor);
+        var toHeader = CreateHeaderCellText(headerContent, ToColumnIndex, InkColor);
         toHeader.fontStyle = FontStyles.Bold;
         BindLocalized(toHeader, "innovation_overview_to");
 

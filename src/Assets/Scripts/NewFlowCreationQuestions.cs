@@ -102,9 +102,6 @@ public class NewFlowCreationQuestionData
 /// </summary>
 public class NewFlowCreationQuestionSource : IFlowQuestionSource
 {
-    private const int NewFlowNameQuestionIndex = 3;
-    private const int NewRoleNameQuestionIndex = 4;
-
     public static readonly NewFlowCreationQuestionSource Instance = new NewFlowCreationQuestionSource();
 
     NewFlowCreationQuestionSource() { }
@@ -137,9 +134,9 @@ public class NewFlowCreationQuestionSource : IFlowQuestionSource
     public void SetAnswer(Guid flowId, int index, string ratingIndex, string text)
     {
         RENRIRENManager.Instance?.SetNewFlowCreationAnswer(flowId, index, ratingIndex, text);
-        if (index == NewFlowNameQuestionIndex)
+        if (index == NewFlowCreationQuestionData.NewFlowNameQuestionIndex)
             RENRIRENManager.Instance?.ApplyNewFlowCreationFlowName(flowId, text);
-        else if (index == NewRoleNameQuestionIndex)
+        else if (index == NewFlowCreationQuestionData.NewRoleNameQuestionIndex)
             RENRIRENManager.Instance?.ApplyNewFlowCreationRoleName(flowId, text);
     }
 }

@@ -579,9 +579,9 @@ public class RENRIRENTutorialFlowController : MonoBehaviour
         if (stage == Stage.Reflection && key == Tutorial6)
         {
             RENRIRENTutorialGuideManager.Instance?.MarkTutorialFinished(Tutorial6);
-            RENRIRENReflectionAnswerPrompt.Show(RENRIRENManager.Instance?.GetQuestionAnswer(0) ?? string.Empty, answer =>
+            RENRIRENReflectionAnswerPrompt.Show(RENRIRENManager.Instance?.GetQuestionAnswer(RENRIRENManager.ReflectionQuestionId) ?? string.Empty, answer =>
             {
-                RENRIRENManager.Instance?.SetQuestionAnswer(0, answer);
+                RENRIRENManager.Instance?.SetQuestionAnswer(RENRIRENManager.ReflectionQuestionId, answer);
                 EvaluateStage();
             }, () => EvaluateStage());
             return;

@@ -406,7 +406,7 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
 
     void BuildDockedHeader(ReviewView v, RectTransform parent)
     {
-        RectTransform header = CreateStretchTop(parent, "Header", HeaderHeight, topOffset: 14f);
+        RectTransform header = CreateStretchTop(parent, "Header", HeaderHeight, topOffset: PanelPadding);
 
         v.titleText = CreateText("Title", header, Vector2.zero, Vector2.zero, 18f, Color.black);
         // CreateText setzt eine feste Größe mit zentrierter Ankerung; hier auf den Header strecken.
@@ -419,7 +419,7 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
 
     void BuildDockedFooter(ReviewView v, RectTransform parent)
     {
-        RectTransform footer = CreateStretchBottom(parent, "Footer", FooterHeight, bottomOffset: 14f);
+        RectTransform footer = CreateStretchBottom(parent, "Footer", FooterHeight, bottomOffset: PanelPadding);
 
         var image = footer.gameObject.AddComponent<Image>();
         image.sprite = UISprites.RoundedRect;
@@ -487,8 +487,8 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
         track.SetParent(parent, false);
         track.anchorMin = new Vector2(1f, 0f);
         track.anchorMax = new Vector2(1f, 1f);
-        track.offsetMin = new Vector2(-28, 64f);
-        track.offsetMax = new Vector2(-14, -54f);
+        track.offsetMin = new Vector2(-(ScrollbarWidth + PanelPadding), 64f);
+        track.offsetMax = new Vector2(-PanelPadding, -54f);
 
         BuildScrollbarVisuals(v, track);
     }
