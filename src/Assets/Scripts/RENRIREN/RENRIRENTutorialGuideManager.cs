@@ -154,14 +154,14 @@ public class RENRIRENTutorialGuideManager : MonoBehaviour
         if (typingCoroutine != null) StopCoroutine(typingCoroutine);
         if (autoNextCoroutine != null) StopCoroutine(autoNextCoroutine);
 
-        // --- ASPEKT: Lokalisierung ---
+        // --- Lokalisierung ---
         string langCode = "de";
         if (LocalizationSettings.SelectedLocale != null)
         {
             langCode = LocalizationSettings.SelectedLocale.Identifier.Code.Substring(0, 2).ToLower();
         }
 
-        // 2. Daten aus der JSON-Liste holen
+        // Daten aus der JSON-Liste holen
         TextStep step = currentSteps[currentStepIndex];
         string displayTitle = (langCode == "de") ? step.title.de : step.title.en;
         string displayBody  = (langCode == "de") ? step.body.de  : step.body.en;
@@ -169,7 +169,7 @@ public class RENRIRENTutorialGuideManager : MonoBehaviour
         // Titel setzen
         titleText.text = displayTitle;
 
-        // --- ASPEKT: Audio laden und verarbeiten ---
+        // --- Audio laden und verarbeiten ---
         AudioClip clip = LoadStepAudio();
         float audioDuration = (clip != null) ? clip.length : 0f;
         if (clip != null) {
@@ -177,7 +177,7 @@ public class RENRIRENTutorialGuideManager : MonoBehaviour
             tutorialAudioSource.Play();
         }
 
-        // --- ASPEKT: Berechnung der Rede/Typewriter-Geschwindigkeit ---
+        // --- Berechnung der Rede/Typewriter-Geschwindigkeit ---
 
         // Wir passen den Typewriter-Speed exakt an die Dauer der Sprachausgabe an.
         // Nutzt globale Lesezeit-Presets, falls global vorgegeben.
@@ -194,7 +194,7 @@ public class RENRIRENTutorialGuideManager : MonoBehaviour
     }
 
     // -------------------------------------------------------------------------
-    // SPRECHGESCHWINDIGKEIT (VOICE SPEED / TYPEWRITER DELAY) - ANSATZ
+    // SPRECHGESCHWINDIGKEIT (VOICE SPEED / TYPEWRITER DELAY)
     // Berechnet die Verzögerung zwischen den einzelnen Zeichen, damit die
     // Einblendung exakt mit dem Abspielen der Sprachausgabe synchronisiert.
     // -------------------------------------------------------------------------
