@@ -246,7 +246,7 @@ public class InnovationFlowReviewPrompt : MonoBehaviour
         bg.raycastTarget = false;
 
         GameObject labelGo = new GameObject("Label", typeof(RectTransform));
-        RectTransform labelRt = (RectTransform)labelGo.GetComponent<RectTransform>();
+        RectTransform labelRt = labelGo.GetComponent<RectTransform>();
         labelRt.SetParent(go.transform, false);
         labelRt.anchorMin = Vector2.zero;
         labelRt.anchorMax = Vector2.one;
@@ -458,7 +458,7 @@ public class InnovationFlowReviewPrompt : MonoBehaviour
         trackImage.color = ScrollbarTrackColor;
 
         GameObject handleGo = new GameObject("Handle", typeof(RectTransform));
-        RectTransform handleRt = (RectTransform)handleGo.GetComponent<RectTransform>();
+        RectTransform handleRt = handleGo.GetComponent<RectTransform>();
         handleRt.SetParent(track, false);
         handleRt.anchorMin = Vector2.zero;
         handleRt.anchorMax = Vector2.one;
@@ -556,14 +556,14 @@ public class InnovationFlowReviewPrompt : MonoBehaviour
 
     private Button BuildFullCloseButton(RectTransform dialog)
     {
-        RectTransform footerRt = CreateRect("CloseButton", dialog, new Vector2(0f, -480f), FullCloseButtonSize);
-        Image bg = footerRt.gameObject.AddComponent<Image>();
+        RectTransform closeRt = CreateRect("CloseButton", dialog, new Vector2(0f, -480f), FullCloseButtonSize);
+        Image bg = closeRt.gameObject.AddComponent<Image>();
         bg.sprite = UISprites.RoundedRect;
         bg.type = Image.Type.Sliced;
         bg.color = CloseColor;
-        Button btn = footerRt.gameObject.AddComponent<Button>();
+        Button btn = closeRt.gameObject.AddComponent<Button>();
         btn.targetGraphic = bg;
-        TextMeshProUGUI label = CreateText("Label", footerRt, Vector2.zero, Vector2.zero, 22f, Color.white);
+        TextMeshProUGUI label = CreateText("Label", closeRt, Vector2.zero, Vector2.zero, 22f, Color.white);
         StretchToParent((RectTransform)label.transform);
         label.alignment = TextAlignmentOptions.Center;
         BindLocalized(label, "close");
@@ -588,7 +588,7 @@ public class InnovationFlowReviewPrompt : MonoBehaviour
     {
         IFlowQuestionSource newSource = ReferenceEquals(source, InnovationQuestionSource.Instance)
             ? NewFlowCreationQuestionSource.Instance
-            : (IFlowQuestionSource)InnovationQuestionSource.Instance;
+            : InnovationQuestionSource.Instance;
         Rebuild(currentFlowId, newSource);
     }
 

@@ -249,14 +249,14 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
 
     void BuildRatingChip(RectTransform card, string optionLabel)
     {
-        var behavior = new GameObject("RatingChip", typeof(RectTransform));
-        behavior.transform.SetParent(card, false);
+        var chip = new GameObject("RatingChip", typeof(RectTransform));
+        chip.transform.SetParent(card, false);
 
-        var le = behavior.AddComponent<LayoutElement>();
+        var le = chip.AddComponent<LayoutElement>();
         le.minHeight = RatingChipHeight;
         le.preferredHeight = RatingChipHeight;
 
-        var image = behavior.AddComponent<Image>();
+        var image = chip.AddComponent<Image>();
         image.sprite = UISprites.RoundedRect;
         image.type = Image.Type.Sliced;
         image.color = RatingChipBackgroundColor;
@@ -264,10 +264,10 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
 
         var labelGo = new GameObject("Label", typeof(RectTransform));
         var labelRt = labelGo.GetComponent<RectTransform>();
-        labelRt.SetParent(behavior.transform, false);
+        labelRt.SetParent(chip.transform, false);
         labelRt.anchorMin = Vector2.zero;
         labelRt.anchorMax = Vector2.one;
-        labelRt.offsetMin = new Vector2(SectionSpacing, 0f);
+        labelRt.offsetMin = new Vector2(10f, 0f);
         labelRt.offsetMax = new Vector2(-10f, 0f);
 
         var label = labelGo.AddComponent<TextMeshProUGUI>();
@@ -355,9 +355,9 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
 
         canvasObject.AddComponent<GraphicRaycaster>();
 
-        var instance = canvasObject.AddComponent<ImpactFlowReviewPrompt>();
-        instance.Build(canvasObject.transform);
-        return instance;
+        var prompt = canvasObject.AddComponent<ImpactFlowReviewPrompt>();
+        prompt.Build(canvasObject.transform);
+        return prompt;
     }
 
     void Build(Transform canvasTransform)
@@ -406,7 +406,7 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
 
     void BuildDockedHeader(ReviewView v, RectTransform parent)
     {
-        RectTransform header = CreateStretchTop(parent, "Header", HeaderHeight, topOffset: 14f);
+        RectTransform header = CreateStretchTop(parent, "Header", HeaderHeight, topOffset: PanelPadding);
 
         v.titleText = CreateText("Title", header, Vector2.zero, Vector2.zero, 18f, Color.black);
         // CreateText setzt eine feste Größe mit zentrierter Ankerung; hier auf den Header strecken.
@@ -419,7 +419,7 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
 
     void BuildDockedFooter(ReviewView v, RectTransform parent)
     {
-        RectTransform footer = CreateStretchBottom(parent, "Footer", FooterHeight, bottomOffset: 14f);
+        RectTransform footer = CreateStretchBottom(parent, "Footer", FooterHeight, bottomOffset: PanelPadding);
 
         var image = footer.gameObject.AddComponent<Image>();
         image.sprite = UISprites.RoundedRect;
@@ -487,8 +487,8 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
         track.SetParent(parent, false);
         track.anchorMin = new Vector2(1f, 0f);
         track.anchorMax = new Vector2(1f, 1f);
-        track.offsetMin = new Vector2(-28, 64f);
-        track.offsetMax = new Vector2(-14, -54f);
+        track.offsetMin = new Vector2(-(ScrollbarWidth + PanelPadding), 64f);
+        track.offsetMax = new Vector2(-PanelPadding, -54f);
 
         BuildScrollbarVisuals(v, track);
     }
