@@ -108,7 +108,7 @@ public class DiaryMapView : MonoBehaviour
         var relay = catcherObject.AddComponent<DiaryMapInputRelay>();
         relay.Owner = this;
 
-        emptyHint = CreateText("EmptyHint", viewport, Vector2.zero, new Vector2(600f, 80f), 24f, new Color(0.25f, 0.25f, 0.25f, 0.8f));
+        emptyHint = CreateText("EmptyHint", viewport, Vector2.zero, new Vector2(600f, 80f), LabelPadding, new Color(0.25f, 0.25f, 0.25f, 0.8f));
         emptyHint.alignment = TextAlignmentOptions.Center;
         emptyHint.gameObject.SetActive(false);
         BindLocalized(emptyHint, "diary_map_empty");

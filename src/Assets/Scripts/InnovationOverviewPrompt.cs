@@ -1166,7 +1166,7 @@ public class InnovationOverviewPrompt : MonoBehaviour
         var button = buttonRect.gameObject.AddComponent<Button>();
         button.targetGraphic = image;
 
-        var label = CreateText("Label", buttonRect, Vector2.zero, Vector2.zero, 26f, labelColor);
+        var label = CreateText("Label", buttonRect, Vector2.zero, Vector2.zero, ColumnToggleStripHeight, labelColor);
         StretchToParent((RectTransform)label.transform);
         label.alignment = TextAlignmentOptions.Center;
         BindLocalized(label, labelKey);

@@ -657,7 +657,7 @@ public class InnovationFlowPrompt : MonoBehaviour
         textAreaRect.SetParent(fieldRect, false);
         textAreaRect.anchorMin = Vector2.zero;
         textAreaRect.anchorMax = Vector2.one;
-        textAreaRect.offsetMin = new Vector2(10f, 6f);
+        textAreaRect.offsetMin = new Vector2(DockedSectionSpacing, 6f);
         textAreaRect.offsetMax = new Vector2(-10f, -6f);
         textAreaRect.gameObject.AddComponent<RectMask2D>();
 

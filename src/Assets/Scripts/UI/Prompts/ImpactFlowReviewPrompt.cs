@@ -267,7 +267,7 @@ public class ImpactFlowReviewPrompt : MonoBehaviour
         labelRt.SetParent(chip.transform, false);
         labelRt.anchorMin = Vector2.zero;
         labelRt.anchorMax = Vector2.one;
-        labelRt.offsetMin = new Vector2(10f, 0f);
+        labelRt.offsetMin = new Vector2(SectionSpacing, 0f);
         labelRt.offsetMax = new Vector2(-10f, 0f);
 
         var label = labelGo.AddComponent<TextMeshProUGUI>();
