@@ -172,7 +172,7 @@ public class DiaryMapView : MonoBehaviour
         if (role.IsYou)
         {
             RawImageUtil.SetTexture(image,
-                RawImageUtil.LoadCachedTexture("output-smallpngtools"));
+                RawImageUtil.LoadCachedTexture(RawImageUtil.PersonIconResourceName));
             image.color = YouTintColor;
             displayName = youLabelText;
         }
@@ -180,7 +180,7 @@ public class DiaryMapView : MonoBehaviour
         {
             // Pre-collab map: no collab link to resolve, fall back to the static icon.
             RawImageUtil.SetTexture(image,
-                RawImageUtil.LoadCachedTexture("output-smallpngtools"));
+                RawImageUtil.LoadCachedTexture(RawImageUtil.PersonIconResourceName));
             image.color = !string.IsNullOrEmpty(role.TintColor)
                 && ColorUtility.TryParseHtmlString(role.TintColor, out var tint)
                    ? tint : Color.white;

@@ -154,7 +154,7 @@ public class MapNodeView : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndD
     {
         if (role == null) return;
 
-        // You knot: its name label is localised in OnYouLabelChanged, never overwritten here.
+        // You node: its name label is localised in OnYouLabelChanged, never overwritten here.
         if (!role.IsYou)
         {
             var collab = map.GetCollab(role.CollabId);
